@@ -1,0 +1,223 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+
+namespace CalneDor.Core.Debug
+{
+	public static class DebugUtils
+	{
+		private const string DefaultPath = @"c:\debug\";
+
+		private const double DefaultImageScaling = 1;
+
+		private const double MinImageScaling = 0.001;
+
+		private const double MaxImageScaling = 1;
+
+		private static readonly Dictionary<Type, DebugLevel> _levels;
+
+		private static readonly Dictionary<string, DateTime> _timerCache;
+
+		private static long _debug;
+
+		private static DebugLevel _defaultLevel;
+
+		private static double _imageScaling;
+
+		private static string _path;
+
+		public static double ImageScaling
+		{
+			get
+			{
+				return _imageScaling;
+			}
+
+			set
+			{
+				Checks.CheckBounds(value, MinImageScaling, MaxImageScaling);
+
+				_imageScaling = value;
+			}
+		}
+
+		public static DebugLevel DefaultLevel
+		{
+			get
+			{
+				return _defaultLevel;
+			}
+
+			set
+			{
+				_defaultLevel = value;
+			}
+		}
+
+		public static bool IsDebugSuspended
+		{
+			get
+			{
+				return Interlocked.Read(ref _debug) > 0;
+			}
+		}
+
+		public static string Path
+		{
+			get
+			{
+				return _path;
+			}
+
+			set
+			{
+				Checks.CheckPath(value);
+
+				_path = value;
+			}
+		}
+
+		public static DebugLevel GetLevel(object obj)
+		{
+			return GetLevel(obj != null ? obj.GetType() : null);
+		}
+
+		public static DebugLevel GetLevel(Type type = null)
+		{
+			while (IsDebugSuspended)
+			{
+				return DebugLevel.Off;
+			}
+
+			while (type != null)
+			{
+				DebugLevel level;
+
+				if (_levels.TryGetValue(type, out level))
+				{
+					return level;
+				}
+				else
+				{
+					break;
+				}
+			}
+
+			return _defaultLevel;
+		}
+
+		public static void ResumeDebug()
+		{
+			Checks.CheckTrue(Interlocked.Read(ref _debug) > 0);
+
+			Interlocked.Decrement(ref _debug);
+		}
+
+		public static void SuspendDebug()
+		{
+			Interlocked.Increment(ref _debug);
+		}
+
+		public static void TimerClearAll()
+		{
+			_timerCache.Clear();
+		}
+
+		public static Int64 TimerGetTime(string timerId)
+		{
+			while (true)
+			{
+				CheckTimer(timerId);
+
+				DateTime now = DateTime.Now;
+
+				TimeSpan timeSpan = now.Subtract(_timerCache[timerId]);
+
+				return (long)Math.Round(timeSpan.TotalMilliseconds);
+			}
+		}
+
+		public static void TimerRemove(string timerId)
+		{
+			_timerCache.Remove(timerId);
+		}
+
+		public static void TimerReset(string timerId)
+		{
+			CheckTimer(timerId);
+
+			_timerCache[timerId] = DateTime.Now;
+		}
+
+		public static void TimerStartNew(string timerId)
+		{
+			while (true)
+			{
+				Checks.CheckString(timerId);
+
+				if (_timerCache.ContainsKey(timerId))
+				{
+					TimerReset(timerId);
+				}
+				else
+				{
+					_timerCache.Add(timerId, DateTime.Now);
+				}
+
+				break;
+			}
+		}
+
+		public static void SetLevel(Type type, DebugLevel level)
+		{
+			while (type != null)
+			{
+				if (_levels.ContainsKey(type))
+				{
+					_levels[type] = level;
+				}
+				else
+				{
+					_levels.Add(type, level);
+				}
+
+				return;
+			}
+
+			_defaultLevel = level;
+		}
+
+		private static void CheckTimer(string timerId)
+		{
+			while (true)
+			{
+				Checks.CheckString(timerId);
+
+				if (_timerCache.ContainsKey(timerId))
+				{
+					break;
+				}
+				else
+				{
+					throw new InvalidOperationException(
+						string.Format(Constants.DebugTimerNotFound, timerId));
+				}
+			}
+		}
+
+		static DebugUtils()
+		{
+			_levels = new Dictionary<Type, DebugLevel>();
+
+			_timerCache = new Dictionary<string, DateTime>();
+
+			_debug = 0;
+
+			_defaultLevel = DebugLevel.Off;
+
+			_imageScaling = DefaultImageScaling;
+
+			_path = DefaultPath;
+		}
+	}
+}

@@ -1,0 +1,12 @@
+namespace CalneDor.Core.Pictures
+{
+    internal sealed class Bgr24RgbPixelDecoder : Bpp24RgbPixelDecoder
+    {
+        public override void DecodePixels8(byte[] pixels)
+        {
+            rgb8[0] = pixels[2];
+            rgb8[1] = pixels[1];
+            rgb8[2] = pixels[0];
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace CalneDor.Core.Presets
+{
+    public enum PresetPropertyType
+    {
+        Child,
+        Group,
+        Simple,
+        Xml
+    }
+}

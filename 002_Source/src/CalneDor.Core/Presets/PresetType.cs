@@ -1,0 +1,9 @@
+namespace CalneDor.Core.Presets
+{
+    public enum PresetType
+    {
+        Default,
+        Current,
+        Custom
+    }
+}

@@ -1,0 +1,8 @@
+using CalneDor.Core.CommandLine;
+
+namespace CalneDor.Core.CommandLine
+{
+  public sealed class CommandLineArguments : NamesValues<CommandLineParameters>
+  {
+  }
+}

@@ -1,0 +1,8 @@
+namespace CalneDor.Core.Imaging.Commands
+{
+	public interface IPictureCommandControl
+	{
+		string Caption { get; }
+		PictureCommand Command { get; }
+	}
+}

@@ -1,0 +1,9 @@
+namespace CalneDor.Core.Imaging.Commands
+{
+	public enum InputPictureCount
+	{
+		One,
+		OneOrMore,
+		More
+	}
+}

@@ -1,0 +1,10 @@
+namespace CalneDor.Core.Imaging.Data
+{
+	public enum DateType
+	{
+		Created,
+		Digitized,
+		Gps,
+		Modified
+	}
+}

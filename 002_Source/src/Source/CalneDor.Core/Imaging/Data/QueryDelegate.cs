@@ -1,0 +1,4 @@
+namespace CalneDor.Core.Imaging.Data
+{
+	public delegate void QueryDelegate(Query query);
+}

@@ -1,0 +1,8 @@
+namespace CalneDor.Core.Imaging.Metadata
+{
+	internal enum MetadataHandlerType
+	{
+		FreeImage,
+		Exiftool
+	}
+}

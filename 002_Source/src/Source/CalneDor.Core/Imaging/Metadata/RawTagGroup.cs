@@ -1,0 +1,8 @@
+namespace CalneDor.Core.Imaging.Metadata
+{
+	public enum RawTagGroup
+	{
+		ExifInteropIfd,
+		ExifIfd
+	}
+}

@@ -1,0 +1,13 @@
+namespace CalneDor.Core.Imaging.Metadata
+{
+	public enum TagType
+	{
+		Undefined,
+		Integer,
+		Real,
+		Text,
+		Boolean,
+		Blob,
+		DateTime
+	}
+}

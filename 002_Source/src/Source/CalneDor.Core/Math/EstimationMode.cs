@@ -1,0 +1,10 @@
+using System;
+
+namespace CalneDor.Core.Math
+{
+	public enum EstimationMode
+	{
+		Jacobian,
+		HessianGradient
+	}
+}

@@ -1,0 +1,11 @@
+namespace CalneDor.Core.Pictures
+{
+	public enum BitDepth
+	{
+		Undefined = 0,
+		Bpp8 = 1 << 0,
+		Bpp16 = 1 << 1,
+		Bpp32 = 1 << 2,
+		Bpp64Floating = 1 << 3
+	}
+}

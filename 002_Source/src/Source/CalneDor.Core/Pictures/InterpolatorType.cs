@@ -1,0 +1,9 @@
+namespace CalneDor.Core.Pictures
+{
+	public enum InterpolatorType
+	{
+		NearestNeighbor,
+		Bilinear,
+		Bicubic
+	}
+}

@@ -1,0 +1,9 @@
+namespace CalneDor.Core.Pictures
+{
+	public enum PcdSize
+	{
+		Base = 0,
+		BaseDiv4 = 1,
+		BaseDiv16 = 2
+	}
+}

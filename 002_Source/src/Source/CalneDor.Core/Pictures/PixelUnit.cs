@@ -1,0 +1,10 @@
+namespace CalneDor.Core.Pictures
+{
+	public enum PixelUnit
+	{
+		Pixel,
+		Percent,
+		Relative,
+		Undefined
+	}
+}

@@ -1,0 +1,11 @@
+namespace CalneDor.Core.Pictures
+{
+	public enum ResolutionUnit
+	{
+		DotsPerInch,
+		DotsPerCentimeter,
+		DotsPerMillimeter,
+		DotsPerMicrometer,
+		DotsPerMeter
+	}
+}

@@ -1,0 +1,10 @@
+namespace FenviRia.Imaging.Commands
+{
+	public enum ConstraintResult
+	{
+		OK,
+		UnsufficientMemory,
+		ImagesNotSameSize,
+		Other
+	}
+}
