@@ -119,9 +119,9 @@ namespace ComponentOwl.Core.Services {
             if (responseNode == null) {
                 throw new ScriptException(String.Format("The script response does not contain the {0} element.", XmlNodeResponse));
             }
-            var codeNode = responseNode.SelectSingleNode(String.Format("/{0}", XmlNodeErrorCode));
+            var codeNode = responseNode.SelectSingleNode(XmlNodeErrorCode);
             scriptResultCode = codeNode != null ? Int32.Parse(codeNode.InnerText) : 0;
-            var messageNode = responseNode.SelectSingleNode(String.Format("/{0}", XmlNodeErrorMessage));
+            var messageNode = responseNode.SelectSingleNode(XmlNodeErrorMessage);
             scriptResultMessage = messageNode != null ? messageNode.InnerText : String.Empty;
             if (Enum.IsDefined(typeof(ScriptResult), scriptResultCode)) {
                 var result = (ScriptResult)scriptResultCode;

@@ -2,13 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 
-namespace CalneDor.Core.Debug
+namespace ComponentOwl.Core
 {
 	public static class DebugUtils
 	{
 		private const string DefaultPath = @"c:\debug\";
 
 		private const double DefaultImageScaling = 1;
+
+		private const string DefaultTimerId = "job";
 
 		private const double MinImageScaling = 0.001;
 
@@ -53,6 +55,27 @@ namespace CalneDor.Core.Debug
 				_defaultLevel = value;
 			}
 		}
+
+		/// <summary>
+		/// Gets or sets the level of debug output, the level of every type without its own.
+		/// </summary>
+		public static DebugLevel DebugLevel
+		{
+			get
+			{
+				return GetLevel();
+			}
+
+			set
+			{
+				_defaultLevel = value;
+			}
+		}
+
+		/// <summary>
+		/// Gets or sets where and how the debug output is written.
+		/// </summary>
+		public static IDebugInfo DebugInfo { get; set; }
 
 		public static bool IsDebugSuspended
 		{
@@ -137,6 +160,14 @@ namespace CalneDor.Core.Debug
 			}
 		}
 
+		/// <summary>
+		/// Gets the milliseconds since the job timer was reset.
+		/// </summary>
+		public static Int64 TimerGetTime()
+		{
+			return TimerGetTime(DefaultTimerId);
+		}
+
 		public static void TimerRemove(string timerId)
 		{
 			_timerCache.Remove(timerId);
@@ -147,6 +178,22 @@ namespace CalneDor.Core.Debug
 			CheckTimer(timerId);
 
 			_timerCache[timerId] = DateTime.Now;
+		}
+
+		/// <summary>
+		/// Starts the job timer now.
+		/// </summary>
+		public static void TimerReset()
+		{
+			TimerStartNew(DefaultTimerId);
+		}
+
+		/// <summary>
+		/// Starts the job timer at the specified time.
+		/// </summary>
+		public static void TimerReset(DateTime start)
+		{
+			_timerCache[DefaultTimerId] = start;
 		}
 
 		public static void TimerStartNew(string timerId)
@@ -200,7 +247,7 @@ namespace CalneDor.Core.Debug
 				else
 				{
 					throw new InvalidOperationException(
-						string.Format(Constants.DebugTimerNotFound, timerId));
+						string.Format("The timer '{0}' does not exist.", timerId));
 				}
 			}
 		}

@@ -1,0 +1,10 @@
+namespace ComponentOwl.Core.Jobs
+{
+	public enum JobResultType
+	{
+		Undefined,
+		Succeeded,
+		Cancelled,
+		Error
+	}
+}
