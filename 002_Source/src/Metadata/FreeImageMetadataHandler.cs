@@ -42,7 +42,7 @@ namespace CalneDor.Core.Imaging.Metadata
                         continue;
                 }
 
-                foreach (MetadataTag tag in model)
+                foreach (FreeImageAPI.Metadata.MetadataTag tag in model)
                 {
                     string id = MetadataTranslation.GetRawTranslationItemId(tagGroup, tag.ID.ToString());
 
@@ -136,7 +136,7 @@ namespace CalneDor.Core.Imaging.Metadata
                             switch (type)
                             {
                                 case TagType.Integer:
-                                    value = uintArray[0];
+                                    value = (long) uintArray[0];
                                     break;
                                 case TagType.Real:
                                     value = (double) uintArray[0];

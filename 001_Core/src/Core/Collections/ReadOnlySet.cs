@@ -26,6 +26,14 @@ namespace ComponentOwl.Core.Collections
 			this.items = items;
 		}
 
+		/// <summary>
+		/// Creates a read-only set of a copy of the items.
+		/// </summary>
+		public ReadOnlySet(IEnumerable<T> items)
+			: this(new Set<T>(items))
+		{
+		}
+
 		public bool Contains(T item)
 		{
 			return items.Contains(item);

@@ -159,7 +159,7 @@ namespace CalneDor.Core.Pictures
             attributes.Dispose();
 
             // Decode to 8 bpp unless another bit depth is preferred.
-            BitDepth decodingBitDepth = (preferredBitDepth == BitDepth.Default) ?
+            BitDepth decodingBitDepth = (preferredBitDepth == BitDepth.Undefined) ?
                 BitDepth.Bpp8 : preferredBitDepth;
 
             Picture picture = Picture.FromBitmap(output, decodingBitDepth, resolution, GetSupportedImageFormat(original.RawFormat));

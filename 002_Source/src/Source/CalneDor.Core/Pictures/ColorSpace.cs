@@ -8,6 +8,7 @@ namespace CalneDor.Core.Pictures
 		Lab = 1 << 2,
 		Lch = 1 << 3,
 		Yxy = 1 << 4,
-		Xyz = 1 << 5
+		Xyz = 1 << 5,
+		YCbCr = 1 << 6
 	}
 }

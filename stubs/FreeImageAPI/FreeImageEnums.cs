@@ -1,0 +1,145 @@
+// Stand-in for the FreeImage .NET wrapper (not served by any registry): the enumerations that the
+// codec and the metadata handler use, with the numbers of Debian's libfreeimage-dev header.
+using System;
+
+namespace FreeImageAPI
+{
+	public enum FREE_IMAGE_FORMAT
+	{
+		FIF_UNKNOWN = -1,
+		FIF_BMP = 0,
+		FIF_ICO = 1,
+		FIF_JPEG = 2,
+		FIF_JNG = 3,
+		FIF_KOALA = 4,
+		FIF_IFF = 5,
+		FIF_MNG = 6,
+		FIF_PBM = 7,
+		FIF_PBMRAW = 8,
+		FIF_PCD = 9,
+		FIF_PCX = 10,
+		FIF_PGM = 11,
+		FIF_PGMRAW = 12,
+		FIF_PNG = 13,
+		FIF_PPM = 14,
+		FIF_PPMRAW = 15,
+		FIF_RAS = 16,
+		FIF_TARGA = 17,
+		FIF_TIFF = 18,
+		FIF_WBMP = 19,
+		FIF_PSD = 20,
+		FIF_CUT = 21,
+		FIF_XBM = 22,
+		FIF_XPM = 23,
+		FIF_DDS = 24,
+		FIF_GIF = 25,
+		FIF_HDR = 26,
+		FIF_FAXG3 = 27,
+		FIF_SGI = 28,
+		FIF_EXR = 29,
+		FIF_J2K = 30,
+		FIF_JP2 = 31,
+		FIF_PFM = 32,
+		FIF_PICT = 33,
+		FIF_RAW = 34
+	}
+
+	public enum FREE_IMAGE_TYPE
+	{
+		FIT_UNKNOWN = 0,
+		FIT_BITMAP = 1,
+		FIT_UINT16 = 2,
+		FIT_INT16 = 3,
+		FIT_UINT32 = 4,
+		FIT_INT32 = 5,
+		FIT_FLOAT = 6,
+		FIT_DOUBLE = 7,
+		FIT_COMPLEX = 8,
+		FIT_RGB16 = 9,
+		FIT_RGBA16 = 10,
+		FIT_RGBF = 11,
+		FIT_RGBAF = 12
+	}
+
+	public enum FREE_IMAGE_COLOR_TYPE
+	{
+		FIC_MINISWHITE = 0,
+		FIC_MINISBLACK = 1,
+		FIC_RGB = 2,
+		FIC_PALETTE = 3,
+		FIC_RGBALPHA = 4,
+		FIC_CMYK = 5
+	}
+
+	public enum FREE_IMAGE_FILTER
+	{
+		FILTER_BOX = 0,
+		FILTER_BICUBIC = 1,
+		FILTER_BILINEAR = 2,
+		FILTER_BSPLINE = 3,
+		FILTER_CATMULLROM = 4,
+		FILTER_LANCZOS3 = 5
+	}
+
+	[Flags]
+	public enum FREE_IMAGE_LOAD_FLAGS
+	{
+		DEFAULT = 0,
+		JPEG_FAST = 0x0001,
+		JPEG_ACCURATE = 0x0002,
+		RAW_PREVIEW = 0x0001,
+		RAW_DISPLAY = 0x0002,
+		LOAD_NOPIXELS = 0x8000
+	}
+
+	[Flags]
+	public enum FREE_IMAGE_SAVE_FLAGS
+	{
+		DEFAULT = 0,
+		BMP_SAVE_RLE = 0x0001,
+		JPEG_PROGRESSIVE = 0x2000,
+		PNG_Z_DEFAULT_COMPRESSION = 0x0006,
+		TIFF_CMYK = 0x0001,
+		TIFF_PACKBITS = 0x0100,
+		TIFF_DEFLATE = 0x0200,
+		TIFF_ADOBE_DEFLATE = 0x0400,
+		TIFF_NONE = 0x0800,
+		TIFF_CCITTFAX3 = 0x1000,
+		TIFF_CCITTFAX4 = 0x2000,
+		TIFF_LZW = 0x4000,
+		TIFF_JPEG = 0x8000
+	}
+
+	public enum FREE_IMAGE_MDMODEL
+	{
+		FIMD_COMMENTS = 0,
+		FIMD_EXIF_MAIN = 1,
+		FIMD_EXIF_EXIF = 2,
+		FIMD_EXIF_GPS = 3,
+		FIMD_EXIF_MAKERNOTE = 4,
+		FIMD_EXIF_INTEROP = 5,
+		FIMD_IPTC = 6,
+		FIMD_XMP = 7,
+		FIMD_GEOTIFF = 8,
+		FIMD_ANIMATION = 9,
+		FIMD_CUSTOM = 10,
+		FIMD_EXIF_RAW = 11
+	}
+
+	public enum FREE_IMAGE_MDTYPE
+	{
+		FIDT_NOTYPE = 0,
+		FIDT_BYTE = 1,
+		FIDT_ASCII = 2,
+		FIDT_SHORT = 3,
+		FIDT_LONG = 4,
+		FIDT_RATIONAL = 5,
+		FIDT_SBYTE = 6,
+		FIDT_UNDEFINED = 7,
+		FIDT_SSHORT = 8,
+		FIDT_SLONG = 9,
+		FIDT_SRATIONAL = 10,
+		FIDT_FLOAT = 11,
+		FIDT_DOUBLE = 12
+	}
+}
