@@ -42,9 +42,9 @@ namespace CalneDor.Core
 			for (Int32 i = 0; i < colorCount; i++)
 			{
 				ColorVector64Floating vector = vectors[i];
-				colors[i] = Color.FromArgb((Int32)(Byte)Math.Round(vector.V1 * 255),
-					(Int32)(Byte)Math.Round(vector.V2 * 255),
-					(Int32)(Byte)Math.Round(vector.V3 * 255));
+				colors[i] = Color.FromArgb((Int32)(Byte)System.Math.Round(vector.V1 * 255),
+					(Int32)(Byte)System.Math.Round(vector.V2 * 255),
+					(Int32)(Byte)System.Math.Round(vector.V3 * 255));
 			}
 
 			return colors;
@@ -61,9 +61,9 @@ namespace CalneDor.Core
 			for (Int32 i = 0; i < colorCount; i++)
 			{
 				final[i] = new ColorVector8();
-				final[i].V1 = (Int16)Math.Round(initial[i].V1 * 255);
-				final[i].V2 = (Int16)Math.Round(initial[i].V2 * 255);
-				final[i].V3 = (Int16)Math.Round(initial[i].V3 * 255);
+				final[i].V1 = (Int16)System.Math.Round(initial[i].V1 * 255);
+				final[i].V2 = (Int16)System.Math.Round(initial[i].V2 * 255);
+				final[i].V3 = (Int16)System.Math.Round(initial[i].V3 * 255);
 			}
 
 			return final;
@@ -80,9 +80,9 @@ namespace CalneDor.Core
 			for (Int32 i = 0; i < colorCount; i++)
 			{
 				final[i] = new ColorVector16();
-				final[i].V1 = (Int32)Math.Round(initial[i].V1 * 65535);
-				final[i].V2 = (Int32)Math.Round(initial[i].V2 * 65535);
-				final[i].V3 = (Int32)Math.Round(initial[i].V3 * 65535);
+				final[i].V1 = (Int32)System.Math.Round(initial[i].V1 * 65535);
+				final[i].V2 = (Int32)System.Math.Round(initial[i].V2 * 65535);
+				final[i].V3 = (Int32)System.Math.Round(initial[i].V3 * 65535);
 			}
 
 			return final;
@@ -99,9 +99,9 @@ namespace CalneDor.Core
 			for (Int32 i = 0; i < colorCount; i++)
 			{
 				final[i] = new ColorVector32();
-				final[i].V1 = (Int64)Math.Round(initial[i].V1 * UInt32.MaxValue);
-				final[i].V2 = (Int64)Math.Round(initial[i].V2 * UInt32.MaxValue);
-				final[i].V3 = (Int64)Math.Round(initial[i].V3 * UInt32.MaxValue);
+				final[i].V1 = (Int64)System.Math.Round(initial[i].V1 * UInt32.MaxValue);
+				final[i].V2 = (Int64)System.Math.Round(initial[i].V2 * UInt32.MaxValue);
+				final[i].V3 = (Int64)System.Math.Round(initial[i].V3 * UInt32.MaxValue);
 			}
 
 			return final;
@@ -195,7 +195,7 @@ namespace CalneDor.Core.Imaging.Jobs
 			// a lot of time for progress indication so we show progress
 			// not after each processed pixel but after it only after
 			// definite basic quantity of pixels were processed.
-			Int64 eventQuant = Math.Max(EventArgs.Total / 50, 1);
+			Int64 eventQuant = System.Math.Max(EventArgs.Total / 50, 1);
 
 			PerformShowProgress();
 
@@ -732,7 +732,7 @@ namespace CalneDor.Core.Imaging.Jobs
 			// a lot of time for progress indication so we show progress
 			// not after each processed pixel but after it only after
 			// definite basic quantity of pixels were processed.
-			Int64 eventQuant = Math.Max(EventArgs.Total / 50, 1);
+			Int64 eventQuant = System.Math.Max(EventArgs.Total / 50, 1);
 
 			PerformShowProgress();
 

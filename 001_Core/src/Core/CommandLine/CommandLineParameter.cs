@@ -20,12 +20,12 @@ namespace ComponentOwl.Core.CommandLine
 			}
 		}
 		
-		public CommandLineParameterType Type
+		public ParameterKind Type
 		{
 			get
 			{
 				if (values.Count == 0)
-					return CommandLineParameterType.Value;
+					return ParameterKind.Optional;
 				
 				string[] valuesArray = new string[values.Count];
 				values.CopyTo(valuesArray);
@@ -34,15 +34,15 @@ namespace ComponentOwl.Core.CommandLine
 					(valuesArray[0].Length == 0))
 				{
 					if (Name.Length == 0)
-						return CommandLineParameterType.Value;
+						return ParameterKind.Optional;
 					
-					return CommandLineParameterType.NameValue;
+					return ParameterKind.OptOptional;
 				}
 				
 				if (Name.Length == 0)
-					return CommandLineParameterType.Enum;
+					return ParameterKind.Required;
 				
-				return CommandLineParameterType.NameEnum;
+				return ParameterKind.OptRequired;
 			}
 		}
 		

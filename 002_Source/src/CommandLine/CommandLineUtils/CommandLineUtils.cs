@@ -1,4 +1,5 @@
 using CalneDor.Core.CommandLine;
+using ComponentOwl.Core.CommandLine;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -1,5 +1,6 @@
 using CalneDor.Core;
-using CalneDor.Core.Collections;
+using ComponentOwl.Core.Collections;
+using ComponentOwl.Core.CommandLine;
 using CalneDor.Core.CommandLine;
 using System.Collections.Generic;
 using System.Globalization;

@@ -197,7 +197,7 @@ namespace CalneDor.Core.Pictures
 
             // Apply the palette to the bitmap.
             ColorPalette bitmapPalette = bitmap.Palette;
-            int minLength = Math.Min(palette.Length, bitmapPalette.Entries.Length);
+            int minLength = System.Math.Min(palette.Length, bitmapPalette.Entries.Length);
             
             for (int c = 0; c < minLength; c++)
             {

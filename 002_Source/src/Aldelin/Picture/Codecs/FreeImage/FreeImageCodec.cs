@@ -371,19 +371,19 @@ namespace CalneDor.Core.Pictures
                       buffer[2] = *(scanline + 2);
                       buffer[3] = *(scanline + 3);
                       pictureData8[0, y, x] =
-                        Picture.GetValue8(Picture.GetValue32(Math.Min(Math.Max(BitConverter.ToSingle(buffer, 0), 0f), 1f)));
+                        Picture.GetValue8(Picture.GetValue32(System.Math.Min(System.Math.Max(BitConverter.ToSingle(buffer, 0), 0f), 1f)));
                       buffer[0] = *(scanline + 4);
                       buffer[1] = *(scanline + 5);
                       buffer[2] = *(scanline + 6);
                       buffer[3] = *(scanline + 7);
                       pictureData8[1, y, x] =
-                        Picture.GetValue8(Picture.GetValue32(Math.Min(Math.Max(BitConverter.ToSingle(buffer, 0), 0f), 1f)));
+                        Picture.GetValue8(Picture.GetValue32(System.Math.Min(System.Math.Max(BitConverter.ToSingle(buffer, 0), 0f), 1f)));
                       buffer[0] = *(scanline + 8);
                       buffer[1] = *(scanline + 9);
                       buffer[2] = *(scanline + 10);
                       buffer[3] = *(scanline + 11);
                       pictureData8[2, y, x] =
-                        Picture.GetValue8(Picture.GetValue32(Math.Min(Math.Max(BitConverter.ToSingle(buffer, 0), 0f), 1f)));
+                        Picture.GetValue8(Picture.GetValue32(System.Math.Min(System.Math.Max(BitConverter.ToSingle(buffer, 0), 0f), 1f)));
                       scanline += depth;
                     }
                   }
@@ -432,19 +432,19 @@ namespace CalneDor.Core.Pictures
                       buffer[2] = *(scanline + 2);
                       buffer[3] = *(scanline + 3);
                       pictureData16[0, y, x] =
-                        Picture.GetValue16(Picture.GetValue32(Math.Min(Math.Max(BitConverter.ToSingle(buffer, 0), 0f), 1f)));
+                        Picture.GetValue16(Picture.GetValue32(System.Math.Min(System.Math.Max(BitConverter.ToSingle(buffer, 0), 0f), 1f)));
                       buffer[0] = *(scanline + 4);
                       buffer[1] = *(scanline + 5);
                       buffer[2] = *(scanline + 6);
                       buffer[3] = *(scanline + 7);
                       pictureData16[1, y, x] =
-                        Picture.GetValue16(Picture.GetValue32(Math.Min(Math.Max(BitConverter.ToSingle(buffer, 0), 0f), 1f)));
+                        Picture.GetValue16(Picture.GetValue32(System.Math.Min(System.Math.Max(BitConverter.ToSingle(buffer, 0), 0f), 1f)));
                       buffer[0] = *(scanline + 8);
                       buffer[1] = *(scanline + 9);
                       buffer[2] = *(scanline + 10);
                       buffer[3] = *(scanline + 11);
                       pictureData16[2, y, x] =
-                        Picture.GetValue16(Picture.GetValue32(Math.Min(Math.Max(BitConverter.ToSingle(buffer, 0), 0f), 1f)));
+                        Picture.GetValue16(Picture.GetValue32(System.Math.Min(System.Math.Max(BitConverter.ToSingle(buffer, 0), 0f), 1f)));
                       scanline += depth;
                     }
                   }
@@ -495,17 +495,17 @@ namespace CalneDor.Core.Pictures
                       buffer[1] = *(scanline + 1);
                       buffer[2] = *(scanline + 2);
                       buffer[3] = *(scanline + 3);
-                      pictureData32[0, y, x] = Picture.GetValue32(Math.Min(Math.Max(BitConverter.ToSingle(buffer, 0), 0f), 1f));
+                      pictureData32[0, y, x] = Picture.GetValue32(System.Math.Min(System.Math.Max(BitConverter.ToSingle(buffer, 0), 0f), 1f));
                       buffer[0] = *(scanline + 4);
                       buffer[1] = *(scanline + 5);
                       buffer[2] = *(scanline + 6);
                       buffer[3] = *(scanline + 7);
-                      pictureData32[1, y, x] = Picture.GetValue32(Math.Min(Math.Max(BitConverter.ToSingle(buffer, 0), 0f), 1f));
+                      pictureData32[1, y, x] = Picture.GetValue32(System.Math.Min(System.Math.Max(BitConverter.ToSingle(buffer, 0), 0f), 1f));
                       buffer[0] = *(scanline + 8);
                       buffer[1] = *(scanline + 9);
                       buffer[2] = *(scanline + 10);
                       buffer[3] = *(scanline + 11);
-                      pictureData32[2, y, x] = Picture.GetValue32(Math.Min(Math.Max(BitConverter.ToSingle(buffer, 0), 0f), 1f));
+                      pictureData32[2, y, x] = Picture.GetValue32(System.Math.Min(System.Math.Max(BitConverter.ToSingle(buffer, 0), 0f), 1f));
                       scanline += depth;
                     }
                   }
@@ -553,17 +553,17 @@ namespace CalneDor.Core.Pictures
                       buffer[1] = *(scanline + 1);
                       buffer[2] = *(scanline + 2);
                       buffer[3] = *(scanline + 3);
-                      pictureData64Floating[0, y, x] = Math.Min(Math.Max(BitConverter.ToSingle(buffer, 0), 0), 1);
+                      pictureData64Floating[0, y, x] = System.Math.Min(System.Math.Max(BitConverter.ToSingle(buffer, 0), 0), 1);
                       buffer[0] = *(scanline + 4);
                       buffer[1] = *(scanline + 5);
                       buffer[2] = *(scanline + 6);
                       buffer[3] = *(scanline + 7);
-                      pictureData64Floating[1, y, x] = Math.Min(Math.Max(BitConverter.ToSingle(buffer, 0), 0), 1);
+                      pictureData64Floating[1, y, x] = System.Math.Min(System.Math.Max(BitConverter.ToSingle(buffer, 0), 0), 1);
                       buffer[0] = *(scanline + 8);
                       buffer[1] = *(scanline + 9);
                       buffer[2] = *(scanline + 10);
                       buffer[3] = *(scanline + 11);
-                      pictureData64Floating[2, y, x] = Math.Min(Math.Max(BitConverter.ToSingle(buffer, 0), 0), 1);
+                      pictureData64Floating[2, y, x] = System.Math.Min(System.Math.Max(BitConverter.ToSingle(buffer, 0), 0), 1);
                       scanline += depth;
                     }
                   }
@@ -587,7 +587,7 @@ namespace CalneDor.Core.Pictures
         if (fif == FreeImageAPI.FREE_IMAGE_FORMAT.FIF_JPEG)
         {
           flags = FreeImageAPI.FREE_IMAGE_LOAD_FLAGS.JPEG_FAST |
-            (FreeImageAPI.FREE_IMAGE_LOAD_FLAGS)(Math.Max(thumbnailSize.Width, thumbnailSize.Height) << 16);
+            (FreeImageAPI.FREE_IMAGE_LOAD_FLAGS)(System.Math.Max(thumbnailSize.Width, thumbnailSize.Height) << 16);
         }
       }
       else if (options != null)
@@ -1022,8 +1022,8 @@ namespace CalneDor.Core.Pictures
       if (format == SupportedImageFormat.J2K || format == SupportedImageFormat.Jp2)
       {
         // Formulae for conversion from 1-100 to 1-512:  y = [x * (512 - 1) / 100] + 1:
-        minimumQualityFi = (Int32)Math.Round(((Double)minimumQuality * 5.11) + 1);
-        maximumQualityFi = (Int32)Math.Round(((Double)maximumQuality * 5.11) + 1);
+        minimumQualityFi = (Int32)System.Math.Round(((Double)minimumQuality * 5.11) + 1);
+        maximumQualityFi = (Int32)System.Math.Round(((Double)maximumQuality * 5.11) + 1);
       }
       else if (format == SupportedImageFormat.Jpeg)
       {
@@ -1067,7 +1067,7 @@ namespace CalneDor.Core.Pictures
           maximumQualityFi = imageCompression;
         else
           minimumQualityFi = imageCompression;
-      } while (Math.Abs(maximumQualityFi - minimumQualityFi) > 1);
+      } while (System.Math.Abs(maximumQualityFi - minimumQualityFi) > 1);
 
       result.Seek(0, SeekOrigin.Begin);
       return result;
