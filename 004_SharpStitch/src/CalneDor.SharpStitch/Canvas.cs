@@ -92,9 +92,9 @@ namespace CalneDor.SharpStitch
         {
             if (createImageData)
             {
-                this.render = new Picture(ColorSpace.TrueColor, BitDepth.Word, imageWidth, imageHeight);
-                this.weight = new Picture(ColorSpace.GreyScale, BitDepth.Word, imageWidth, imageHeight);
-                this.label = new Picture(ColorSpace.GreyScale, BitDepth.Word, imageWidth, imageHeight);
+                this.render = new Picture(ColorSpace.Rgb, BitDepth.Bpp16, imageWidth, imageHeight);
+                this.weight = new Picture(ColorSpace.Gray, BitDepth.Bpp16, imageWidth, imageHeight);
+                this.label = new Picture(ColorSpace.Gray, BitDepth.Bpp16, imageWidth, imageHeight);
                 label.Fill(UInt16.MaxValue);
             }
             this.imageBounds = imageBounds;

@@ -10,7 +10,7 @@ using MathNet.Numerics.LinearAlgebra.Double;
 
 using Matrix = CalneDor.SharpStitch.Matrix;
 using Point = CalneDor.SharpStitch.Point;
-using VectorN = MathNet.Numerics.LinearAlgebra.Generic.Vector<double>;
+using VectorN = MathNet.Numerics.LinearAlgebra.Vector<double>;
 
 /// <summary>
 /// Rotation transform represents rotation in axis angle parameterization.
@@ -142,7 +142,7 @@ internal sealed class RotationTransform : Transform
 
 			NonlinearLeastSquaresSolver<PointPair> solver = new NonlinearLeastSquaresSolver<PointPair>();
 
-			if (!solver.Estimate(problem, dyvec, EstimationMode.Guided, ref parameters))
+			if (!solver.Estimate(problem, dyvec, EstimationMode.Jacobian, ref parameters))
 			{
 				return false;
 			}

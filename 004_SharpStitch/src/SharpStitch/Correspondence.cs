@@ -6,7 +6,6 @@ using System.Globalization;
 
 using ComponentOwl.Core;
 
-using CalneDor.SharpStitch.Transform;
 
 #endregion
 

@@ -95,11 +95,11 @@ namespace CalneDor.SharpStitch {
             double x, y, z;
             double sintheta = Math.Abs(theta);
 
-            if (sintheta < MathNet.Numerics.Precision.DoubleMachinePrecision) {
+            if (sintheta < MathNet.Numerics.Precision.DoublePrecision) {
                 x = 0.0;
                 y = 0.0;
                 z = 0.0;
-            } else if (Math.Abs(theta - Math.PI) < MathNet.Numerics.Precision.DoubleMachinePrecision) {
+            } else if (Math.Abs(theta - Math.PI) < MathNet.Numerics.Precision.DoublePrecision) {
                 //R = exp(PI*Uhat) = I + 2 * Uhat.^2
                 //u * u' = 0.5*(R + I)
                 Matrix u = R.Add(1).Multiply(0.5f);
@@ -155,7 +155,7 @@ namespace CalneDor.SharpStitch {
 
             double sin = Math.Abs(theta);
 
-            if (sin < MathNet.Numerics.Precision.DoubleMachinePrecision) {
+            if (sin < MathNet.Numerics.Precision.DoublePrecision) {
                 return Matrix.Identity;
             } else {
                 Matrix u = new Matrix();
@@ -229,7 +229,7 @@ namespace CalneDor.SharpStitch {
             theta = Math.Sqrt(r1 * r1 + r2 * r2 + r3 * r3);
             double sintheta = Math.Abs(theta);
 
-            if (sintheta >= MathNet.Numerics.Precision.DoubleMachinePrecision) {
+            if (sintheta >= MathNet.Numerics.Precision.DoublePrecision) {
                 if (theta > Math.PI * 2) {
                     theta = theta % (Math.PI * 2);
 

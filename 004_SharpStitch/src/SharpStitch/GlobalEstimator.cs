@@ -12,7 +12,7 @@ using CalneDor.Core.Math;
 
 using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.LinearAlgebra.Double;
-using MathNet.Numerics.LinearAlgebra.Generic;
+using MathNet.Numerics.LinearAlgebra;
 
 namespace CalneDor.SharpStitch
 {
@@ -86,7 +86,7 @@ namespace CalneDor.SharpStitch
     		}
     		set
     		{
-    			Checks.CheckNotEqual(value, ErrorMetric.Transfer,
+    			Checks.CheckNotEqual(value, ErrorMetric.Fast,
     				StringTable.Get(8206), StringTable.Get(9139));
     			
     			errorMetric = value;

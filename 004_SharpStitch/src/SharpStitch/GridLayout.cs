@@ -118,7 +118,7 @@ internal sealed class GridLayout {
 
 			GetCellOrigin(index, out var x, out var y);
 
-			var picture = node.CreatePicture(_scaling, BitDepth.Bit16);
+			var picture = node.CreatePicture(_scaling, BitDepth.Bpp16);
 			var bitmap = picture.ToBitmap();
 
 			graphics.DrawImage(bitmap, new Rectangle(x, y, bitmap.Width, bitmap.Height), new Rectangle(0, 0, bitmap.Width, bitmap.Height), GraphicsUnit.Pixel);

@@ -7,7 +7,6 @@ using System.Globalization;
 using ComponentOwl.Core;
 using CalneDor.Core.Math;
 
-using CalneDor.SharpStitch.Transform;
 
 #endregion
 

@@ -6,7 +6,7 @@ namespace CalneDor.SharpStitch
 	using ComponentOwl.Core;
 	using DebuggerStepThroughAttribute = System.Diagnostics.DebuggerStepThroughAttribute;
 	using MathNet.Numerics.LinearAlgebra.Double;
-	using VectorN = MathNet.Numerics.LinearAlgebra.Generic.Vector<double>;
+	using VectorN = MathNet.Numerics.LinearAlgebra.Vector<double>;
 
 	/// <summary>
 	/// Represents the translation in x and y direction.
@@ -136,8 +136,8 @@ namespace CalneDor.SharpStitch
 			gradient[0].Clear();
 			gradient[1].Clear();
 			
-			gradient[0].M31 = 1;
-			gradient[1].M32 = 1;
+			gradient[0].M13 = 1;
+			gradient[1].M23 = 1;
 		}
 	}
 }

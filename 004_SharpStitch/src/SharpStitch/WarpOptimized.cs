@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-using MathNet.Numerics.LinearAlgebra.Generic;
+using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.LinearAlgebra.Double;
 
 using ComponentOwl.Core;

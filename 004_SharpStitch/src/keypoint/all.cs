@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using ComponentOwl.Core;
-using ComponentOwl.Core.SauxUtils.ParameterEditors;
 using CalneDor.SharpStitch;
 
 sealed class SortedKeypointFilter : KeypointFilter

@@ -1,8 +1,6 @@
 using System;
 using System.Globalization;
 using ComponentOwl.Core;
-using ComponentOwl.Core.SauxUtils.ParameterEditors;
-using ComponentOwl.Core.SauxUtils.PropertyGridUtils.Attributes;
 using ComponentOwl.Core.Presets;
 using CalneDor.SharpStitch;
 

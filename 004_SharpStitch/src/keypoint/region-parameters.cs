@@ -2,8 +2,6 @@ using System;
 using System.Globalization;
 using ComponentOwl.Core;
 using ComponentOwl.Core.Presets;
-using ComponentOwl.Core.SauxUtils.ParameterEditors;
-using ComponentOwl.Core.SauxUtils.PropertyGridUtils.Attributes;
 using CalneDor.SharpStitch;
 
 sealed class AreaCountFilterData : KeypointFilterData

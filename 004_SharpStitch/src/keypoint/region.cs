@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using ComponentOwl.Core.SauxUtils.ParameterEditors;
 using ComponentOwl.Core;
 using CalneDor.SharpStitch;
 

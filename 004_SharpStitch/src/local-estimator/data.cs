@@ -1,6 +1,4 @@
 using System;
-using ComponentOwl.Core.SauxUtils.ParameterEditors;
-using ComponentOwl.Core.PresentationInterfaces;
 using ComponentOwl.Core;
 using ComponentOwl.Core.Presets;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using ComponentOwl.Core;
 using ComponentOwl.Core.Presets;
-using ComponentOwl.Core.PresentationInterfaces;
 
 namespace CalneDor.SharpStitch
 {

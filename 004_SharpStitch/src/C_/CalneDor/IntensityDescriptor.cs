@@ -35,7 +35,7 @@ namespace CalneDor.SharpStitch
 					sum += value * value;
 				}
 
-				if (sum > Precision.DoubleMachinePrecision)
+				if (sum > Precision.DoublePrecision)
 				{
 					sum = (float)(1 / Math.Sqrt((double)sum));
 

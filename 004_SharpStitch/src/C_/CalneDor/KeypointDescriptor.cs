@@ -25,7 +25,7 @@ namespace CalneDor.SharpStitch
 		#endregion
 
 		private KeypointDescriptorData _data = new IntensityDescriptorData();
-		private Interpolator _interpolator = Interpolator.FromType(InterpolatorType.Blin);
+		private Interpolator _interpolator = Interpolator.FromType(InterpolatorType.Bilinear);
 
 		protected KeypointDescriptor()
 		{
@@ -51,7 +51,7 @@ namespace CalneDor.SharpStitch
 		{
 			Checks.CheckNotNull(picture, "picture");
 			Checks.CheckEqual(picture.ColorSpace, ColorSpace.Gray, "picture.ColorSpace", "ColorSpace.Gray");
-			Checks.CheckEqual(picture.BitDepth, BitDepth.Depth8, "picture.BitDepth", "BitDepth.Depth8");
+			Checks.CheckEqual(picture.BitDepth, BitDepth.Bpp8, "picture.BitDepth", "BitDepth.Bpp8");
 			Checks.CheckNotNull(keypoint, "keypoint");
 
 			int width = picture.Width;

@@ -47,7 +47,7 @@ namespace CalneDor.SharpStitch {
         }
 
         public static Recognizer FromType(RecognizerType type, TransformType transformType, ReadOnlyCollection<GraphNode> nodes, ReadOnlyDictionary<int, ReadOnlyCollection<Keypoint>> keypoints) {
-            Checks.CheckNotEqual(transformType, TransformType.Unknown, "transformType", "TransformKind.Unknown");
+            Checks.CheckNotEqual(transformType, TransformType.Undefined, "transformType", "TransformKind.Unknown");
             Checks.CheckNotEqual(transformType, TransformType.Homography, "transformType", "TransformKind.Homography");
             Checks.CheckCollection(nodes, "nodes");
             Checks.CheckCollection(keypoints, "keypoints");
@@ -106,8 +106,8 @@ namespace CalneDor.SharpStitch {
             SharpStitchDebugInfo debugInfo = (SharpStitchDebugInfo) DebugUtils.DebugInfo;
             double imageScaling = debugInfo.ImageScaling;
             string path = debugInfo.Path;
-            Picture pictureSource = graphNodeSource.CreatePicture(imageScaling, BitDepth.Value8Bits);
-            Picture pictureTarget = graphNodeTarget.CreatePicture(imageScaling, BitDepth.Value8Bits);
+            Picture pictureSource = graphNodeSource.CreatePicture(imageScaling, BitDepth.Bpp8);
+            Picture pictureTarget = graphNodeTarget.CreatePicture(imageScaling, BitDepth.Bpp8);
             System.Drawing.Bitmap bitmapSource = pictureSource.ToBitmap();
             System.Drawing.Bitmap bitmapTarget = pictureTarget.ToBitmap();
             Point location1 = Point.Empty;

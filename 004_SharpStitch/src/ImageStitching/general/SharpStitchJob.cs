@@ -7,7 +7,6 @@ namespace CalneDor.SharpStitch
     using CalneDor.Core.Imaging.Commands;
     using CalneDor.Core.Imaging.Data;
     using CalneDor.Core.Imaging.Metadata;
-    using CalneDor.Core.Imaging.Pictures;
     using CalneDor.Core.Pictures;
     using System.Collections.Generic;
     using System.Drawing;
@@ -186,23 +185,23 @@ namespace CalneDor.SharpStitch
                     MetadataBrowserItem metadataBrowserItem = this.InputItems[i].BrowserItem;
                     MetadataCollection metadata = metadataBrowserItem.Metadata;
 
-                    if (!metadata.ContainsTag(TagKeys.FocalPlaneYResolution))
+                    if (!metadata.ContainsTag(TagKey.ImageWidth))
                     {
                         throw new SharpStitchException(
-                            "Each of input pictures should contain the FocalPlaneYResolution tag in its metadata (tag code 0x{0:X4})," +
+                            "Each of input pictures should contain the ImageWidth tag in its metadata," +
                             " which is required for composing panorama.");
                     }
 
-                    if (!metadata.ContainsTag(TagKeys.ExifImageLength))
+                    if (!metadata.ContainsTag(TagKey.ImageHeight))
                     {
                         throw new SharpStitchException(
-                            "Each of input pictures should contain the ExifImageLength tag in its metadata (tag code 0x{0:X4})," +
+                            "Each of input pictures should contain the ImageHeight tag in its metadata," +
                             " which is required for composing panorama.");
                     }
 
                     var imageSize = new Size(
-                        (int)Convert.ToInt64(metadata.GetTagValue(TagKeys.FocalPlaneYResolution)),
-                        (int)Convert.ToInt64(metadata.GetTagValue(TagKeys.ExifImageLength)));
+                        (int)Convert.ToInt64(metadata.GetTagValue(TagKey.ImageWidth)),
+                        (int)Convert.ToInt64(metadata.GetTagValue(TagKey.ImageHeight)));
 
                     imageInfos.Add(imageSize);
 
@@ -220,7 +219,7 @@ namespace CalneDor.SharpStitch
             }
 
             // 1
-            if (this.mode >= SharpStitchJobMode.FeaturesDetecting && this.mosaic.Keypoints.Count == 0)
+            if (this.mode >= SharpStitchJobMode.Detection && this.mosaic.Keypoints.Count == 0)
             {
                 // Notifying progress
                 eventArgs.Covered = 0;
@@ -254,7 +253,7 @@ namespace CalneDor.SharpStitch
                     keypointDetector.ShowProgress -= this.KeypointDetector_ShowProgress;
                     keypointDetector.CheckStopEvent -= this.KeypointDetector_CheckStopEvent;
 
-                    if (jobResult.Type != JobResultType.Normal)
+                    if (jobResult.Type != JobResultType.Succeeded)
                     {
                         this.EventArgs.Result = jobResult;
 
@@ -288,7 +287,7 @@ namespace CalneDor.SharpStitch
                 }
 
                 // Archiving the result
-                if (this.mode >= SharpStitchJobMode.FeaturesMatching && keypoints.Count < 2)
+                if (this.mode >= SharpStitchJobMode.Recognition && keypoints.Count < 2)
                 {
                     this.EventArgs.Result = new JobResult(ScanMessage);
                     return;
@@ -304,7 +303,7 @@ namespace CalneDor.SharpStitch
             }
 
             // 2
-            if (this.mode >= SharpStitchJobMode.FeaturesMatching && this.mosaic.Edges.Count == 0)
+            if (this.mode >= SharpStitchJobMode.Recognition && this.mosaic.Edges.Count == 0)
             {
                 // Notifying progress
                 eventArgs.Covered = 0;
@@ -341,7 +340,7 @@ namespace CalneDor.SharpStitch
                 recognizer.ShowProgress -= this.KeypointDetector_ShowProgress;
                 recognizer.CheckStopEvent -= this.KeypointDetector_CheckStopEvent;
 
-                if (jobResult.Type != JobResultType.Normal)
+                if (jobResult.Type != JobResultType.Succeeded)
                 {
                     this.EventArgs.Result = jobResult;
                     return;
@@ -378,7 +377,7 @@ namespace CalneDor.SharpStitch
             }
 
             // 4
-            if (this.mode >= SharpStitchJobMode.TransformEstimation && this.mosaic.Transforms.Count == 0)
+            if (this.mode >= SharpStitchJobMode.Optimization && this.mosaic.Transforms.Count == 0)
             {
                 // Notifying progress
                 eventArgs.Covered = 0;
@@ -408,7 +407,7 @@ namespace CalneDor.SharpStitch
                 globalEstimator.ShowProgress -= this.KeypointDetector_ShowProgress;
                 globalEstimator.CheckStopEvent -= this.KeypointDetector_CheckStopEvent;
 
-                if (jobResult.Type != JobResultType.Normal)
+                if (jobResult.Type != JobResultType.Succeeded)
                 {
                     this.EventArgs.Result = jobResult;
                     return;
@@ -432,7 +431,7 @@ namespace CalneDor.SharpStitch
             }
 
             // 5
-            if (this.mode >= SharpStitchJobMode.TransformEstimation && this.mosaic.Options.TransformType == TransformType.Rotation)
+            if (this.mode >= SharpStitchJobMode.Optimization && this.mosaic.Options.TransformType == TransformType.Rotation)
             {
                 Projection projectionFromType =
                     Projection.FromType(projectionSettings.ProjectionType);
@@ -446,10 +445,10 @@ namespace CalneDor.SharpStitch
             // 54
             Canvas canvas = null;
 
-            if (this.mode >= SharpStitchJobMode.FocalLengthCalibration)
+            if (this.mode >= SharpStitchJobMode.Calibration)
             {
                 Rectangle imageBounds;
-                ReadOnlyDictionary<int, RectangleF> imageBounds2;
+                global::ReadOnlyDictionary<int, RectangleF> imageBounds2;
                 Canvas.Measure(
                     this.mosaic.Nodes,
                     this.mosaic.Path,
@@ -491,7 +490,7 @@ namespace CalneDor.SharpStitch
             }
 
             // 6
-            if (this.mode >= SharpStitchJobMode.FocalLengthCalibration &&
+            if (this.mode >= SharpStitchJobMode.Calibration &&
                 jobData.CalibratorData.CalibrationOptions != CalibrationOptions.None)
             {
                 // Notifying progress
@@ -513,7 +512,7 @@ namespace CalneDor.SharpStitch
                     this.mosaic.Transforms);
 
                 jobResult = calibrator.Start(jobData.CalibratorData);
-                if (jobResult.Type != JobResultType.Normal)
+                if (jobResult.Type != JobResultType.Succeeded)
                 {
                     this.EventArgs.Result = jobResult;
                     return;
@@ -566,7 +565,7 @@ namespace CalneDor.SharpStitch
             renderer.ShowProgress -= this.KeypointDetector_ShowProgress;
             renderer.CheckStopEvent -= this.KeypointDetector_CheckStopEvent;
 
-            if (jobResult.Type != JobResultType.Normal)
+            if (jobResult.Type != JobResultType.Succeeded)
             {
                 this.EventArgs.Result = jobResult;
                 return;

@@ -5,7 +5,6 @@ namespace CalneDor.SharpStitch
     using ComponentOwl.Core.Collections;
     using ComponentOwl.Core.Jobs;
     using ComponentOwl.Core.Presets;
-    using CalneDor.Core.Imaging.Pictures;
     using CalneDor.SharpStitch;
 
     /// <summary>

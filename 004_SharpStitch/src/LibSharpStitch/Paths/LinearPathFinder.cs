@@ -18,7 +18,7 @@ internal sealed class LinearPathFinder : PathFinder
 
     public override ReadOnlyCollection<PathNode> GetPath(
         ReadOnlyCollection<GraphNode> nodes,
-        ComponentOwl.Core.Collections.ReadOnlyDictionary<int, ComponentOwl.Core.Collections.ReadOnlyDictionary<int, GraphEdge>> edges)
+        global::ReadOnlyDictionary<int, global::ReadOnlyDictionary<int, GraphEdge>> edges)
     {
         Checks.CheckCollection(nodes, StringTable.Get(8280));
         Checks.CheckCollection(edges, StringTable.Get(8286));

@@ -24,7 +24,7 @@ namespace CalneDor.SharpStitch
 
         public abstract ReadOnlyCollection<PathNode> GetPath(
             ReadOnlyCollection<GraphNode> nodes,
-            ComponentOwl.Core.Collections.ReadOnlyDictionary<int, ComponentOwl.Core.Collections.ReadOnlyDictionary<int, GraphEdge>> edges);
+            global::ReadOnlyDictionary<int, global::ReadOnlyDictionary<int, GraphEdge>> edges);
 
         /// <summary>
         ///     Creates the path finder of the given type.

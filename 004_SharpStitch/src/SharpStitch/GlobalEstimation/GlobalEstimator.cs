@@ -7,9 +7,8 @@ using MathNet.Numerics.LinearAlgebra.Double;
 using ComponentOwl.Core;
 using ComponentOwl.Core.Collections;
 using ComponentOwl.Core.Jobs;
-using ComponentOwl.Core.Mathematics;
 
-using CalneDor.Core.Mathematics;
+using CalneDor.Core.Math;
 using CalneDor.Core.Pictures;
 
 namespace CalneDor.SharpStitch {
@@ -286,7 +285,7 @@ namespace CalneDor.SharpStitch {
 		protected static void DebugDrawMosaic(MosaicOptions mosaicOptions, ReadOnlyCollection<GraphNode> nodes, ReadOnlyDictionary<int, ReadOnlyCollection<Keypoint>> keypoints, ReadOnlyDictionary<int, ReadOnlyDictionary<int, GraphEdge>> edges, ReadOnlyCollection<PathNode> path, ReadOnlyDictionary<int, Transform> transforms, double focalLength, ProjectionSettings projectionSettings, int countNodes, int countNodesMaximum, int countIterations, int countIterationsMaximum) {
 			var debugLevel = DebugUtils.DebugLevel;
 			// Disable debugging while rendering the intermediate mosaic
-			DebugUtils.DebugLevel = DebugLevel.NoDebug;
+			DebugUtils.DebugLevel = DebugLevel.Off;
 		
 			// Create mosaic
 			var mosaic = new Mosaic(mosaicOptions);
@@ -321,7 +320,7 @@ namespace CalneDor.SharpStitch {
 			var countMaximumNodesDigits = (int)Math.Ceiling(Math.Log10(countNodesMaximum));
 			var countMaximumIterationsDigits = (int)Math.Ceiling(Math.Log10(countIterationsMaximum));
 
-			canvas.PictureRender.SaveImage(string.Format($"{((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path}_N{{0:D{countMaximumNodesDigits}}}_I{{1:D{countMaximumIterationsDigits}}}.tif", countNodes, countIterations), SupportedImageFormat.Tif, BitDepth.Bit16);
+			canvas.PictureRender.SaveImage(string.Format($"{((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path}_N{{0:D{countMaximumNodesDigits}}}_I{{1:D{countMaximumIterationsDigits}}}.tif", countNodes, countIterations), SupportedImageFormat.Tiff, BitDepth.Bpp16);
 
 			canvas.Dispose();
 

@@ -1,5 +1,4 @@
 using CalneDor.SharpStitch;
-using CalneDor.SharpStitch.Properties;
 using ComponentOwl.Core;
 
 sealed class PointPair {

@@ -1,9 +1,8 @@
 using System;
 using System.Collections.Generic;
 using CalneDor.SharpStitch;
-using CalneDor.SharpStitch.Properties;
 using ComponentOwl.Core;
-using MathNet.Numerics.LinearAlgebra.Generic;
+using MathNet.Numerics.LinearAlgebra;
 using DenseVector = MathNet.Numerics.LinearAlgebra.Double.DenseVector;
 
 sealed class PairwiseResidualFunction : NonlinearModelBase<KeypointMatch> {
@@ -42,7 +41,7 @@ sealed class PairwiseResidualFunction : NonlinearModelBase<KeypointMatch> {
                     a = Matrix.Identity;
                 }
                 else {
-                    p.CopyTo(transform.Parameters, line.SourceIndex, 0, transform.Parameters.Count);
+                    p.CopySubVectorTo(transform.Parameters, line.SourceIndex, 0, transform.Parameters.Count);
                     a = transform.ToMatrix().Inverse();
                 }
                 Matrix b;
@@ -50,7 +49,7 @@ sealed class PairwiseResidualFunction : NonlinearModelBase<KeypointMatch> {
                     b = Matrix.Identity;
                 }
                 else {
-                    p.CopyTo(transform.Parameters, line.TargetIndex, 0, transform.Parameters.Count);
+                    p.CopySubVectorTo(transform.Parameters, line.TargetIndex, 0, transform.Parameters.Count);
                     b = transform.ToMatrix();
                 }
                 result = b.Multiply(a);
@@ -61,7 +60,7 @@ sealed class PairwiseResidualFunction : NonlinearModelBase<KeypointMatch> {
                     a = Matrix.Identity;
                 }
                 else {
-                    p.CopyTo(transform.Parameters, line.SourceIndex, 0, transform.Parameters.Count);
+                    p.CopySubVectorTo(transform.Parameters, line.SourceIndex, 0, transform.Parameters.Count);
                     a = transform.ToMatrix();
                 }
                 Matrix b;
@@ -69,7 +68,7 @@ sealed class PairwiseResidualFunction : NonlinearModelBase<KeypointMatch> {
                     b = Matrix.Identity;
                 }
                 else {
-                    p.CopyTo(transform.Parameters, line.TargetIndex, 0, transform.Parameters.Count);
+                    p.CopySubVectorTo(transform.Parameters, line.TargetIndex, 0, transform.Parameters.Count);
                     b = transform.ToMatrix().Inverse();
                 }
                 result = a.Multiply(b);
@@ -87,7 +86,7 @@ sealed class PairwiseResidualFunction : NonlinearModelBase<KeypointMatch> {
         int k = 0;
         foreach (var item in data) {
             var matrix = GetMatrices(m, parameters, item, true);
-            if (isRotation) matrix = Fov.MultiplyLeftRight(matrix, scaleFactor);
+            if (isRotation) matrix = FieldOfView.MultiplyLeftRight(matrix, scaleFactor);
             var reference = matrix.Multiply(item.SourcePoint);
             reference = reference.NormalizeHomogenous();
             residual[k++] = reference.X - item.TargetPoint.X;
@@ -192,7 +191,7 @@ sealed class PairwiseResidualFunction : NonlinearModelBase<KeypointMatch> {
         var tt = transform;
         tt.GetCovariance(ref covariance);
         for (int n = 1, i = 0; n < Metric.Count; ++n, i += transform.Parameters.Count) {
-            covariance.CopyTo(diagonal, 0, i, transform.Parameters.Count);
+            covariance.CopySubVectorTo(diagonal, 0, i, transform.Parameters.Count);
         }
         if (isRotation == false) return;
         diagonal[parameters.Count - 1] = parameters[parameters.Count - 1] * 0.1;
@@ -212,7 +211,7 @@ sealed class PairwiseResidualFunction : NonlinearModelBase<KeypointMatch> {
                 m1 = Matrix.Identity;
             }
             else {
-                parameters.CopyTo(transform.Parameters, line.SourceIndex, 0, transform.Parameters.Count);
+                parameters.CopySubVectorTo(transform.Parameters, line.SourceIndex, 0, transform.Parameters.Count);
                 m1 = transform.ToMatrix().Inverse();
                 transform.GetGradient(ref transformInvMatrixGradient);
                 for (var i = 0; i < transform.Parameters.Count; ++i) {
@@ -224,7 +223,7 @@ sealed class PairwiseResidualFunction : NonlinearModelBase<KeypointMatch> {
                 m2 = Matrix.Identity;
             }
             else {
-                parameters.CopyTo(transform.Parameters, line.TargetIndex, 0, transform.Parameters.Count);
+                parameters.CopySubVectorTo(transform.Parameters, line.TargetIndex, 0, transform.Parameters.Count);
                 m2 = transform.ToMatrix();
                 transform.GetGradient(ref transformRefMatrixGradient);
             }
@@ -235,16 +234,16 @@ sealed class PairwiseResidualFunction : NonlinearModelBase<KeypointMatch> {
             }
             if (isRotation) {
                 for (var i = 0; i < transform.Parameters.Count; ++i) {
-                    transformGradient[i] = Fov.MultiplyLeftRight(transformGradient[i], scaleFactor);
-                    transformGradient[i + transform.Parameters.Count] = Fov.MultiplyLeftRight(transformGradient[i + transform.Parameters.Count], scaleFactor);
+                    transformGradient[i] = FieldOfView.MultiplyLeftRight(transformGradient[i], scaleFactor);
+                    transformGradient[i + transform.Parameters.Count] = FieldOfView.MultiplyLeftRight(transformGradient[i + transform.Parameters.Count], scaleFactor);
                 }
-                transformGradient[transformGradient.Length - 1] = Fov
-                    .MultiplyLeftDerivative(Fov.MultiplyRightInverse(transformMatrix, scaleFactor))
-                    .Add(Fov.MultiplyLeftForward(Fov.MultiplyRightDerivativeInverse(transformMatrix, scaleFactor), scaleFactor));
+                transformGradient[transformGradient.Length - 1] = FieldOfView
+                    .MultiplyLeftDerivative(FieldOfView.MultiplyRightInverse(transformMatrix, scaleFactor))
+                    .Add(FieldOfView.MultiplyLeftForward(FieldOfView.MultiplyRightDerivativeInverse(transformMatrix, scaleFactor), scaleFactor));
             }
             transformGradients.Add(key, transformGradient);
         }
-        if (isRotation) transformMatrix = Fov.MultiplyLeftRight(transformMatrix, scaleFactor);
+        if (isRotation) transformMatrix = FieldOfView.MultiplyLeftRight(transformMatrix, scaleFactor);
         var reference = line.SourcePoint;
         var result = transformMatrix.Multiply(reference).NormalizeHomogenous();
         if (line.SourceIndex != -1) {

@@ -112,7 +112,7 @@ internal sealed class PairwiseRecognizer : Recognizer
         }
 
         // Draw All Wrong Matches
-        if (DebugUtils.DebugLevel == DebugLevel.Max)
+        if (DebugUtils.DebugLevel == DebugLevel.Full)
         {
             foreach (var pair in pairs)
             {
@@ -186,7 +186,7 @@ internal sealed class PairwiseRecognizer : Recognizer
             }
 
             // Draw pairing
-            if (DebugUtils.DebugLevel == DebugLevel.Max)
+            if (DebugUtils.DebugLevel == DebugLevel.Full)
             {
                 DebugDrawCorrespondences(Nodes[pair.IndexNodeSource], Nodes[pair.IndexNodeTarget], Keypoints[pair.IndexNodeSource], Keypoints[pair.IndexNodeTarget], correspondences, "matches", null);
                 DebugDrawCorrespondences(Nodes[pair.IndexNodeSource], Nodes[pair.IndexNodeTarget], Keypoints[pair.IndexNodeSource], Keypoints[pair.IndexNodeTarget], finalCorrespondences, "filteredMatches", transformation);

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 using ComponentOwl.Core;
 
-using MathNet.Numerics.LinearAlgebra.Generic;
+using MathNet.Numerics.LinearAlgebra;
 
 using CalneDor.Core.Math;
 
@@ -150,12 +150,58 @@ namespace CalneDor.SharpStitch
             Checks.CheckTrue(width > 0, "width > 0");
             Checks.CheckTrue(height > 0, "height > 0");
 
-            return false;
+            // least-squares fit of x' = A11 x + A12 y + Tx and y' = A21 x + A22 y + Ty
+            int n = pointsSource.Count;
+            if (n < MinimumSupport)
+            {
+                return false;
+            }
+
+            Matrix<double> design = Matrix<double>.Build.Dense(n, 3);
+            Vector<double> targetX = Vector<double>.Build.Dense(n);
+            Vector<double> targetY = Vector<double>.Build.Dense(n);
+            for (int i = 0; i < n; i++)
+            {
+                Point source = pointsSource[i].NormalizeHomogenous();
+                Point target = pointsTarget[i].NormalizeHomogenous();
+                design[i, 0] = source.X;
+                design[i, 1] = source.Y;
+                design[i, 2] = 1;
+                targetX[i] = target.X;
+                targetY[i] = target.Y;
+            }
+
+            // collinear source points leave the fit undetermined
+            if (design.Rank() < 3)
+            {
+                return false;
+            }
+
+            var qr = design.QR();
+            Vector<double> rowX = qr.Solve(targetX);
+            Vector<double> rowY = qr.Solve(targetY);
+            this.A11 = rowX[0];
+            this.A12 = rowX[1];
+            this.Tx = rowX[2];
+            this.A21 = rowY[0];
+            this.A22 = rowY[1];
+            this.Ty = rowY[2];
+            return true;
         }
 
         public override void GetGradient(Vector<double> parameters, ref Matrix[] gradient)
         {
-            throw new NotSupportedException();
+            for (int i = 0; i < gradient.Length; i++)
+            {
+                gradient[i].Clear();
+            }
+
+            gradient[0].M11 = 1;
+            gradient[1].M12 = 1;
+            gradient[2].M13 = 1;
+            gradient[3].M21 = 1;
+            gradient[4].M22 = 1;
+            gradient[5].M23 = 1;
         }
     }
 }

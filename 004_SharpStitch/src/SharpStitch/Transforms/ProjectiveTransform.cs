@@ -5,7 +5,7 @@ using System.Linq;
 using ComponentOwl.Core;
 
 using MathNet.Numerics;
-using MathNet.Numerics.LinearAlgebra.Generic;
+using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.LinearAlgebra.Double;
 using MathNet.Numerics.LinearAlgebra.Double.Factorization;
 
@@ -224,7 +224,7 @@ namespace CalneDor.SharpStitch
                 double y = p.Y + mean_y;
                 distance += (x * x) + (y * y);
             }
-            if (Math.Abs(distance) < Precision.DoubleMachinePrecision)
+            if (Math.Abs(distance) < Precision.DoublePrecision)
             {
                 transform = null;
                 transformInverse = null;
@@ -319,12 +319,12 @@ namespace CalneDor.SharpStitch
                 j++;
             }
 
-            Svd svd = a.Svd(true);
+            var svd = a.Svd(true);
             if (svd.Rank < 8)
             {
                 return false;
             }
-            Matrix<double> vt = svd.VT();
+            Matrix<double> vt = svd.VT;
 
             Matrix hNorm = new Matrix(
                 vt[8, 0], vt[8, 1], vt[8, 2],
@@ -348,20 +348,20 @@ namespace CalneDor.SharpStitch
                 #region Nonlinear Least Squares Refinement
 
                 int count = pointsSource.Count;
-                PointCorrespondence[] pairs = new PointCorrespondence[count];
+                PointPair[] pairs = new PointPair[count];
                 for (int i1 = 0;
                     i1 < count;
                     i1++)
                 {
-                    pairs[i1] = new PointCorrespondence(pointsSource[i1], pointsTarget[i1]);
+                    pairs[i1] = new PointPair(pointsSource[i1], pointsTarget[i1]);
                 }
 
                 Vector<double> vp = this.Parameters;
-                ProjectiveTransformModel error = new ProjectiveTransformModel(
+                PointTransformResidualFunction error = new PointTransformResidualFunction(
                     TransformType.Projective,
                     errorMetric);
-                NonlinearLeastSquaresSolver<PointCorrespondence> lm = new NonlinearLeastSquaresSolver<PointCorrespondence>();
-                lm.Estimate(error, pairs, EstimationMode.LevenbergMarquardt, ref vp);
+                NonlinearLeastSquaresSolver<PointPair> lm = new NonlinearLeastSquaresSolver<PointPair>();
+                lm.Estimate(error, pairs, EstimationMode.Jacobian, ref vp);
 
                 #endregion
             }
@@ -388,7 +388,7 @@ namespace CalneDor.SharpStitch
             }
 
             double lq = lay1 * lbx1 - lax1 * lby1;
-            if (Math.Abs(lq) < Precision.DoubleMachinePrecision)
+            if (Math.Abs(lq) < Precision.DoublePrecision)
             {
                 return false;
             }

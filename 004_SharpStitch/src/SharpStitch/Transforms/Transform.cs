@@ -6,7 +6,7 @@ using System.Xml;
 
 using ComponentOwl.Core;
 
-using MathNet.Numerics.LinearAlgebra.Generic;
+using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.LinearAlgebra.Double;
 
 namespace CalneDor.SharpStitch

@@ -48,6 +48,11 @@ namespace CalneDor.SharpStitch
 					return SphericalProjection.Instance;
 				}
 
+				case ProjectionType.Mercator:
+				{
+					return MercatorProjection.Instance;
+				}
+
 				case ProjectionType.Stereographic:
 				{
 					return StereographicProjection.Instance;

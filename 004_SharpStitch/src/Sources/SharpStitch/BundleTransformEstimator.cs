@@ -9,7 +9,7 @@ using CalneDor.Core.Pictures;
 using CalneDor.SharpStitch;
 
 using MathNet.Numerics.LinearAlgebra.Double;
-using MathNet.Numerics.LinearAlgebra.Generic;
+using MathNet.Numerics.LinearAlgebra;
 
 /// <summary>
 /// Estimates transforms of all images along the path at once by nonlinear least squares.
@@ -111,7 +111,7 @@ internal sealed class BundleTransformEstimator : GlobalEstimator
 			{
 				Transform transform = transforms[Path[i].IndexCurrent];
 
-				transform.Parameters.CopyTo(parameters, 0, offset, parameterCount);
+				transform.Parameters.CopySubVectorTo(parameters, 0, offset, parameterCount);
 
 				offset += parameterCount;
 			}
@@ -137,7 +137,7 @@ internal sealed class BundleTransformEstimator : GlobalEstimator
 					string.Format(StringTable.Get(8918), position)), false);
 			}
 
-			solver.Estimate(residualFunction, matches, EstimationMode.LevenbergMarquardt, ref parameters);
+			solver.Estimate(residualFunction, matches, EstimationMode.Jacobian, ref parameters);
 
 			if (DebugUtils.DebugLevel == DebugLevel.Full)
 			{
@@ -152,7 +152,7 @@ internal sealed class BundleTransformEstimator : GlobalEstimator
 			{
 				if (pair.Value != 0)
 				{
-					parameters.CopyTo(transforms[pair.Key].Parameters,
+					parameters.CopySubVectorTo(transforms[pair.Key].Parameters,
 						(pair.Value - 1) * parameterCount, 0, parameterCount);
 				}
 			}
@@ -187,7 +187,7 @@ internal sealed class BundleTransformEstimator : GlobalEstimator
 
 			if (jacobian != null)
 			{
-				Picture picture = new Picture(ColorSpace.Grayscale, BitDepth.Floating64,
+				Picture picture = new Picture(ColorSpace.Gray, BitDepth.Bpp64Floating,
 					jacobian.ColumnCount, jacobian.RowCount);
 				double[,,] pictureData = picture.Data64Floating;
 
@@ -202,13 +202,13 @@ internal sealed class BundleTransformEstimator : GlobalEstimator
 				picture.Normalize();
 				picture.SaveImage(string.Format(string.Concat(
 					((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path, StringTable.Get(8951)),
-					residualFunction.Metric.Count), SupportedImageFormat.Png, BitDepth.Integer8);
+					residualFunction.Metric.Count), SupportedImageFormat.Png, BitDepth.Bpp8);
 				picture.Dispose();
 			}
 
 			if (hessian != null)
 			{
-				Picture picture = new Picture(ColorSpace.Grayscale, BitDepth.Floating64,
+				Picture picture = new Picture(ColorSpace.Gray, BitDepth.Bpp64Floating,
 					hessian.ColumnCount, hessian.RowCount);
 				double[,,] pictureData = picture.Data64Floating;
 
@@ -223,7 +223,7 @@ internal sealed class BundleTransformEstimator : GlobalEstimator
 				picture.Normalize();
 				picture.SaveImage(string.Format(string.Concat(
 					((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path, StringTable.Get(8960)),
-					residualFunction.Metric.Count), SupportedImageFormat.Png, BitDepth.Integer8);
+					residualFunction.Metric.Count), SupportedImageFormat.Png, BitDepth.Bpp8);
 				picture.Dispose();
 			}
 		}
@@ -245,7 +245,7 @@ internal sealed class BundleTransformEstimator : GlobalEstimator
 
 			if (position != 0)
 			{
-				e.ParametersCurrent.CopyTo(transform.Parameters,
+				e.ParametersCurrent.CopySubVectorTo(transform.Parameters,
 					(position - 1) * transform.Parameters.Count, 0, transform.Parameters.Count);
 			}
 

@@ -75,7 +75,7 @@ namespace CalneDor.Core.Math
 					OnIteration(new NonlinearLeastSquaresSolverIterationEventArgs<T>
 					{
 						Iteration = iteration, NonlinearModel = model, Jacobian = jacobian, Hessian = hessian,
-						ParametersCurrent = parameters, ValueCurrent = value, ValueNew = valueNew, Lambda = lambda
+						ParametersCurrent = parameters, Step = step, ValueCurrent = value, ValueNew = valueNew, Lambda = lambda
 					});
 					if (valueNew < value)
 					{

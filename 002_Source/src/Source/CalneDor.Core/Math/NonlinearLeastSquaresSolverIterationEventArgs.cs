@@ -19,6 +19,11 @@ namespace CalneDor.Core.Math
 
 		public Vector<double> ParametersCurrent { get; internal set; }
 
+		/// <summary>
+		/// Gets the step tried from the current parameters.
+		/// </summary>
+		public Vector<double> Step { get; internal set; }
+
 		public double ValueCurrent { get; internal set; }
 
 		public double ValueNew { get; internal set; }

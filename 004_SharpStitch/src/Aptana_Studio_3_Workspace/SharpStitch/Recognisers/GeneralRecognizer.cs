@@ -133,7 +133,7 @@ internal sealed class GeneralRecognizer : Recognizer
         }
 
         // if debug level is corresponding, saving as image all keypoints with connections between them
-		if(DebugUtils.DebugLevel == DebugLevel.Intermediate)
+		if(DebugUtils.DebugLevel == DebugLevel.Normal)
             DebugDrawProgress(Nodes, allKeypoints, possibleMatches);
         
 
@@ -356,7 +356,7 @@ internal sealed class GeneralRecognizer : Recognizer
             }
 
             // debug: saving keypoints correspondences
-            if (DebugUtils.DebugLevel == DebugLevel.Intermediate)
+            if (DebugUtils.DebugLevel == DebugLevel.Normal)
             {
                 DebugDrawCorrespondences(Nodes[first], Nodes[second],
                     Keypoints[first], Keypoints[second], correspondence,
@@ -381,7 +381,7 @@ internal sealed class GeneralRecognizer : Recognizer
         }
 
         // if generic visualization needed, saving matches as found
-        if (DebugUtils.DebugLevel >= DebugLevel.Generic)
+        if (DebugUtils.DebugLevel >= DebugLevel.Normal)
         {
             DebugDrawEdges(this.Nodes, this.Keypoints, allEdges);
         }

@@ -6,7 +6,7 @@ using System.Xml;
 
 using ComponentOwl.Core;
 using ComponentOwl.Core.Collections;
-using ComponentOwl.Core.Xml;
+using JetBrains.Annotations;
 
 namespace CalneDor.SharpStitch
 {

@@ -45,7 +45,7 @@ namespace CalneDor.SharpStitch
 
             ReadOnlyCollection<GraphNode> N = mosaic.Nodes;
             ReadOnlyDictionary<int, ReadOnlyCollection<Keypoint>> K = mosaic.Keypoints;
-            ReadOnlyDictionary<int, ReadOnlyDictionary<int, GraphEdge>> C = mosaic.Edges;
+            var C = mosaic.Edges;
             ReadOnlyCollection<PathNode> O = mosaic.Path;
             ReadOnlyDictionary<int, Transform> T = mosaic.Transforms;
 
@@ -117,7 +117,7 @@ namespace CalneDor.SharpStitch
 
                         if (!node.IsPictureLoaded)
                         {
-                            node.LoadPicture(1 / canvas.TransformImageCanvas.A11, BitDepth.Bits16);
+                            node.LoadPicture(1 / canvas.TransformImageCanvas.A11, BitDepth.Bpp16);
                             scale = node.Scale;
                             shouldDisposePicture = true;
                         }
@@ -129,9 +129,9 @@ namespace CalneDor.SharpStitch
                         Calibrator.CalibratePicture(
                             node.Index, node.Picture, mosaic.CalibrationParameters);
 
-                        Picture pic = new Picture(ColorSpace.Rgb, BitDepth.Bits16, imageBound.Width, imageBound.Height);
-                        Picture fromPic = new Picture(ColorSpace.Grayscale, BitDepth.Bits16, imageBound.Width, imageBound.Height);
-                        Picture toPic = new Picture(ColorSpace.Grayscale, BitDepth.Bits16, imageBound.Width, imageBound.Height);
+                        Picture pic = new Picture(ColorSpace.Rgb, BitDepth.Bpp16, imageBound.Width, imageBound.Height);
+                        Picture fromPic = new Picture(ColorSpace.Gray, BitDepth.Bpp16, imageBound.Width, imageBound.Height);
+                        Picture toPic = new Picture(ColorSpace.Gray, BitDepth.Bpp16, imageBound.Width, imageBound.Height);
 
                         ushort[,,] pdata = pic.Data16;
                         ushort[,,] frompdata = fromPic.Data16;
@@ -235,7 +235,7 @@ namespace CalneDor.SharpStitch
                             MaskMaker maskMaker = MaskMaker.CreateMaskMaker(m.MaskMakerType, nodeInd, wp, pic, fromPic, toPic, this.canvas, data, f, imageBound, new Size(imgW, imgH), scale);
                             JobResult res = maskMaker.Start(null);
 
-                            if (res.Type != JobResultType.Norm)
+                            if (res.Type != JobResultType.Succeeded)
                             {
                                 this.EventArgs.Result = res;
                                 pic.Dispose();
@@ -248,7 +248,7 @@ namespace CalneDor.SharpStitch
                         {
                             Blender blender = Blender.FromType(m.BlenderType, nodeInd, pic, fromPic, toPic, this.canvas, data, f, new Size(imgW, imgH), mosaicBounds, mosaicBoundsOffset);
                             JobResult res = blender.Start(m.BlenderData);
-                            if (res.Type != JobResultType.Norm)
+                            if (res.Type != JobResultType.Succeeded)
                             {
                                 this.EventArgs.Result = res;
                                 pic.Dispose();
@@ -302,13 +302,12 @@ namespace CalneDor.SharpStitch
                             oNodeNoMask.UpdateMask = true;
                         }
 
-                        if (DebugUtils.DebugLevel >= DebugLevel.Verbose)
+                        if (DebugUtils.DebugLevel >= DebugLevel.Full)
                         {
                             canvas.PictureRender.SaveImage(
-                                String.Format(
-                                    @"{0}\current.png",
+                                System.IO.Path.Combine(
                                     ((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path,
-                                    l), SupportedImageFormat.Png, BitDepth.Bits8);
+                                    String.Format(@"current.png", null, l)), SupportedImageFormat.Png, BitDepth.Bpp8);
 
                             Picture currw = (Picture)canvas.PictureWeight.Clone();
                             ushort[,,] cm = currw.Data16;
@@ -330,17 +329,15 @@ namespace CalneDor.SharpStitch
                             }
                             currw.Normalize(0, mx);
                             currw.SaveImage(
-                                String.Format(
-                                    @"{0}\weights-{1}.png",
+                                System.IO.Path.Combine(
                                     ((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path,
-                                    l), SupportedImageFormat.Png, BitDepth.Bits8);
+                                    String.Format(@"weights-{1}.png", null, l)), SupportedImageFormat.Png, BitDepth.Bpp8);
                             currw.Dispose();
 
                             canvas.PictureLabel.SaveImage(
-                                String.Format(
-                                    @"{0}\labels-{1}.png",
+                                System.IO.Path.Combine(
                                     ((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path,
-                                    l), SupportedImageFormat.Png, BitDepth.Bits8);
+                                    String.Format(@"labels-{1}.png", null, l)), SupportedImageFormat.Png, BitDepth.Bpp8);
                         }
 
                         pic.Dispose();
@@ -384,7 +381,7 @@ namespace CalneDor.SharpStitch
             // image keypoints
             if ((m.RenderingOptions & RenderingOptions.Keypoints) == RenderingOptions.Keypoints)
             {
-                foreach (KeyValuePair<int, ReadOnlyDictionary<int, GraphEdge>> arcPair in C)
+                foreach (var arcPair in C)
                 {
                     int sourceIndex = arcPair.Key;
                     ReadOnlyDictionary<int, GraphEdge> arcC = arcPair.Value;

@@ -272,13 +272,13 @@ namespace CalneDor.SharpStitch
     /// <inheritdoc/>
     protected override void Run()
     {
-      if (DebugUtils.DebugLevel > DebugLevel.Information)
+      if (DebugUtils.DebugLevel > DebugLevel.Timing)
       {
         pictureImageRender.SaveImage(
           String.Format(SharpStitchMessages.DebugPathBlender,
             ((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path, nodeIndexNew),
-          SupportedImageFormat.Portable3BitMap,
-          BitDepth.Bits16);
+          SupportedImageFormat.Ppm,
+          BitDepth.Bpp16);
       }
 
       BlendImage(
@@ -288,13 +288,13 @@ namespace CalneDor.SharpStitch
         this.boundsOverlapCanvas,
         this.boundsOverlapImage);
 
-      if (DebugUtils.DebugLevel > DebugLevel.Information)
+      if (DebugUtils.DebugLevel > DebugLevel.Timing)
       {
         pictureImageRender.SaveImage(
           String.Format(SharpStitchMessages.DebugPathBlender,
             ((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path, nodeIndexNew),
-          SupportedImageFormat.Portable3BitMap,
-          BitDepth.Bits16);
+          SupportedImageFormat.Ppm,
+          BitDepth.Bpp16);
       }
     }
 

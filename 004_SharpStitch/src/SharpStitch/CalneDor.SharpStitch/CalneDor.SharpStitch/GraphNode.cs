@@ -9,8 +9,8 @@ namespace CalneDor.SharpStitch
 
     public sealed class GraphNode : IEquatable<GraphNode>, IComparable<GraphNode>, IComparable
     {
-        public const ColorSpace DefaultColorSpace = ColorSpace.RGB;
-        public const BitDepth DefaultBitDepth = BitDepth.ThirtyTwoBits;
+        public const ColorSpace DefaultColorSpace = ColorSpace.Rgb;
+        public const BitDepth DefaultBitDepth = BitDepth.Bpp32;
         public const string XmlNodeName = "GraphNode";
         private const string XmlNodeAttributeIndex = "index";
         private const string XmlNodeAttributePath = "path";
@@ -110,12 +110,12 @@ namespace CalneDor.SharpStitch
             this._transformImageCanvas = transform;
         }
 
-        public void LoadPicture(double scale, BitDepth bitDepth = BitDepth.ThirtyTwoBits)
+        public void LoadPicture(double scale, BitDepth bitDepth = BitDepth.Bpp32)
         {
             Checks.CheckDouble(scale, 0d, 1d, "scale");
-            if (bitDepth == BitDepth.None)
+            if (bitDepth == BitDepth.Undefined)
             {
-                bitDepth = BitDepth.ThirtyTwoBits;
+                bitDepth = BitDepth.Bpp32;
             }
             if (this.Picture != null)
             {

@@ -31,9 +31,9 @@ internal sealed class FastBlurBlender : Blender
 		var width = boundsOverlapCanvas.Width;
 		var height = boundsOverlapCanvas.Height;
 
-		var pictureImage = new Picture(ColorSpace.RGB, BitDepth.Bits16, width, height);
-		var pictureCanvas = new Picture(ColorSpace.RGB, BitDepth.Bits16, width, height);
-		var pictureWeight = new Picture(ColorSpace.Grayscale, BitDepth.Bits16, width, height);
+		var pictureImage = new Picture(ColorSpace.Rgb, BitDepth.Bpp16, width, height);
+		var pictureCanvas = new Picture(ColorSpace.Rgb, BitDepth.Bpp16, width, height);
+		var pictureWeight = new Picture(ColorSpace.Gray, BitDepth.Bpp16, width, height);
 
 		Picture pictureImageBlurred = null;
 		Picture pictureCanvasBlurred = null;
@@ -111,14 +111,14 @@ internal sealed class FastBlurBlender : Blender
 						dataImageRender[c, yy, xx] = (ushort)Math.Min(Math.Max(value, 0), 65535);
 					}
 
-			if (DebugUtils.DebugLevel > DebugLevel.High)
+			if (DebugUtils.DebugLevel > DebugLevel.Normal)
 			{
-				pictureImage.SaveImage(string.Format("{0}\\Preview{1:000}-image.png", ((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path, NodeIndexNew), SupportedImageFormat.PNG, BitDepth.Bits16);
-				pictureCanvas.SaveImage(string.Format("{0}\\Preview{1:000}-canvas.png", ((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path, NodeIndexNew), SupportedImageFormat.PNG, BitDepth.Bits16);
-				pictureWeight.SaveImage(string.Format("{0}\\Preview{1:000}-weight.png", ((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path, NodeIndexNew), SupportedImageFormat.PNG, BitDepth.Bits16);
-				pictureImageBlurred.SaveImage(string.Format("{0}\\Preview{1:000}-image-blurred.png", ((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path, NodeIndexNew), SupportedImageFormat.PNG, BitDepth.Bits16);
-				pictureCanvasBlurred.SaveImage(string.Format("{0}\\Preview{1:000}-canvas-blurred.png", ((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path, NodeIndexNew), SupportedImageFormat.PNG, BitDepth.Bits16);
-				pictureWeightBlurred.SaveImage(string.Format("{0}\\Preview{1:000}-weight-blurred.png", ((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path, NodeIndexNew), SupportedImageFormat.PNG, BitDepth.Bits16);
+				pictureImage.SaveImage(System.IO.Path.Combine(((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path, string.Format("Preview{0:000}-image.png", NodeIndexNew)), SupportedImageFormat.Png, BitDepth.Bpp16);
+				pictureCanvas.SaveImage(System.IO.Path.Combine(((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path, string.Format("Preview{0:000}-canvas.png", NodeIndexNew)), SupportedImageFormat.Png, BitDepth.Bpp16);
+				pictureWeight.SaveImage(System.IO.Path.Combine(((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path, string.Format("Preview{0:000}-weight.png", NodeIndexNew)), SupportedImageFormat.Png, BitDepth.Bpp16);
+				pictureImageBlurred.SaveImage(System.IO.Path.Combine(((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path, string.Format("Preview{0:000}-image-blurred.png", NodeIndexNew)), SupportedImageFormat.Png, BitDepth.Bpp16);
+				pictureCanvasBlurred.SaveImage(System.IO.Path.Combine(((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path, string.Format("Preview{0:000}-canvas-blurred.png", NodeIndexNew)), SupportedImageFormat.Png, BitDepth.Bpp16);
+				pictureWeightBlurred.SaveImage(System.IO.Path.Combine(((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path, string.Format("Preview{0:000}-weight-blurred.png", NodeIndexNew)), SupportedImageFormat.Png, BitDepth.Bpp16);
 			}
 		}
 		finally

@@ -34,9 +34,9 @@ internal sealed class PyramidBlender : Blender
 		var width = boundsOverlapCanvas.Width;
 		var height = boundsOverlapCanvas.Height;
 
-		var pictureImage = new Picture(ColorSpace.RGB, BitDepth.Bits16, width, height);
-		var pictureCanvas = new Picture(ColorSpace.RGB, BitDepth.Bits16, width, height);
-		var pictureWeight = new Picture(ColorSpace.Grayscale, BitDepth.Bits16, width, height);
+		var pictureImage = new Picture(ColorSpace.Rgb, BitDepth.Bpp16, width, height);
+		var pictureCanvas = new Picture(ColorSpace.Rgb, BitDepth.Bpp16, width, height);
+		var pictureWeight = new Picture(ColorSpace.Gray, BitDepth.Bpp16, width, height);
 
 		var dataPictureImage = pictureImage.Data16;
 		var dataPictureCanvas = pictureCanvas.Data16;
@@ -80,7 +80,7 @@ internal sealed class PyramidBlender : Blender
 			var functionJobResult = functionDecompositionJob.Start(dataDecompositionJobData);
 			functionDecompositionJob.CheckStopEvent -= CheckStopEventHandler;
 
-			if (functionJobResult.Type != JobResultType.Completed)
+			if (functionJobResult.Type != JobResultType.Succeeded)
 			{
 				EventArgs.Result = functionJobResult;
 				functionDecompositionJob.Dispose();
@@ -93,8 +93,8 @@ internal sealed class PyramidBlender : Blender
 			functionDecompositionJob.ClearInputItems(false);
 			functionDecompositionJob.ClearOutputItems(false);
 
-			if (DebugUtils.DebugLevel > DebugLevel.High)
-				DebugSaveImages("{0}\\Preview{1:000}-images-f2-p3.png", decompositionPyramidImage);
+			if (DebugUtils.DebugLevel > DebugLevel.Normal)
+				DebugSaveImages("Preview{1:000}-images-f2-p3.png", decompositionPyramidImage);
 
 			EventArgs.Covered += 1;
 			PerformShowProgress();
@@ -104,7 +104,7 @@ internal sealed class PyramidBlender : Blender
 			functionJobResult = functionDecompositionJob.Start(dataDecompositionJobData);
 			functionDecompositionJob.CheckStopEvent -= CheckStopEventHandler;
 
-			if (functionJobResult.Type != JobResultType.Completed)
+			if (functionJobResult.Type != JobResultType.Succeeded)
 			{
 				EventArgs.Result = functionJobResult;
 				functionDecompositionJob.Dispose();
@@ -117,8 +117,8 @@ internal sealed class PyramidBlender : Blender
 			functionDecompositionJob.ClearInputItems(false);
 			functionDecompositionJob.ClearOutputItems(false);
 
-			if (DebugUtils.DebugLevel > DebugLevel.High)
-				DebugSaveImages("{0}\\Preview{1:000}-images-f1-p4.png", decompositionPyramidCanvas);
+			if (DebugUtils.DebugLevel > DebugLevel.Normal)
+				DebugSaveImages("Preview{1:000}-images-f1-p4.png", decompositionPyramidCanvas);
 
 			EventArgs.Covered += 1;
 			PerformShowProgress();
@@ -128,7 +128,7 @@ internal sealed class PyramidBlender : Blender
 			functionJobResult = functionDecompositionJob.Start(dataDecompositionJobData);
 			functionDecompositionJob.CheckStopEvent -= CheckStopEventHandler;
 
-			if (functionJobResult.Type != JobResultType.Completed)
+			if (functionJobResult.Type != JobResultType.Succeeded)
 			{
 				EventArgs.Result = functionJobResult;
 				functionDecompositionJob.Dispose();
@@ -141,8 +141,8 @@ internal sealed class PyramidBlender : Blender
 			functionDecompositionJob.ClearInputItems(false);
 			functionDecompositionJob.ClearOutputItems(false);
 
-			if (DebugUtils.DebugLevel > DebugLevel.High)
-				DebugSaveImages("{0}\\Preview{1:000}-images-f1-p3.png", decompositionPyramidWeight);
+			if (DebugUtils.DebugLevel > DebugLevel.Normal)
+				DebugSaveImages("Preview{1:000}-images-f1-p3.png", decompositionPyramidWeight);
 
 			EventArgs.Covered += 1;
 			PerformShowProgress();
@@ -202,7 +202,7 @@ internal sealed class PyramidBlender : Blender
 			EventArgs.Covered += 1;
 			PerformShowProgress();
 
-			EventArgs.Result = new JobResult(JobResultType.Completed);
+			EventArgs.Result = new JobResult(JobResultType.Succeeded);
 		}
 		finally
 		{
@@ -225,11 +225,11 @@ internal sealed class PyramidBlender : Blender
 		for (int k = 0; k < decompositionPyramid.Count; k++)
 		{
 			var functionPicture = decompositionPyramid[k].Picture;
-			var saveFormat = SupportedImageFormat.PNG;
-			var functionBitDepth = BitDepth.Bits8;
+			var saveFormat = SupportedImageFormat.Png;
+			var functionBitDepth = BitDepth.Bpp8;
 
 			functionPicture.SaveImage(
-				string.Format(format, ((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path, NodeIndexNew, k),
+				System.IO.Path.Combine(((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path, string.Format(format, null, NodeIndexNew, k)),
 				saveFormat, functionBitDepth);
 		}
 	}

@@ -9,7 +9,7 @@ using CalneDor.Core.Pictures;
 using CalneDor.Core.Pictures.ColorManagement;
 using MathNet.Numerics.LinearAlgebra.Double;
 using MathNet.Numerics.LinearAlgebra.Double.Factorization;
-using MathNet.Numerics.LinearAlgebra.Generic;
+using MathNet.Numerics.LinearAlgebra;
 
 namespace CalneDor.SharpStitch
 {
@@ -126,8 +126,8 @@ namespace CalneDor.SharpStitch
 		/// <param name="indexNode">Index of graph node associated with picture to convert.</param>
 		/// <param name="picture">
 		/// Picture to convert. <see cref="BitDepth"/> of picture must equal to
-		/// <see cref="BitDepth.Bits16"/>. <see cref="Picture.ColorSpace"/> of picture must equal to
-		/// <see cref="ColorSpace.RGB"/>.
+		/// <see cref="BitDepth.Bpp16"/>. <see cref="Picture.ColorSpace"/> of picture must equal to
+		/// <see cref="ColorSpace.Rgb"/>.
 		/// </param>
 		/// <param name="calibrationParameters">Parameters used by Calibrator.</param>
 		/// <exception cref="ArgumentOutOfRangeException">
@@ -148,9 +148,9 @@ namespace CalneDor.SharpStitch
 		{
 			Checks.CheckTrue(indexNode >= 0, "indexNode");
 			Checks.CheckNotNull(picture, "picture");
-			Checks.CheckEqual(picture.ColorSpace, ColorSpace.RGB, "Argument 'picture' has unsupported ColorSpace.",
+			Checks.CheckEqual(picture.ColorSpace, ColorSpace.Rgb, "Argument 'picture' has unsupported ColorSpace.",
 				"Instance of Calibrator only supports pictures in YCbCr color space.");
-			Checks.CheckEqual(picture.BitDepth, BitDepth.Bits16, "Argument 'picture' has unsupported BitDepth.",
+			Checks.CheckEqual(picture.BitDepth, BitDepth.Bpp16, "Argument 'picture' has unsupported BitDepth.",
 				"Instance of Calibrator only supports pictures with 16 bits depth.");
 			Checks.CheckNotNull(calibrationParameters, "calibrationParameters");
 
@@ -179,7 +179,7 @@ namespace CalneDor.SharpStitch
 			// Compute effective sensor gain factors inverse to
 			// overlapping areas' average luminances.
 			if (!ComputeGains(data.GainCompensationPreScalingFactor))
-				EventArgs.Result = new JobResult(JobResultType.Stopped);
+				EventArgs.Result = new JobResult(JobResultType.Cancelled);
 		}
 
 		#endregion
@@ -192,11 +192,11 @@ namespace CalneDor.SharpStitch
 		private static void ApplyGain(Picture picture, double gain)
 		{
 			ColorSpaceTransformDelegate16 rgbToIntermediateDelegate, intermediateToYCbCrDelegate;
-			ColorSpaceTransform.CreateTransformDelegates16(ColorSpace.RGB, ColorSpace.YCbCr,
+			ColorSpaceTransform.CreateTransformDelegates16(ColorSpace.Rgb, ColorSpace.YCbCr,
 				out rgbToIntermediateDelegate, out intermediateToYCbCrDelegate);
 
 			ColorSpaceTransformDelegate16 yCbCrToIntermediateDelegate, intermediateToRgbDelegate;
-			ColorSpaceTransform.CreateTransformDelegates16(ColorSpace.YCbCr, ColorSpace.RGB,
+			ColorSpaceTransform.CreateTransformDelegates16(ColorSpace.YCbCr, ColorSpace.Rgb,
 				out yCbCrToIntermediateDelegate, out intermediateToRgbDelegate);
 
 			ColorVector16 colorVectorIn = new ColorVector16();
@@ -252,7 +252,7 @@ namespace CalneDor.SharpStitch
 
 			// Create transformation delegates.
 			ColorSpaceTransformDelegate8 rgbToIntermediateDelegate, intermediateToYCbCrDelegate;
-			ColorSpaceTransform.CreateTransformDelegates8(ColorSpace.RGB, ColorSpace.YCbCr,
+			ColorSpaceTransform.CreateTransformDelegates8(ColorSpace.Rgb, ColorSpace.YCbCr,
 				out rgbToIntermediateDelegate, out intermediateToYCbCrDelegate);
 
 			ColorVector8 rgb1 = new ColorVector8(), rgb2 = new ColorVector8(),
@@ -275,9 +275,9 @@ namespace CalneDor.SharpStitch
 					#region Add valid intensities of luminance to input data
 
 					Picture pictureCurrentNode = nodes[currentIndexNode]
-						.CreatePicture(gainCompensationPreScalingFactor, BitDepth.Bits8);
+						.CreatePicture(gainCompensationPreScalingFactor, BitDepth.Bpp8);
 					Picture pictureConnectedNode = nodes[connectedIndexNode]
-						.CreatePicture(gainCompensationPreScalingFactor, BitDepth.Bits8);
+						.CreatePicture(gainCompensationPreScalingFactor, BitDepth.Bpp8);
 
 					byte[,,] currentData = pictureCurrentNode.Data8;
 					byte[,,] connectedData = pictureConnectedNode.Data8;
@@ -374,7 +374,7 @@ namespace CalneDor.SharpStitch
 			}
 
 			int dataCount = data.Count << 1;
-			Matrix<double> matrixM = new DenseMatrix(dataCount, mapIndices.Count, 0.0);
+			Matrix<double> matrixM = new DenseMatrix(dataCount, mapIndices.Count);
 			Vector<double> vectorB = new DenseVector(dataCount);
 
 			double mSquared = M * M;
@@ -399,7 +399,7 @@ namespace CalneDor.SharpStitch
 				row++;
 			}
 
-			Svd svdDecomposition = matrixM.Svd(true);
+			var svdDecomposition = matrixM.Svd(true);
 			if (svdDecomposition.Rank < mapIndices.Count)
 				return false;
 

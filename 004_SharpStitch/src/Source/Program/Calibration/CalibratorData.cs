@@ -70,7 +70,7 @@ namespace CalneDor.SharpStitch
 				preset.SetProperty(CalibrationOptionsPresetName,
 					Convert.ToString(0));
 				preset.SetProperty(GainCompensationPreScalingFactorPresetName,
-					DefaultGainCompensationPreScalingFactor.ToString(InvariantCulture));
+					DefaultGainCompensationPreScalingFactor.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
 				return preset;
 			}
@@ -88,7 +88,7 @@ namespace CalneDor.SharpStitch
 				preset.SetProperty(CalibrationOptionsPresetName,
 					Convert.ToString((int)CalibrationOptions));
 				preset.SetProperty(GainCompensationPreScalingFactorPresetName,
-					GainCompensationPreScalingFactor.ToString(InvariantCulture));
+					GainCompensationPreScalingFactor.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
 				return preset;
 			}

@@ -32,7 +32,7 @@ namespace CalneDor.SharpStitch {
     public SharpStitchDebugInfo(string path, double imageScaling) {
       Checks.CheckPathExists(path, Resources.PathArgument);
       Checks.CheckDouble(imageScaling, 0, 1.0, Resources.ImageScalingArgument);
-      _path = path;
+      _path = System.IO.Path.Combine(path, " ").TrimEnd(' ');
       _imageScaling = imageScaling;
     }
   }

@@ -171,9 +171,9 @@ abstract class MaskMaker : Job {
   }
 
   protected override void Run() {
-    if (DebugUtils.DebugLevel <= DebugLevel.Verbose) {
+    if (DebugUtils.DebugLevel >= DebugLevel.Full) {
       string path = ((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path;
-      _pictureReference.SaveImage(String.Format(Resources.DebugPictureLabel, path, _indexReference), SupportedImageFormat.Tiff, BitDepth.Integer16);
+      _pictureReference.SaveImage(String.Format(Resources.DebugPictureLabel, path, _indexReference), SupportedImageFormat.Tiff, BitDepth.Bpp16);
 
       ushort[,,] dataLabel = _pictureLabel.Data16;
       Picture pictureWeight = (Picture)_pictureWeight.Clone();
@@ -189,7 +189,7 @@ abstract class MaskMaker : Job {
       }
 
       pictureWeight.Normalize(0, max);
-      pictureWeight.SaveImage(String.Format(Resources.DebugPictureName, path, _indexReference), SupportedImageFormat.Tiff, BitDepth.Integer16);
+      pictureWeight.SaveImage(String.Format(Resources.DebugPictureName, path, _indexReference), SupportedImageFormat.Tiff, BitDepth.Bpp16);
       pictureWeight.Dispose();
     }
   }
@@ -221,7 +221,7 @@ sealed class CanvasMaskMaker : MaskMaker {
     float[] input = new float[width + 2];
     float[] output = new float[width + 2];
     DistanceTransform dt = new DistanceTransform(width + 2);
-    Picture pictureTranspose = new Picture(ColorSpace.Gray, BitDepth.Integer32, width, height);
+    Picture pictureTranspose = new Picture(ColorSpace.Gray, BitDepth.Bpp32, width, height);
     uint[,,] dataTranspose = pictureTranspose.Data32;
 
     for (int jj = 0, y = bounds.Top; jj < height; jj++, y++) {

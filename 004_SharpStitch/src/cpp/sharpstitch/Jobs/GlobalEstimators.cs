@@ -56,7 +56,7 @@ sealed class PathTransformEstimator : GlobalEstimator {
       PerformShowProgress();
 
       //--------------------------------------------------------------------------------
-      if (DebugUtils.DebugLevel == DebugLevel.Diagnostic) {
+      if (DebugUtils.DebugLevel == DebugLevel.Full) {
         List<PathNode> pathNodes = new List<PathNode>();
         for (int i2 = 0; i2 <= i; i2++) {
           pathNodes.Add(Path[i2]);

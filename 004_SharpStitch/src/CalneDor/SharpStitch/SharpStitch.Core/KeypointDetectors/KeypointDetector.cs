@@ -94,13 +94,13 @@ namespace CalneDor.SharpStitch
                 graphNode.UnloadPicture ();
             }
 
-            graphNode.LoadPicture (factor, DataBitDepth.EightBit);
+            graphNode.LoadPicture (factor, DataBitDepth.Bpp8);
 
             width  = graphNode.PictureWidthCurrent;
             height = graphNode.PictureHeightCurrent;
 
             // Convert loaded RGB image to grayscale
-            Picture     grayPicture = new Picture (ColorSpace.Rgb, DataBitDepth.EightBit, width, height);
+            Picture     grayPicture = new Picture (ColorSpace.Gray, DataBitDepth.Bpp8, width, height);
             byte[,,]    pic = graphNode.Picture.Data8;
             byte[,,]    matrix = grayPicture.Data8;
 
@@ -124,15 +124,15 @@ namespace CalneDor.SharpStitch
             // Presmooth the image if required
             double      preSmoothingSigma = data.PreSmoothingSigma * factor;
 
-            if (preSmoothingSigma > Precision.DoubleMachinePrecision)
+            if (preSmoothingSigma > Precision.DoublePrecision)
             {
-                Picture     smoothedPicture = new Picture (ColorSpace.Rgb, DataBitDepth.EightBit, graphNode.PictureWidthCurrent, graphNode.PictureHeightCurrent);
+                Picture     smoothedPicture = new Picture (ColorSpace.Gray, DataBitDepth.Bpp8, graphNode.PictureWidthCurrent, graphNode.PictureHeightCurrent);
 
                 double                    radius = ConvolutionKernel.GetRadius (preSmoothingSigma);
-                ConvolutionKernel         kernel = ConvolutionKernel.Create (ConvolutionKernelType.GaussianBlur, radius);
+                ConvolutionKernel         kernel = ConvolutionKernel.Create (ConvolutionKernelType.Gaussian1D, radius);
                 ConvolutionJobData        jobData  = new ConvolutionJobData (kernel);
 
-                ConvolutionJob      job = ConvolutionJob.FromConvolutionMethod (ConvolutionMethod.SeparableKernel);
+                ConvolutionJob      job = ConvolutionJob.FromConvolutionMethod (ConvolutionMethod.Spatial1D);
                 job.InputItems  = new ReadOnlyPictureItemCollection (new Picture[1] { graphNode.Picture });
                 job.OutputItems.Add (new PictureItem (smoothedPicture));
 
@@ -140,13 +140,13 @@ namespace CalneDor.SharpStitch
                 JobResult   jobResult = job.Start (jobData);
                 job.CheckStopEvent -= CheckStop;
 
-                if (jobResult.Type == JobResultType.Stopped)
+                if (jobResult.Type == JobResultType.Cancelled)
                 {
                     EventArgs.Result = jobResult;
                     return;
                 }
 
-                if (jobResult.Type != JobResultType.Success)
+                if (jobResult.Type != JobResultType.Succeeded)
                 {
                     EventArgs.Result = new JobResult (JobResultType.Error, ResourceStrings.PreSmoothingFailed);
                     return;
@@ -176,7 +176,7 @@ namespace CalneDor.SharpStitch
                 this.keypoints = new ReadOnlyCollection<Keypoint> (new Keypoint[0]);
             }
 
-            if (DebugUtils.DebugLevel >= DebugLevel.Medium)
+            if (DebugUtils.DebugLevel >= DebugLevel.Normal)
             {
                 DrawKeypoints (graphNode, rawKeypoints, data.DescriptorData.PatchSize, "detected keypoints");
             }
@@ -191,7 +191,7 @@ namespace CalneDor.SharpStitch
 
                 filteredKeypoints = keypointFilter.FilterKeypoints (rawKeypoints, graphNode.PictureWidthCurrent, graphNode.PictureHeightCurrent);
 
-                if (DebugUtils.DebugLevel >= DebugLevel.Medium)
+                if (DebugUtils.DebugLevel >= DebugLevel.Normal)
                 {
                     DrawKeypoints (graphNode, filteredKeypoints, data.DescriptorData.PatchSize, "filtered keypoints");
                 }
@@ -267,7 +267,7 @@ namespace CalneDor.SharpStitch
                 float   x = (float) keypoint.Location.X;
                 float   y = (float) keypoint.Location.Y;
 
-                if (Math.Abs (keypoint.Orientation) > Precision.SingleMachinePrecision)
+                if (Math.Abs (keypoint.Orientation) > Precision.SinglePrecision)
                 {
                     graphics.DrawLine (Pens.Yellow,
                         x, y,
@@ -299,7 +299,7 @@ namespace CalneDor.SharpStitch
                 cols++;
             }
 
-            Picture     picture = new Picture (ColorSpace.Rgb, DataBitDepth.EightBit, rows * patchSize, cols * patchSize);
+            Picture     picture = new Picture (ColorSpace.Rgb, DataBitDepth.Bpp8, rows * patchSize, cols * patchSize);
             byte[,,]    matrix = picture.Data8;
 
             for (int k = 0; k < patches.Count; k++)
@@ -328,7 +328,7 @@ namespace CalneDor.SharpStitch
 
         protected static void DrawDescriptors (int indexNode, IList<Keypoint> keypoints, int descriptorSize)
         {
-            Picture     picture = new Picture (ColorSpace.Rgb, DataBitDepth.SixtyFourBitFloating, descriptorSize, keypoints.Count);
+            Picture     picture = new Picture (ColorSpace.Rgb, DataBitDepth.Bpp64Floating, descriptorSize, keypoints.Count);
             double[,,]  matrix = picture.Data64Floating;
 
             for (int k = 0; k < keypoints.Count; k++)
@@ -345,7 +345,7 @@ namespace CalneDor.SharpStitch
             picture.SaveImage (
                 String.Format (((SharpStitchDebugInfo) DebugUtils.DebugInfo).Path + @"{0} descriptor.png", indexNode),
                 SupportedImageFormat.Png,
-                DataBitDepth.EightBit
+                DataBitDepth.Bpp8
             );
 
             picture.Dispose ();

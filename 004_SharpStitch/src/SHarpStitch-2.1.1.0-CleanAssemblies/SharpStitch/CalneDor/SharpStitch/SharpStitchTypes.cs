@@ -5,7 +5,7 @@ namespace CalneDor.SharpStitch
    public enum ErrorMetric { Fast, Transfer, SymmetricTransfer };
 
    public enum TransformType { Undefined,
-                               Translation, Affine, Projective, Rotation };
+                               Translation, Affine, Projective, Rotation, Homography };
 
    public enum RecognizerType { Pairwise, General };
 
@@ -19,7 +19,7 @@ namespace CalneDor.SharpStitch
 
    public enum KeypointFilterType { Maximum, Area, Adaptive };
 
-   public enum MaskMakerType { None, Image, Canvas };
+   public enum MaskMakerType { None, Image, Canvas, Default };
 
    public enum PathFinderType { Linear, SpanningTree };
 
@@ -28,7 +28,7 @@ namespace CalneDor.SharpStitch
    public enum BlenderType { None, Average, TwoBand, Multiband };
 
    public enum ProjectionType { Planar, CylindricalHorizontal, CylindricalVertical,
-                                Spherical, Stereographic };
+                                Spherical, Stereographic, Mercator };
 
    [System.Flags] public enum CalibrationOptions { None = 0, Gain = 1 };
 

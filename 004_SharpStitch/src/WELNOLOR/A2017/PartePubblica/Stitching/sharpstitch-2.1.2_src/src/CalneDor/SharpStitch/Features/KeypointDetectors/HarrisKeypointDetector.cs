@@ -6,7 +6,7 @@ using CalneDor.Core.Imaging.Commands;
 using CalneDor.Core.Imaging.Jobs;
 using CalneDor.Core.Pictures;
 using CalneDor.SharpStitch;
-using MathNet.Numerics.LinearAlgebra.Generic;
+using MathNet.Numerics.LinearAlgebra;
 
 /// <summary>
 /// Represents the Detector object for detecting keypoints in the image using Harris Corner response.
@@ -33,9 +33,9 @@ internal sealed class HarrisKeypointDetector : KeypointDetector
         List<Keypoint> keypointList = new List<Keypoint>(width * height);
 
         // Detects Harris keypoints with given parameters.
-        Picture harrisMatrixAXX = new Picture(ColorSpace.Grayscale, BitDepth.Bit64Floating, width, height);
-        Picture harrisMatrixAYY = new Picture(ColorSpace.Grayscale, BitDepth.Bit64Floating, width, height);
-        Picture harrisMatrixAXY = new Picture(ColorSpace.Grayscale, BitDepth.Bit64Floating, width, height);
+        Picture harrisMatrixAXX = new Picture(ColorSpace.Gray, BitDepth.Bpp64Floating, width, height);
+        Picture harrisMatrixAYY = new Picture(ColorSpace.Gray, BitDepth.Bpp64Floating, width, height);
+        Picture harrisMatrixAXY = new Picture(ColorSpace.Gray, BitDepth.Bpp64Floating, width, height);
 
         // Compute the second moment matrix components.
         byte[,,] inputData = pictureInput.Data8;
@@ -54,40 +54,40 @@ internal sealed class HarrisKeypointDetector : KeypointDetector
             }
         }
 
-        if (DebugUtils.DebugLevel == DebugLevel.IntermediateSteps)
+        if (DebugUtils.DebugLevel == DebugLevel.Full)
         {
-            Picture tmpHarrisMatrix = new Picture(ColorSpace.Grayscale, BitDepth.Bit64Floating, width, height);
+            Picture tmpHarrisMatrix = new Picture(ColorSpace.Gray, BitDepth.Bpp64Floating, width, height);
 
             harrisMatrixAXX.CopyTo(tmpHarrisMatrix);
             tmpHarrisMatrix.Normalize();
-            tmpHarrisMatrix.SaveImage(String.Format(((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path + "HarrisMatrixAXX.{0}.png", indexNode), SupportedImageFormat.Png, BitDepth.Bit16);
+            tmpHarrisMatrix.SaveImage(String.Format(((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path + "HarrisMatrixAXX.{0}.png", indexNode), SupportedImageFormat.Png, BitDepth.Bpp16);
 
             harrisMatrixAYY.CopyTo(tmpHarrisMatrix);
             tmpHarrisMatrix.Normalize();
-            tmpHarrisMatrix.SaveImage(String.Format(((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path + "HarrisMatrixAYY.{0}.png", indexNode), SupportedImageFormat.Png, BitDepth.Bit16);
+            tmpHarrisMatrix.SaveImage(String.Format(((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path + "HarrisMatrixAYY.{0}.png", indexNode), SupportedImageFormat.Png, BitDepth.Bpp16);
 
             harrisMatrixAXY.CopyTo(tmpHarrisMatrix);
             tmpHarrisMatrix.Normalize();
-            tmpHarrisMatrix.SaveImage(String.Format(((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path + "HarrisMatrixAXY.{0}.png", indexNode), SupportedImageFormat.Png, BitDepth.Bit16);
+            tmpHarrisMatrix.SaveImage(String.Format(((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path + "HarrisMatrixAXY.{0}.png", indexNode), SupportedImageFormat.Png, BitDepth.Bpp16);
 
             tmpHarrisMatrix.Dispose();
         }
 
         // Smooth each component with gaussian filter.
 
-        if (harrisKeypointData.Sigma > MathNet.Numerics.Precision.DoubleMachinePrecision) // checks if sigma > 0
+        if (harrisKeypointData.Sigma > MathNet.Numerics.Precision.DoublePrecision) // checks if sigma > 0
         {
-            Picture gauss1 = new Picture(ColorSpace.Grayscale, BitDepth.Bit64Floating, width, height);
-            Picture gauss2 = new Picture(ColorSpace.Grayscale, BitDepth.Bit64Floating, width, height);
-            Picture gauss3 = new Picture(ColorSpace.Grayscale, BitDepth.Bit64Floating, width, height);
+            Picture gauss1 = new Picture(ColorSpace.Gray, BitDepth.Bpp64Floating, width, height);
+            Picture gauss2 = new Picture(ColorSpace.Gray, BitDepth.Bpp64Floating, width, height);
+            Picture gauss3 = new Picture(ColorSpace.Gray, BitDepth.Bpp64Floating, width, height);
 
             // Create gaussian kernel.
             ConvolutionKernel gaussKernel = ConvolutionKernel.Create(
-                ConvolutionKernelType.Gaussian, ConvolutionKernel.GetRadius(harrisKeypointData.Sigma));
+                ConvolutionKernelType.Gaussian2D, ConvolutionKernel.GetRadius(harrisKeypointData.Sigma));
             ConvolutionJobData gaussJobData = new ConvolutionJobData(gaussKernel);
 
             // Create gaussian filter job.
-            ConvolutionJob gaussFilterJob = ConvolutionJob.FromConvolutionMethod(ConvolutionMethod.Direct);
+            ConvolutionJob gaussFilterJob = ConvolutionJob.FromConvolutionMethod(ConvolutionMethod.Spatial2D);
             gaussFilterJob.CheckStopEvent += OnCheckStop;
 
             // Smooth first component.
@@ -146,7 +146,7 @@ internal sealed class HarrisKeypointDetector : KeypointDetector
         }
 
         // Fill the matrix of response.
-        Picture harrisResponse = new Picture(ColorSpace.Grayscale, BitDepth.Bit64Floating, width, height);
+        Picture harrisResponse = new Picture(ColorSpace.Gray, BitDepth.Bpp64Floating, width, height);
         double[,,] dataResponse = harrisResponse.Data64Floating;
         double k = harrisKeypointData.K;
         double feasibleHarrisResponse = harrisKeypointData.Threshold;
@@ -163,13 +163,13 @@ internal sealed class HarrisKeypointDetector : KeypointDetector
             }
         }
 
-        if (DebugUtils.DebugLevel == DebugLevel.IntermediateSteps)
+        if (DebugUtils.DebugLevel == DebugLevel.Full)
         {
-            Picture tmpHarrisResponse = new Picture(ColorSpace.Grayscale, BitDepth.Bit64Floating, width, height);
+            Picture tmpHarrisResponse = new Picture(ColorSpace.Gray, BitDepth.Bpp64Floating, width, height);
 
             harrisResponse.CopyTo(tmpHarrisResponse);
             tmpHarrisResponse.Normalize();
-            tmpHarrisResponse.SaveImage(String.Format(((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path + "HarrisResponse.{0}.png", indexNode), SupportedImageFormat.Png, BitDepth.Bit16);
+            tmpHarrisResponse.SaveImage(String.Format(((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path + "HarrisResponse.{0}.png", indexNode), SupportedImageFormat.Png, BitDepth.Bpp16);
 
             tmpHarrisResponse.Dispose();
         }
@@ -232,21 +232,21 @@ internal sealed class HarrisKeypointDetector : KeypointDetector
         if (harrisKeypointData.AssignOrientation && keypointList.Count != 0)
         {
             // Create new picture to save source image with some blurring
-            Picture sourceImage = new Picture(ColorSpace.Grayscale, BitDepth.Bit8, width, height);
+            Picture sourceImage = new Picture(ColorSpace.Gray, BitDepth.Bpp8, width, height);
             int size = (detectionMargin << 1) + 1;
             ConvolutionKernel kernelBlurringConvolution = ConvolutionKernel.Create(
-                ConvolutionKernelType.Gaussian, (size * Math.Sqrt(2)));
+                ConvolutionKernelType.Gaussian2D, (size * Math.Sqrt(2)));
             ConvolutionJobData jobDataBlurringConvolution = new ConvolutionJobData(kernelBlurringConvolution);
-            ConvolutionJob convolutionJob2 = ConvolutionJob.FromConvolutionMethod(ConvolutionMethod.Direct);
+            ConvolutionJob convolutionJob2 = ConvolutionJob.FromConvolutionMethod(ConvolutionMethod.Spatial2D);
             convolutionJob2.CheckStopEvent += OnCheckStop;
             convolutionJob2.InputItems = new ReadOnlyPictureItemCollection(new Picture[] { pictureInput });
             convolutionJob2.OutputItems = new PictureItemCollection(new Picture[] { sourceImage });
             convolutionJob2.Start(jobDataBlurringConvolution);
             convolutionJob2.CheckStopEvent -= OnCheckStop;
 
-            if (DebugUtils.DebugLevel == DebugLevel.IntermediateSteps)
+            if (DebugUtils.DebugLevel == DebugLevel.Full)
             {
-                sourceImage.SaveImage(String.Format(((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path + "SharedData.{0}.png", indexNode), SupportedImageFormat.Png, BitDepth.Bit8);
+                sourceImage.SaveImage(String.Format(((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path + "SharedData.{0}.png", indexNode), SupportedImageFormat.Png, BitDepth.Bpp8);
             }
 
             if (CheckStop())
