@@ -10,6 +10,7 @@ using System.Xml;
 using ComponentOwl.Core;
 using ComponentOwl.Core.Collections;
 using ComponentOwl.Core.CommandLine;
+using CalneDor.Core.CommandLine;
 using ComponentOwl.Core.Jobs;
 using CalneDor.Core.Imaging.Commands;
 using CalneDor.Core.Imaging.Metadata;
@@ -28,7 +29,7 @@ namespace CalneDor.SharpStitchApp
         private const TransformType TransformTypeDefault = TransformType.Rotation;
 
         private const SupportedImageFormat OutputImageFormatDefault = SupportedImageFormat.Jpeg;
-        private const BitDepth OutputImageBitDepthDefault = BitDepth.Bit32;
+        private const BitDepth OutputImageBitDepthDefault = BitDepth.Bpp8;
 
         private const byte JpegQualityDefault = 90;
 
@@ -139,7 +140,7 @@ namespace CalneDor.SharpStitchApp
 
                     if (debugLevel.Equals("none", StringComparison.OrdinalIgnoreCase))
                     {
-                        DebugUtils.DebugLevel = DebugLevel.None;
+                        DebugUtils.DebugLevel = DebugLevel.Off;
                     }
                     else if (debugLevel.Equals("timing", StringComparison.OrdinalIgnoreCase))
                     {
@@ -306,11 +307,11 @@ namespace CalneDor.SharpStitchApp
 
                 if (recognizerParameters.Contains("sequential"))
                 {
-                    sharpJobData.RecognizerType = RecognizerType.Sequential;
+                    sharpJobData.RecognizerType = RecognizerType.Pairwise;
                 }
                 else if (recognizerParameters.Contains("complete"))
                 {
-                    sharpJobData.RecognizerType = RecognizerType.Complete;
+                    sharpJobData.RecognizerType = RecognizerType.General;
                 }
                 else
                 {
@@ -329,7 +330,7 @@ namespace CalneDor.SharpStitchApp
 
                 if (nnSearchParameters.Contains("brute"))
                 {
-                    sharpJobData.RecognizerData.NnSearchType = NnSearchType.Brute;
+                    sharpJobData.RecognizerData.NnSearchType = NnSearchType.Linear;
                 }
                 else if (nnSearchParameters.Contains("kdtree"))
                 {
@@ -376,7 +377,7 @@ namespace CalneDor.SharpStitchApp
 
                 if (estimatorParameters.Contains("lsm"))
                 {
-                    sharpJobData.RecognizerData.LocalEstimatorType = LocalEstimatorType.Lsm;
+                    sharpJobData.RecognizerData.LocalEstimatorType = LocalEstimatorType.Simple;
                 }
                 else if (estimatorParameters.Contains("ransac"))
                 {
@@ -437,11 +438,11 @@ namespace CalneDor.SharpStitchApp
 
                 if (pathFinderParameters.Contains("brute"))
                 {
-                    sharpJobData.PathFinderType = PathFinderType.Brute;
+                    sharpJobData.PathFinderType = PathFinderType.Linear;
                 }
                 else if (pathFinderParameters.Contains("prim"))
                 {
-                    sharpJobData.PathFinderType = PathFinderType.Prim;
+                    sharpJobData.PathFinderType = PathFinderType.SpanningTree;
                 }
                 else
                 {
@@ -460,11 +461,11 @@ namespace CalneDor.SharpStitchApp
 
                 if (globalEstimatorParameters.Contains("simple"))
                 {
-                    sharpJobData.GlobalEstimatorType = GlobalEstimatorType.Simple;
+                    sharpJobData.GlobalEstimatorType = GlobalEstimatorType.Sequential;
                 }
                 else if (globalEstimatorParameters.Contains("wlsm"))
                 {
-                    sharpJobData.GlobalEstimatorType = GlobalEstimatorType.Wlsm;
+                    sharpJobData.GlobalEstimatorType = GlobalEstimatorType.Bundle;
                 }
                 else
                 {
@@ -484,7 +485,7 @@ namespace CalneDor.SharpStitchApp
 
                 if (calibrationParameters.Contains("gain"))
                 {
-                    calibrationOptions |= CalibrationOptions.GainCompensation;
+                    calibrationOptions |= CalibrationOptions.Gain;
                 }
 
                 sharpJobData.CalibratorData.CalibrationOptions = calibrationOptions;
@@ -515,11 +516,11 @@ namespace CalneDor.SharpStitchApp
 
                 if (projectionParameters.Contains("rectilinear"))
                 {
-                    sharpJobData.RendererData.ProjectionSettings.ProjectionType = ProjectionType.Rectilinear;
+                    sharpJobData.RendererData.ProjectionSettings.ProjectionType = ProjectionType.Planar;
                 }
                 else if (projectionParameters.Contains("cylindrical"))
                 {
-                    sharpJobData.RendererData.ProjectionSettings.ProjectionType = ProjectionType.Cylindrical;
+                    sharpJobData.RendererData.ProjectionSettings.ProjectionType = ProjectionType.CylindricalHorizontal;
                 }
                 else if (projectionParameters.Contains("spherical"))
                 {
@@ -531,7 +532,7 @@ namespace CalneDor.SharpStitchApp
                 }
                 else if (projectionParameters.Contains("fisheye"))
                 {
-                    sharpJobData.RendererData.ProjectionSettings.ProjectionType = ProjectionType.Fisheye;
+                    sharpJobData.RendererData.ProjectionSettings.ProjectionType = ProjectionType.Stereographic;
                 }
                 else
                 {
@@ -565,7 +566,7 @@ namespace CalneDor.SharpStitchApp
 
                 if (interpolatorParameters.Contains("ordinary"))
                 {
-                    sharpJobData.RendererData.InterpolatorType = InterpolatorType.Ordinary;
+                    sharpJobData.RendererData.InterpolatorType = InterpolatorType.NearestNeighbor;
                 }
                 else if (interpolatorParameters.Contains("bilinear"))
                 {
@@ -592,11 +593,11 @@ namespace CalneDor.SharpStitchApp
 
                 if (maskTypeParameters.Contains("smooth"))
                 {
-                    sharpJobData.RendererData.MaskMakerType = MaskMakerType.Smooth;
+                    sharpJobData.RendererData.MaskMakerType = MaskMakerType.Canvas;
                 }
                 else if (maskTypeParameters.Contains("linear"))
                 {
-                    sharpJobData.RendererData.MaskMakerType = MaskMakerType.Linear;
+                    sharpJobData.RendererData.MaskMakerType = MaskMakerType.Image;
                 }
                 else if (maskTypeParameters.Contains("none"))
                 {
@@ -619,11 +620,11 @@ namespace CalneDor.SharpStitchApp
 
                 if (blenderParameters.Contains("simple"))
                 {
-                    sharpJobData.RendererData.BlenderType = BlenderType.Simple;
+                    sharpJobData.RendererData.BlenderType = BlenderType.Average;
                 }
                 else if (blenderParameters.Contains("feather"))
                 {
-                    sharpJobData.RendererData.BlenderType = BlenderType.Feather;
+                    sharpJobData.RendererData.BlenderType = BlenderType.TwoBand;
                 }
                 else if (blenderParameters.Contains("multiband"))
                 {
@@ -748,7 +749,7 @@ namespace CalneDor.SharpStitchApp
                 }
                 else
                 {
-                    var renderingOptions = RenderingOptions.None;
+                    var renderingOptions = RenderingOptions.Mosaic;
 
                     if (renderParameters.Contains("linearize"))
                     {
@@ -831,13 +832,13 @@ namespace CalneDor.SharpStitchApp
                 if (outImageParameters.Contains("bmp"))
                 {
                     outputFormat = SupportedImageFormat.Bmp;
-                    outputBitDepth = BitDepth.Bit32;
+                    outputBitDepth = BitDepth.Bpp8;
                     outputOptions.BmpRle = false;
                 }
                 else if (outImageParameters.Contains("jpeg"))
                 {
                     outputFormat = SupportedImageFormat.Jpeg;
-                    outputBitDepth = BitDepth.Bit32;
+                    outputBitDepth = BitDepth.Bpp8;
                     outputOptions.JpegProgressive = false;
 
                     if (outImageParameters.Contains("quality"))
@@ -861,23 +862,23 @@ namespace CalneDor.SharpStitchApp
                 else if (outImageParameters.Contains("png"))
                 {
                     outputFormat = SupportedImageFormat.Png;
-                    outputBitDepth = BitDepth.Bit32;
+                    outputBitDepth = BitDepth.Bpp8;
                 }
                 else if (outImageParameters.Contains("png64"))
                 {
                     outputFormat = SupportedImageFormat.Png;
-                    outputBitDepth = BitDepth.Bit64;
+                    outputBitDepth = BitDepth.Bpp16;
                 }
                 else if (outImageParameters.Contains("tiff"))
                 {
                     outputFormat = SupportedImageFormat.Tiff;
-                    outputBitDepth = BitDepth.Bit32;
+                    outputBitDepth = BitDepth.Bpp8;
                     outputOptions.TiffCompression = TiffCompression.Lzw;
                 }
                 else if (outImageParameters.Contains("tiff64"))
                 {
                     outputFormat = SupportedImageFormat.Tiff;
-                    outputBitDepth = BitDepth.Bit64;
+                    outputBitDepth = BitDepth.Bpp16;
                     outputOptions.TiffCompression = TiffCompression.Lzw;
                 }
                 else
@@ -940,8 +941,8 @@ namespace CalneDor.SharpStitchApp
                 string outputImageExtension = Picture.GetExtensionItem(outputFormat).Extensions[0];
                 var outputFilesLocal = new string[inputFilesArgValues.Count];
 
-                outputFilesLocal[0] = Path.GetDirectoryName(inputFilesArgValues[0]) + '\\' + OutputDefaultName +
-                                      outputImageExtension;
+                outputFilesLocal[0] = Path.Combine(Path.GetDirectoryName(inputFilesArgValues[0]), OutputDefaultName +
+                                      outputImageExtension);
 
                 outputFiles = new ReadOnlyCollection<string>(outputFilesLocal);
 
@@ -958,27 +959,27 @@ namespace CalneDor.SharpStitchApp
 
                 if (modeParameters.Contains("detect"))
                 {
-                    jobMode = SharpStitchJobMode.DetectKeypoints;
+                    jobMode = SharpStitchJobMode.Detection;
                 }
                 else if (modeParameters.Contains("recognize"))
                 {
-                    jobMode = SharpStitchJobMode.Recognize;
+                    jobMode = SharpStitchJobMode.Recognition;
                 }
                 else if (modeParameters.Contains("pathfind"))
                 {
-                    jobMode = SharpStitchJobMode.FindPath;
+                    jobMode = SharpStitchJobMode.PathFinding;
                 }
                 else if (modeParameters.Contains("estimate"))
                 {
-                    jobMode = SharpStitchJobMode.Estimate;
+                    jobMode = SharpStitchJobMode.Optimization;
                 }
                 else if (modeParameters.Contains("mosaic"))
                 {
-                    jobMode = SharpStitchJobMode.Mosaic;
+                    jobMode = SharpStitchJobMode.Calibration;
                 }
                 else if (modeParameters.Contains("render"))
                 {
-                    jobMode = SharpStitchJobMode.Render;
+                    jobMode = SharpStitchJobMode.Rendering;
 
                     if (outputIsJob)
                     {
@@ -993,7 +994,7 @@ namespace CalneDor.SharpStitchApp
             }
             else
             {
-                jobMode = outputIsJob ? SharpStitchJobMode.Mosaic : SharpStitchJobMode.Render;
+                jobMode = outputIsJob ? SharpStitchJobMode.Calibration : SharpStitchJobMode.Rendering;
             }
 
             #endregion
@@ -1079,13 +1080,13 @@ namespace CalneDor.SharpStitchApp
 
                     MetadataService.LoadMetadata(inputFile, ref metadata);
 
-                    if (!metadata.ContainsTag(TagKey.PicHCoreWidth) && !metadata.ContainsTag(TagKey.PicHCoreHeight))
+                    if (!metadata.ContainsTag(TagKey.ImageWidth) && !metadata.ContainsTag(TagKey.ImageHeight))
                     {
                         try
                         {
-                            Picture picLocal = Picture.FromFile(inputFile, BitDepth.Bit32, Size.Empty, mtPicDescLoadOptions);
-                            metadata.SetTag(new MetadataTag(TagKey.PicHCoreWidth, (long)picLocal.Width));
-                            metadata.SetTag(new MetadataTag(TagKey.PicHCoreHeight, (long)picLocal.Height));
+                            Picture picLocal = Picture.FromFile(inputFile, BitDepth.Bpp8, Size.Empty, mtPicDescLoadOptions);
+                            metadata.SetTag(new MetadataTag(TagKey.ImageWidth, (long)picLocal.Width));
+                            metadata.SetTag(new MetadataTag(TagKey.ImageHeight, (long)picLocal.Height));
                             picLocal.Dispose();
                         }
                         catch (PictureException ex)
@@ -1127,7 +1128,7 @@ namespace CalneDor.SharpStitchApp
 
             job.ShowProgress -= ShowProgress;
 
-            if (jobResult.Type != JobResultType.Success)
+            if (jobResult.Type != JobResultType.Succeeded)
             {
                 ShowError(string.Format("job failed, result = '{0}', message = '{1}'", jobResult.Type, jobResult.Message));
                 return;

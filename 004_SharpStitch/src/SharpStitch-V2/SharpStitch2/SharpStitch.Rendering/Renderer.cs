@@ -59,7 +59,7 @@ namespace CalneDor.SharpStitch
                 idxToOCanvasIndex.Add(O[k].IndexCurrent, k);
             }
 
-            bool NoNodes = (m.RenderingOptions & ~RenderingOptions.Mosaic) != 0;
+            bool NoNodes = (m.RenderingOptions & (RenderingOptions.Borders | RenderingOptions.Keypoints)) != 0;
 
             // setting total count of the job
             EventArgs.Covered = 0;
@@ -126,8 +126,9 @@ namespace CalneDor.SharpStitch
                         int imgH = node.Picture.Height;
                         ushort[,,] imgData = node.Picture.Data16;
 
-                        Calibrator.CalibratePicture(
-                            node.Index, node.Picture, mosaic.CalibrationParameters);
+                        if ((m.RenderingOptions & RenderingOptions.ApplyGainCompensation) != 0 && mosaic.CalibrationParameters != null)
+                            Calibrator.CalibratePicture(
+                                node.Index, node.Picture, mosaic.CalibrationParameters);
 
                         Picture pic = new Picture(ColorSpace.Rgb, BitDepth.Bpp16, imageBound.Width, imageBound.Height);
                         Picture fromPic = new Picture(ColorSpace.Gray, BitDepth.Bpp16, imageBound.Width, imageBound.Height);

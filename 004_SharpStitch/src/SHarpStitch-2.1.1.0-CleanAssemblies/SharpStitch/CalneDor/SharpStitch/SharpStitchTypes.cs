@@ -36,5 +36,6 @@ namespace CalneDor.SharpStitch
                                     Optimization, Calibration, Rendering };
 
    [System.Flags] public enum RenderingOptions { None = 0, Mosaic = 1,
-                                                 Borders = 2, Keypoints = 4 };
+                                                 Borders = 2, Keypoints = 4, ApplyMaskLinearization = 8,
+                                                 ApplyGainCompensation = 16, AutoCrop = 32 };
 }
