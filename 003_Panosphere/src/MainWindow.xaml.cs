@@ -81,16 +81,17 @@ namespace CalneDor.Panosphere
 		private Job StartSharpStitchJob(object sender)
 		{
 			Mosaic mosaic = (actual_mosaic != null) ? actual_mosaic :
-				new Mosaic(new MosaicOptions(TransformType.Cylindrical));
+				new Mosaic(new MosaicOptions(TransformType.Rotation));
 			thread = new Thread(HelpThread);
 			thread.IsBackground = true;
 			thread.SetApartmentState(ApartmentState.STA);
 			thread.Start();
 
 			SharpStitchJobData data = new SharpStitchJobData();
+			data.RendererData.ProjectionSettings.ProjectionType = ProjectionType.CylindricalHorizontal;
 			sharp_job = new SharpStitchJob(mosaic);
 			sharp_job.InputItems = new ReadOnlyPictureItemCollection(pictures);
-			sharp_job.Mode = SharpStitchJobMode.Mosaic;
+			sharp_job.Mode = SharpStitchJobMode.Rendering;
 			sharp_job.GetPreviewSize += GetPreviewSize;
 			sharp_job.ShowProgress += ShowProgress;
 			sharp_job.CheckStopEvent += CheckStop;
@@ -164,7 +165,7 @@ namespace CalneDor.Panosphere
 			ImageControl.Source = null;
 			switch (e.Result.Type)
 			{
-				case JobResultType.Success:
+				case JobResultType.Succeeded:
 					DisposePicture();
 					panorama = sharp_job.OutputItems[0].Picture;
 					ImageControl.Source = Convert.ToBitmapSource(panorama.ToBitmap());
@@ -176,7 +177,7 @@ namespace CalneDor.Panosphere
 					pre.Close();                
 					thread.Abort(); //Konzistentní stav nemusí zobraz
 		            break;
-				case JobResultType.Stopped:
+				case JobResultType.Cancelled:
 					break;
 				default:
 					if (e.Result.Type == JobResultType.Error && e.Result.Exception != null)
@@ -242,15 +243,13 @@ namespace CalneDor.Panosphere
 			{
 				switch (item.Format)
 				{
-					case SupportedImageFormat.JPEG:
-					case SupportedImageFormat.WebP:
-					case SupportedImageFormat.SoftImageMask:
-					case SupportedImageFormat.RadianceRGBE:
-					case SupportedImageFormat.TargaTGA:
-					case SupportedImageFormat.TIFF:
-					case SupportedImageFormat.EXR:
-					case SupportedImageFormat.PNG:
-					case SupportedImageFormat.BMP:
+					case SupportedImageFormat.Jpeg:
+					case SupportedImageFormat.Hdr:
+					case SupportedImageFormat.Targa:
+					case SupportedImageFormat.Tiff:
+					case SupportedImageFormat.Exr:
+					case SupportedImageFormat.Png:
+					case SupportedImageFormat.Bmp:
 						sif.Add(item);
 						break;
 				}
@@ -259,17 +258,12 @@ namespace CalneDor.Panosphere
 			for (int i = 0; i < sif.Count; i++)
 			{
 				ExtensionItem item = sif[i];
-				if (item.Format == SupportedImageFormat.PNG)
+				if (item.Format == SupportedImageFormat.Png)
 				{
 					selIndex = i;
 				}
-				sb.AppendFormat("{0}(*", item.Name);
-				foreach (string ext in item.Extensions)
-				{
-					sb.AppendFormat(";.{0}", ext);
-				}
-				sb.Remove(sb.Length - 1, 1); //Smaže ';'
-				sb.Append('|');
+				string patterns = "*" + string.Join(";*", item.Extensions);
+				sb.AppendFormat("{0} ({1})|{1}|", item.Name, patterns);
 			}
 			sb.Remove(sb.Length - 1, 1); //Smaže '|'
 
@@ -302,7 +296,7 @@ namespace CalneDor.Panosphere
 				App.Config.SetValue(MainFormLastFilterIndexSaveImageRegName, filterInd);
 				string fn = sfd.FileName;
 				ExtensionItem selectedItemType = sif[filterInd - 1];
-				bool create_new_picture = ((selectedItemType.BitDepths & BitDepth.Bpp8) == BitDepth.Bpp8) ? false : true;
+				bool create_new_picture = ((selectedItemType.BitDepths & SupportedBitDepths.Bpp8) == SupportedBitDepths.Bpp8) ? false : true;
 				if (App.IsUnlicensed && !watermark_added)
 				{
 					WatermarkPainter.AddWatermark(panorama, watermarkText);
@@ -312,10 +306,9 @@ namespace CalneDor.Panosphere
 				if (create_new_picture)
 				{
 					pic = (Picture) panorama.Clone();
-					if ((selectedItemType.Format == SupportedImageFormat.WebP) ||
-					    (selectedItemType.Format == SupportedImageFormat.JPEG))
+					if (selectedItemType.Format == SupportedImageFormat.Jpeg)
 					{
-						pic.ChangeBitDepth(BitDepth.Bpp24);
+						pic.ChangeBitDepth(BitDepth.Bpp8);
 					}
 					else
 					{
@@ -345,29 +338,24 @@ namespace CalneDor.Panosphere
 		private void LoadImages(int mode, string[] file_names)
 		{
             var formats = new StringBuilder();
-			formats.Append(App.Localization.Translate(ResourceStringLoader.LookupString(13405), "All supported files"));
+			var allPatterns = new List<string>();
 			foreach (ExtensionItem ei in Picture.ExtensionItemsLoad)
 			{
 				foreach (string ext in ei.Extensions)
 				{
-					formats.AppendFormat(";.{0}", ext);
+					allPatterns.Add("*" + ext);
 				}
 			}
-			formats.Remove(formats.Length - 1, 1); //Smaže ';', který je na konci
-			formats.Append('|');
+			formats.AppendFormat("{0} ({1})|{1}|", App.Localization.Translate(ResourceStringLoader.LookupString(13405), "All supported files"),
+				string.Join(";", allPatterns));
 			//---
 			foreach (ExtensionItem ei in Picture.ExtensionItemsLoad)
 			{
-				formats.AppendFormat("{0}(*", ei.Name);
-				foreach (string ext in ei.Extensions)
-				{
-					formats.AppendFormat(";.{0}", ext);
-				}
-				formats.Remove(formats.Length - 1, 1); //Smaže ';', který je na konci
-				formats.Append('|');
+				string patterns = "*" + string.Join(";*", ei.Extensions);
+				formats.AppendFormat("{0} ({1})|{1}|", ei.Name, patterns);
 			}
 			formats.Append(string.Format("{0}|*.*",
-				App.Localization.Translate("ExtensionItemNameAll", "All supported files")));
+				App.Localization.Translate("All files", "All supported files")));
 			//---
 			if (mode == 0)
 			{
@@ -427,14 +415,14 @@ namespace CalneDor.Panosphere
 		{
 			MetadataCollection mc = new MetadataCollection();
 			MetadataService.LoadMetadata(path, ref mc);
-			if (!(mc.ContainsTag(TagKey.PixelXDimension) || mc.ContainsTag(TagKey.PixelYDimension)))
+			if (!(mc.ContainsTag(TagKey.ImageWidth) || mc.ContainsTag(TagKey.ImageHeight)))
 			{
 				Picture picture;
 				try
 				{
 					picture = Picture.FromFile(path, BitDepth.Bpp32, System.Drawing.Size.Empty, pictureLoadOptions);
-					mc.SetTag(new MetadataTag(TagKey.PixelXDimension, picture.Width));
-					mc.SetTag(new MetadataTag(TagKey.PixelYDimension, picture.Height));
+					mc.SetTag(new MetadataTag(TagKey.ImageWidth, picture.Width));
+					mc.SetTag(new MetadataTag(TagKey.ImageHeight, picture.Height));
 					picture.Dispose();
 				}
 				catch (PictureException)
@@ -523,7 +511,7 @@ namespace CalneDor.Panosphere
 				FlowDirection.LeftToRight, new Typeface("Linzer White Sans-Bold"), 12, Brushes.Black);
 			tfGeometry.SetFontWeight(FontWeights.Bold);
 
-			Geometry geom = tfGeometry.BuildGeometry(new Point(0, 0));
+			Geometry geom = tfGeometry.BuildGeometry(new System.Windows.Point(0, 0));
 			PathGeometry pathGeometry = geom.GetFlattenedPathGeometry();
 			resolution.Data = pathGeometry;
 
@@ -532,7 +520,7 @@ namespace CalneDor.Panosphere
 				FlowDirection.LeftToRight, new Typeface("Linzer White Sans-Bold"), 13, Brushes.Black);
 			tfpercent.SetFontWeight(FontWeights.Bold);
 
-			Geometry geompercent = tfpercent.BuildGeometry(new Point(0, 0));
+			Geometry geompercent = tfpercent.BuildGeometry(new System.Windows.Point(0, 0));
 			PathGeometry pathpercentageGeometry = geompercent.GetFlattenedPathGeometry();
 			this.percent.Data = pathpercentageGeometry;
 		}

@@ -14,26 +14,10 @@ using System.Windows.Shapes;
 
 namespace CalneDor.Panosphere
 {
-	public class Preloader : Window, IComponentConnector
+	public partial class Preloader : Window
 	{
 		private MainWindow mainWindow;
 		private IEnumerable<Ellipse> ellipses;
-		internal Preloader Window;
-		internal Grid LayoutRoot;
-		internal Ellipse Elipse1;
-		internal Ellipse elipse4;
-		internal Ellipse elipse3;
-		internal Ellipse elipse2;
-		internal Ellipse elipse5;
-		internal Ellipse Light1;
-		internal Ellipse Light2;
-		internal Ellipse Light3;
-		internal Ellipse Light4;
-		internal Ellipse Light5;
-		internal Label label;
-		internal ProgressBar progressTime;
-		internal Path path;
-		private bool _contentLoaded;
 
 		public Preloader(MainWindow mainWindow)
 		{
@@ -106,75 +90,6 @@ namespace CalneDor.Panosphere
 			this.progressTime.Maximum = 100.0;
 			this.progressTime.Value = 0.0;
 		}
-
-		[DebuggerNonUserCode, GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-		public void InitializeComponent()
-		{
-			if (this._contentLoaded)
-				return;
-			this._contentLoaded = true;
-			Application.LoadComponent(this, new Uri(ResourceStringLoader.LookupString(13722), UriKind.Relative));
-		}
-
-		[GeneratedCode("PresentationBuildTasks", "4.0.0.0"), DebuggerNonUserCode, EditorBrowsable(EditorBrowsableState.Never)]
-		void IComponentConnector.Connect(int connectionId, object target)
-		{
-			switch (connectionId)
-			{
-				case 1:
-					this.Window = (Preloader)target;
-					this.Window.Loaded += (new RoutedEventHandler(this.OnWindowLoaded));
-					break;
-				case 2:
-					this.LayoutRoot = (Grid)target;
-					break;
-				case 3:
-					this.Elipse1 = (Ellipse)target;
-					break;
-				case 4:
-					this.elipse4 = (Ellipse)target;
-					break;
-				case 5:
-					this.elipse3 = (Ellipse)target;
-					break;
-				case 6:
-					this.elipse2 = (Ellipse)target;
-					break;
-				case 7:
-					this.elipse5 = (Ellipse)target;
-					break;
-				case 8:
-					this.Light1 = (Ellipse)target;
-					break;
-				case 9:
-					this.Light2 = (Ellipse)target;
-					break;
-				case 10:
-					this.Light3 = (Ellipse)target;
-					break;
-				case 11:
-					this.Light4 = (Ellipse)target;
-					break;
-				case 12:
-					this.Light5 = (Ellipse)target;
-					break;
-				case 13:
-					this.label = (Label)target;
-					break;
-				case 14:
-					((Button)target).Click += (new RoutedEventHandler(this.OnCancelClick));
-					break;
-				case 15:
-					this.progressTime = (ProgressBar)target;
-					break;
-				case 16:
-					this.path = (Path)target;
-					break;
-				default:
-					this._contentLoaded = true;
-					break;
-			}
-		}
 	}
 }
 
@@ -235,13 +150,9 @@ namespace CalneDor.Panosphere
 
 namespace CalneDor.Panosphere
 {
-	public class WarningDialog : Window, IComponentConnector
+	public partial class WarningDialog : Window
 	{
 		private MainWindow mainWindow;
-		internal WarningDialog Window;
-		internal Grid LayoutRoot;
-		internal Button ESC;
-		private bool _contentLoaded;
 
 		public WarningDialog(MainWindow mainWindow)
 		{
@@ -280,48 +191,6 @@ namespace CalneDor.Panosphere
 			this.DialogResult = true;
 			this.mainWindow.SetIsPanoramaSaved = true;
 			this.Close();
-		}
-
-		[GeneratedCode("PresentationBuildTasks", "4.0.0.0"), DebuggerNonUserCode]
-		public void InitializeComponent()
-		{
-			if (this._contentLoaded)
-				return;
-			this._contentLoaded = true;
-			Application.LoadComponent(this, new Uri(ResourceStringLoader.LookupString(13815), UriKind.Relative));
-		}
-
-		[GeneratedCode("PresentationBuildTasks", "4.0.0.0"), DebuggerNonUserCode, EditorBrowsable(EditorBrowsableState.Never)]
-		void IComponentConnector.Connect(int connectionId, object target)
-		{
-			switch (connectionId)
-			{
-				case 1:
-					this.Window = (WarningDialog)target;
-					break;
-				case 2:
-					this.LayoutRoot = (Grid)target;
-					break;
-				case 3:
-					((Rectangle)target).PreviewMouseDown += (new MouseButtonEventHandler(this.OnDragAreaMouseDown));
-					break;
-				case 4:
-					this.ESC = (Button)target;
-					this.ESC.Click += (new RoutedEventHandler(this.OnEscClick));
-					break;
-				case 5:
-					((Button)target).Click += (new RoutedEventHandler(this.OnSaveClick));
-					break;
-				case 6:
-					((Button)target).Click += (new RoutedEventHandler(this.OnDontSaveClick));
-					break;
-				case 7:
-					((Button)target).Click += (new RoutedEventHandler(this.OnCancelClick));
-					break;
-				default:
-					this._contentLoaded = true;
-					break;
-			}
 		}
 	}
 }

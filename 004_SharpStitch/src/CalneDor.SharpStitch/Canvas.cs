@@ -84,6 +84,27 @@ namespace CalneDor.SharpStitch
 
         public bool HasImageData { get { return this.render is not null; } }
 
+        /// <summary>
+        /// Trims the rendered, weight and label pictures to the bounds, after rendering.
+        /// </summary>
+        internal void Crop(Rectangle bounds)
+        {
+            this.render = Crop(this.render, bounds);
+            this.weight = Crop(this.weight, bounds);
+            this.label = Crop(this.label, bounds);
+        }
+
+        private static Picture Crop(Picture picture, Rectangle bounds)
+        {
+            Picture cropped = new Picture(picture.ColorSpace, picture.BitDepth, bounds.Width, bounds.Height);
+            for (int p = 0; p < picture.Planes; p++)
+                for (int y = 0; y < bounds.Height; y++)
+                    for (int x = 0; x < bounds.Width; x++)
+                        cropped.Data16[p, y, x] = picture.Data16[p, bounds.Top + y, bounds.Left + x];
+            picture.Dispose();
+            return cropped;
+        }
+
         #endregion Public properties
 
         #region Construction

@@ -315,7 +315,7 @@ namespace CalneDor.SharpStitchApp
                 }
                 else
                 {
-                    ShowError(string.Format("parameter 'recognizer' has unknown value '{0}'", recognizerParameters));
+                    ShowError(string.Format("parameter 'recognizer' has unknown value '{0}'", string.Join(" ", recognizerParameters.GetNames())));
                     return;
                 }
             }
@@ -385,7 +385,7 @@ namespace CalneDor.SharpStitchApp
                 }
                 else
                 {
-                    ShowError(string.Format("parameter 'estimator' has unknown value '{0}'", estimatorParameters));
+                    ShowError(string.Format("parameter 'estimator' has unknown value '{0}'", string.Join(" ", estimatorParameters.GetNames())));
                     return;
                 }
             }
@@ -422,7 +422,7 @@ namespace CalneDor.SharpStitchApp
                     }
                     else
                     {
-                        ShowError(string.Format("parameter 'transform' has unknown value '{0}'", transformParameters));
+                        ShowError(string.Format("parameter 'transform' has unknown value '{0}'", string.Join(" ", transformParameters.GetNames())));
                         return;
                     }
                 }
@@ -446,7 +446,7 @@ namespace CalneDor.SharpStitchApp
                 }
                 else
                 {
-                    ShowError(string.Format("parameter 'pathfinder' has unknown value '{0}'", pathFinderParameters));
+                    ShowError(string.Format("parameter 'pathfinder' has unknown value '{0}'", string.Join(" ", pathFinderParameters.GetNames())));
                     return;
                 }
             }
@@ -469,7 +469,7 @@ namespace CalneDor.SharpStitchApp
                 }
                 else
                 {
-                    ShowError(string.Format("parameter 'globalestimator' has unknown value '{0}'", globalEstimatorParameters));
+                    ShowError(string.Format("parameter 'globalestimator' has unknown value '{0}'", string.Join(" ", globalEstimatorParameters.GetNames())));
                     return;
                 }
             }
@@ -536,7 +536,7 @@ namespace CalneDor.SharpStitchApp
                 }
                 else
                 {
-                    ShowError(string.Format("parameter 'projection' has unknown value '{0}'", projectionParameters));
+                    ShowError(string.Format("parameter 'projection' has unknown value '{0}'", string.Join(" ", projectionParameters.GetNames())));
                     return;
                 }
 
@@ -578,7 +578,7 @@ namespace CalneDor.SharpStitchApp
                 }
                 else
                 {
-                    ShowError(string.Format("parameter 'interpolator' has unknown value '{0}'", interpolatorParameters));
+                    ShowError(string.Format("parameter 'interpolator' has unknown value '{0}'", string.Join(" ", interpolatorParameters.GetNames())));
                     return;
                 }
             }
@@ -605,7 +605,7 @@ namespace CalneDor.SharpStitchApp
                 }
                 else
                 {
-                    ShowError(string.Format("parameter 'masktype' has unknown value '{0}'", maskTypeParameters));
+                    ShowError(string.Format("parameter 'masktype' has unknown value '{0}'", string.Join(" ", maskTypeParameters.GetNames())));
                     return;
                 }
             }
@@ -632,7 +632,7 @@ namespace CalneDor.SharpStitchApp
                 }
                 else
                 {
-                    ShowError(string.Format("parameter 'blender' has unknown value '{0}'", blenderParameters));
+                    ShowError(string.Format("parameter 'blender' has unknown value '{0}'", string.Join(" ", blenderParameters.GetNames())));
                     return;
                 }
             }
@@ -848,7 +848,7 @@ namespace CalneDor.SharpStitchApp
                         if (!ushort.TryParse(outImageParameters.GetValue("quality"), out jpegQuality) ||
                             jpegQuality < 1 || jpegQuality > 100)
                         {
-                            ShowError(string.Format("JPEG quality '{0}' is out of range [{1}, {2}]", jpegQuality, 1, 100));
+                            ShowError(string.Format("JPEG quality '{0}' is out of range [{1}, {2}]", outImageParameters.GetValue("quality"), 1, 100));
                             return;
                         }
 
@@ -883,7 +883,7 @@ namespace CalneDor.SharpStitchApp
                 }
                 else
                 {
-                    ShowError(string.Format("parameter 'outimage' has unknown value '{0}'", outImageParameters));
+                    ShowError(string.Format("parameter 'outimage' has unknown value '{0}'", string.Join(" ", outImageParameters.GetNames())));
                     return;
                 }
             }
@@ -984,11 +984,12 @@ namespace CalneDor.SharpStitchApp
                     if (outputIsJob)
                     {
                         ShowError("mode 'render' cannot produce a job file");
+                        return;
                     }
                 }
                 else
                 {
-                    ShowError(string.Format("parameter 'mode' has unknown value '{0}'", modeParameters.ToString()));
+                    ShowError(string.Format("parameter 'mode' has unknown value '{0}'", string.Join(" ", modeParameters.GetNames())));
                     return;
                 }
             }

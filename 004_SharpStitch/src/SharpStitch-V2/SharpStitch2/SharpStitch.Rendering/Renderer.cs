@@ -243,6 +243,10 @@ namespace CalneDor.SharpStitch
                                 fromPic.Dispose();
                                 return;
                             }
+
+                            // linearize: stretch this picture's weights over the full range
+                            if ((m.RenderingOptions & RenderingOptions.ApplyMaskLinearization) != 0)
+                                fromPic.Normalize();
                         }
 
                         if (wbounds && m.BlenderType != BlenderType.None)
@@ -437,6 +441,60 @@ namespace CalneDor.SharpStitch
             canvas.PictureRender.FromBitmap(bmp);
             EventArgs.Covered += 1;
             PerformShowProgress();
+        }
+
+        /// <summary>
+        /// Crops the rendered mosaic to the area the pictures cover, when the rendering options ask for it.
+        /// </summary>
+        protected override void Finish()
+        {
+            RendererData m = EventArgs.Data as RendererData;
+            if (m == null || EventArgs.Result.Type != JobResultType.Succeeded || (m.RenderingOptions & RenderingOptions.AutoCrop) == 0)
+                return;
+            Rectangle covered = GetCoveredBounds(canvas.PictureLabel.Data16, canvas.Width, canvas.Height);
+            if (!covered.IsEmpty)
+                canvas.Crop(covered);
+        }
+
+        /// <summary>
+        /// Gets the largest rectangle that the pictures cover whole: starting from the bounds of all covered
+        /// pixels, the side with the largest share of uncovered pixels goes, until none is left.
+        /// </summary>
+        private static Rectangle GetCoveredBounds(ushort[,,] labels, int width, int height)
+        {
+            int left = width, top = height, right = -1, bottom = -1;
+            for (int y = 0; y < height; y++)
+                for (int x = 0; x < width; x++)
+                    if (labels[0, y, x] != ushort.MaxValue)
+                    {
+                        left = Math.Min(left, x); right = Math.Max(right, x);
+                        top = Math.Min(top, y); bottom = Math.Max(bottom, y);
+                    }
+            while (left <= right && top <= bottom)
+            {
+                int rowTop = 0, rowBottom = 0, columnLeft = 0, columnRight = 0;
+                for (int x = left; x <= right; x++)
+                {
+                    if (labels[0, top, x] == ushort.MaxValue) rowTop++;
+                    if (labels[0, bottom, x] == ushort.MaxValue) rowBottom++;
+                }
+                for (int y = top; y <= bottom; y++)
+                {
+                    if (labels[0, y, left] == ushort.MaxValue) columnLeft++;
+                    if (labels[0, y, right] == ushort.MaxValue) columnRight++;
+                }
+                double rows = Math.Max(rowTop, rowBottom) / (double)(right - left + 1);
+                double columns = Math.Max(columnLeft, columnRight) / (double)(bottom - top + 1);
+                if (rows == 0 && columns == 0)
+                    return Rectangle.FromLTRB(left, top, right + 1, bottom + 1);
+                if (rows >= columns)
+                {
+                    if (rowTop >= rowBottom) top++; else bottom--;
+                }
+                else if (columnLeft >= columnRight) left++;
+                else right--;
+            }
+            return Rectangle.Empty;
         }
 
         private static bool Contains(int index, ReadOnlyCollection<PathNode> list)
