@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 using System.Xml;
 using ComponentOwl.Core.Services;
+using ComponentOwl.Core.Services.Activation;
 using ComponentOwl.Core.Services.Feedback;
 using Xunit;
 
@@ -67,5 +68,28 @@ public class FeedbackTests
 
 		Assert.False(FeedbackService.SendFeedback(server, "", "panosphere", "Panosphere", "Free", new Version(1, 0, 0, 0),
 			"", "Hello", null, false));
+	}
+
+	[Fact]
+	public void ActivationRefusesEveryLicenceAndEveryAnswerOfTheServer()
+	{
+		Assert.Equal("ABCD1234EFGH5678", ProductLicense.NormalizeSerialNumber("abcd-1234-efgh-5678"));
+		Assert.Null(ProductLicense.NormalizeSerialNumber("abcd-1234"));
+		Assert.Throws<ActivationException>(() => ActivationService.ValidateLicense(new ProductLicense("ABCD1234EFGH5678")));
+
+		int port = FreePort();
+		Server server = new Server("test", "127.0.0.1:" + port, "", "", "/services/");
+		ActivationResult result;
+		Assert.False(ActivationService.ActivateProduct(server, "ABCD1234EFGH5678", "panosphere", 1, ActivationService.GetRegistrationKey(), "", "", out result));
+		using (HttpListener listener = new HttpListener())
+		{
+			listener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/services/", port));
+			listener.Start();
+			Task<XmlDocument> served = ServeOnce(listener, "<response><errorcode>0</errorcode></response>");
+			Assert.True(ActivationService.ActivateProduct(server, "ABCD1234EFGH5678", "panosphere", 1, ActivationService.GetRegistrationKey(), "", "", out result));
+			Assert.Equal("ABCD1234EFGH5678", served.Result.SelectSingleNode("request/serial_number").InnerText);
+		}
+		Assert.NotEqual(ActivationResult.Success, result);
+		Assert.Null(ActivationService.License);
 	}
 }
