@@ -1138,7 +1138,7 @@ namespace CalneDor.SharpStitchApp
             if (DebugUtils.DebugLevel == DebugLevel.Timing)
             {
                 DebugUtils.TimerReset(startTime);
-                ShowInfo(string.Format("\n Job took {0} seconds to finish", DebugUtils.TimerGetTime()));
+                ShowInfo(string.Format("\n Job took {0} seconds to finish", DebugUtils.TimerGetTime() / 1000d));
             }
 
             #endregion
