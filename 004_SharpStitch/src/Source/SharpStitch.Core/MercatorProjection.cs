@@ -59,11 +59,12 @@ internal sealed class MercatorProjection : Projection
 		);
 	}
 
+	/// <summary>
+	/// Gets the field of view of the horizontal cylinder, whose scale grows with the latitude as this one's does.
+	/// </summary>
 	public override FieldOfView GetMaximumFov(double deformationFactor)
 	{
-		Checks.CheckTrue(Projection.IsValidDeformationFactor(deformationFactor), "deformationFactor");
-		var fovVertical = Math.Acos(Math.Sqrt(1.0 / deformationFactor));
-		return new FieldOfView(2.0 * Math.PI, fovVertical * 2.0);
+		return CylindricalHorizontalProjection.Instance.GetMaximumFov(deformationFactor);
 	}
 
 	private static double Asinh(double value)
