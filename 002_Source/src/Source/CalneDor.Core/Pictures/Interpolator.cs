@@ -27,38 +27,62 @@ namespace CalneDor.Core.Pictures
 		}
 
 		/// <summary>
+		/// The samples of one plane, read at indices clamped to the plane; a value, so that sampling allocates nothing.
+		/// </summary>
+		protected struct Samples
+		{
+			private readonly byte[,,] data8;
+			private readonly ushort[,,] data16;
+			private readonly int plane, width, height;
+
+			public Samples(byte[,,] data8, ushort[,,] data16, int plane, int width, int height)
+			{
+				this.data8 = data8;
+				this.data16 = data16;
+				this.plane = plane;
+				this.width = width;
+				this.height = height;
+			}
+
+			public double this[int i, int j]
+			{
+				get { return data8 != null ? data8[plane, Clamp(j, height), Clamp(i, width)] : data16[plane, Clamp(j, height), Clamp(i, width)]; }
+			}
+		}
+
+		/// <summary>
 		/// Gets the value at the position from the samples around it.
 		/// </summary>
-		protected abstract double Interpolate(Func<int, int, double> sample, double x, double y);
+		protected abstract double Interpolate(Samples sample, double x, double y);
 
 		public byte GetValue8(byte[,,] data, int plane, double x, double y, int width, int height)
 		{
-			double value = Interpolate((i, j) => data[plane, Clamp(j, height), Clamp(i, width)], x, y);
+			double value = Interpolate(new Samples(data, null, plane, width, height), x, y);
 			return (byte)System.Math.Round(System.Math.Min(System.Math.Max(value, 0d), byte.MaxValue));
 		}
 
 		public ushort GetValue16(ushort[,,] data, int plane, double x, double y, int width, int height)
 		{
-			double value = Interpolate((i, j) => data[plane, Clamp(j, height), Clamp(i, width)], x, y);
+			double value = Interpolate(new Samples(null, data, plane, width, height), x, y);
 			return (ushort)System.Math.Round(System.Math.Min(System.Math.Max(value, 0d), ushort.MaxValue));
 		}
 
 		private sealed class NearestNeighborInterpolator : Interpolator
 		{
-			protected override double Interpolate(Func<int, int, double> sample, double x, double y)
+			protected override double Interpolate(Samples sample, double x, double y)
 			{
-				return sample((int)System.Math.Round(x), (int)System.Math.Round(y));
+				return sample[(int)System.Math.Round(x), (int)System.Math.Round(y)];
 			}
 		}
 
 		private sealed class BilinearInterpolator : Interpolator
 		{
-			protected override double Interpolate(Func<int, int, double> sample, double x, double y)
+			protected override double Interpolate(Samples sample, double x, double y)
 			{
 				int i = (int)System.Math.Floor(x), j = (int)System.Math.Floor(y);
 				double u = x - i, v = y - j;
-				return (1 - v) * ((1 - u) * sample(i, j) + u * sample(i + 1, j)) +
-					v * ((1 - u) * sample(i, j + 1) + u * sample(i + 1, j + 1));
+				return (1 - v) * ((1 - u) * sample[i, j] + u * sample[i + 1, j]) +
+					v * ((1 - u) * sample[i, j + 1] + u * sample[i + 1, j + 1]);
 			}
 		}
 
@@ -67,7 +91,7 @@ namespace CalneDor.Core.Pictures
 		/// </summary>
 		private sealed class BicubicInterpolator : Interpolator
 		{
-			protected override double Interpolate(Func<int, int, double> sample, double x, double y)
+			protected override double Interpolate(Samples sample, double x, double y)
 			{
 				int i = (int)System.Math.Floor(x), j = (int)System.Math.Floor(y);
 				double u = x - i, v = y - j, value = 0;
@@ -75,7 +99,7 @@ namespace CalneDor.Core.Pictures
 				{
 					double row = 0;
 					for (int m = -1; m <= 2; m++)
-						row += Weight(m - u) * sample(i + m, j + n);
+						row += Weight(m - u) * sample[i + m, j + n];
 					value += Weight(n - v) * row;
 				}
 				return value;
