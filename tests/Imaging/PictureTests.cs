@@ -44,12 +44,18 @@ public class PictureTests : IDisposable
 	[InlineData("png", SupportedImageFormat.Png, BitDepth.Bpp16, TiffCompression.Default, 0)]
 	[InlineData("tif", SupportedImageFormat.Tiff, BitDepth.Bpp8, TiffCompression.Lzw, 0)]
 	[InlineData("tif", SupportedImageFormat.Tiff, BitDepth.Bpp16, TiffCompression.Lzw, 0)]
+	[InlineData("hdr", SupportedImageFormat.Hdr, BitDepth.Bpp32, TiffCompression.Default, 80000)]
+	[InlineData("exr", SupportedImageFormat.Exr, BitDepth.Bpp32, TiffCompression.Default, 4000)]
 	public void APictureSavedAndLoadedBackKeepsItsSizeAndPixels(string extension, SupportedImageFormat format, BitDepth bitDepth,
 		TiffCompression compression, int tolerance)
 	{
 		Picture picture = Gradient(40, 30);
 		string path = Path.Combine(folder, "picture." + extension);
-		picture.SaveImage(path, format, bitDepth, new PictureSaveOptions { JpegQuality = 95, TiffCompression = compression });
+		// HDR and EXR hold only floating-point data: the format picks the bit depth
+		if (bitDepth == BitDepth.Bpp32)
+			picture.SaveImage(path, format);
+		else
+			picture.SaveImage(path, format, bitDepth, new PictureSaveOptions { JpegQuality = 95, TiffCompression = compression });
 
 		Picture loaded = Picture.FromFile(path, BitDepth.Undefined, Size.Empty);
 

@@ -536,9 +536,15 @@ namespace CalneDor.Core.Pictures
 		public void SaveImage(string path, SupportedImageFormat format)
 		{
 			ExtensionItem item = GetExtensionItem(format);
+			SupportedBitDepths declared = item != null ? item.BitDepths : SupportedBitDepths.None;
+			// The picture's own bit depth where the format holds it, else the deepest one it declares
 			BitDepth target = BitDepth.Bpp8;
-			if (bitDepth != BitDepth.Bpp8 && item != null && (item.BitDepths & SupportedBitDepths.Bpp16) != 0)
-				target = BitDepth.Bpp16;
+			if ((declared & (SupportedBitDepths)bitDepth) != 0)
+				target = bitDepth;
+			else
+				foreach (BitDepth depth in Enum.GetValues(typeof(BitDepth)))
+					if ((declared & (SupportedBitDepths)depth) != 0)
+						target = depth;
 			SaveImage(path, format, target);
 		}
 
