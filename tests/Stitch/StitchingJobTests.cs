@@ -8,6 +8,7 @@ using CalneDor.SharpStitch;
 using ComponentOwl.Core.Jobs;
 using Xunit;
 
+[Collection("Stitching")]
 public class StitchingJobTests : IDisposable
 {
 	private readonly string folder = Path.Combine(Path.GetTempPath(), "stitch-tests-" + Guid.NewGuid().ToString("N"));

@@ -312,7 +312,7 @@ namespace CalneDor.SharpStitch
                             canvas.PictureRender.SaveImage(
                                 System.IO.Path.Combine(
                                     ((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path,
-                                    String.Format(@"current.png", null, l)), SupportedImageFormat.Png, BitDepth.Bpp8);
+                                    "current.png"), SupportedImageFormat.Png, BitDepth.Bpp8);
 
                             Picture currw = (Picture)canvas.PictureWeight.Clone();
                             ushort[,,] cm = currw.Data16;
@@ -336,13 +336,13 @@ namespace CalneDor.SharpStitch
                             currw.SaveImage(
                                 System.IO.Path.Combine(
                                     ((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path,
-                                    String.Format(@"weights-{1}.png", null, l)), SupportedImageFormat.Png, BitDepth.Bpp8);
+                                    String.Format(@"weights-{0}.png", l)), SupportedImageFormat.Png, BitDepth.Bpp8);
                             currw.Dispose();
 
                             canvas.PictureLabel.SaveImage(
                                 System.IO.Path.Combine(
                                     ((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path,
-                                    String.Format(@"labels-{1}.png", null, l)), SupportedImageFormat.Png, BitDepth.Bpp8);
+                                    String.Format(@"labels-{0}.png", l)), SupportedImageFormat.Png, BitDepth.Bpp8);
                         }
 
                         pic.Dispose();
