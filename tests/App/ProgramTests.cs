@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Globalization;
 using System.IO;
 using System.Xml;
 using CalneDor.Core.Pictures;
+using CalneDor.SharpStitch;
 using CalneDor.SharpStitchApp;
 using ComponentOwl.Core;
 using Xunit;
@@ -60,6 +60,16 @@ public class ProgramTests : IDisposable
 	private static bool IsRed(Picture picture, int x, int y)
 	{
 		return picture.Data8[0, y, x] == 255 && picture.Data8[1, y, x] == 0 && picture.Data8[2, y, x] == 0;
+	}
+
+	private static int RedCorners(Picture picture)
+	{
+		int count = 0;
+		foreach (int y in new[] { 0, picture.Height - 1 })
+			foreach (int x in new[] { 0, picture.Width - 1 })
+				if (IsRed(picture, x, y))
+					count++;
+		return count;
 	}
 
 	[Fact]
@@ -131,13 +141,12 @@ public class ProgramTests : IDisposable
 
 		// the spherical projection leaves the corners uncovered
 		Picture red = Stitch(views, "red.png", "-render", "background=#FF0000");
-		Assert.True(IsRed(red, 0, 0) && IsRed(red, w - 1, 0) && IsRed(red, 0, h - 1) && IsRed(red, w - 1, h - 1));
+		Assert.Equal(4, RedCorners(red));
 		Assert.False(IsRed(red, w / 10, h / 2));
 
 		Picture cropped = Stitch(views, "cropped.png", "-render", "crop", "background=#FF0000");
 		Assert.True(cropped.Height < h);
-		Assert.False(IsRed(cropped, 0, 0) || IsRed(cropped, cropped.Width - 1, 0) ||
-			IsRed(cropped, 0, cropped.Height - 1) || IsRed(cropped, cropped.Width - 1, cropped.Height - 1));
+		Assert.Equal(0, RedCorners(cropped));
 
 		// the second view covers the right of the panorama only
 		Picture second = Stitch(views, "second.png", "-render", "nodes=1", "background=#FF0000");
@@ -182,9 +191,7 @@ public class ProgramTests : IDisposable
 
 		XmlDocument document = new XmlDocument();
 		document.Load(job);
-		Dictionary<int, double> gains = new Dictionary<int, double>();
-		foreach (XmlElement gain in document.SelectNodes("//Gain"))
-			gains[int.Parse(gain.GetAttribute("index"))] = double.Parse(gain.GetAttribute("gain"), CultureInfo.InvariantCulture);
+		IDictionary<int, double> gains = Mosaic.FromXml(document.SelectSingleNode(Mosaic.XmlNodeName)).CalibrationParameters.Gains;
 		Assert.Equal(3, gains.Count);
 		Assert.True(gains[1] > gains[0] && gains[1] > gains[2], string.Join(", ", gains));
 
