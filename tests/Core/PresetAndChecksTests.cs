@@ -5,7 +5,7 @@ using Xunit;
 
 public class PresetAndChecksTests
 {
-	private sealed class BlurData : PresetData
+	private class BlurData : PresetData
 	{
 		public double Sigma;
 		public int Radius;
@@ -47,6 +47,19 @@ public class PresetAndChecksTests
 		}
 	}
 
+	private sealed class BrokenDefaultData : BlurData
+	{
+		public override Preset DefaultPreset
+		{
+			get
+			{
+				Preset preset = base.DefaultPreset;
+				preset.SetProperty("radius", "70");
+				return preset;
+			}
+		}
+	}
+
 	[Fact]
 	public void PresetDataTakesTheDefaultThenAMergedPresetAndFallsBackOnABadOne()
 	{
@@ -65,6 +78,8 @@ public class PresetAndChecksTests
 		changes.SetProperty("radius", "70");
 		data.SetPreset(changes);
 		Assert.Equal(2, data.Radius);
+
+		Assert.Throws<ArgumentOutOfRangeException>(() => new BrokenDefaultData());
 	}
 
 	[Fact]

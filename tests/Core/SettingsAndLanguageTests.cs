@@ -1,6 +1,8 @@
 using System;
 using System.Drawing;
+using System.Collections.Generic;
 using System.IO;
+using System.Runtime.Serialization;
 using ComponentOwl.Core.Languages;
 using ComponentOwl.Core.Settings;
 using Xunit;
@@ -26,6 +28,44 @@ public class SettingsAndLanguageTests
 			Assert.Equal(3, loaded.GetValue(new[] { "Open", "FilterIndex" }, 0));
 			Assert.Equal(new Rectangle(1, 2, 300, 400), loaded.GetValue<Rectangle>("Window.Bounds"));
 			Assert.Equal(7, loaded.GetValue("Missing", 7));
+		}
+		finally
+		{
+			File.Delete(path);
+		}
+	}
+
+	[Serializable]
+	private sealed class Marker
+	{
+		public static int Deserialized;
+		public List<string> Names = new List<string> { "a", "b" };
+
+		[OnDeserialized]
+		private void Count(StreamingContext context) { Deserialized++; }
+	}
+
+	[Fact]
+	public void ABinaryValueIsReadOnlyAsTheTypeAskedFor()
+	{
+		string path = Path.GetTempFileName();
+		try
+		{
+			XmlSettings settings = new XmlSettings();
+			settings.SetValue("Marker", new Marker());
+			settings.SetValue("Names", new[] { "x", "y" });
+			settings.Save(path);
+
+			XmlSettings loaded = new XmlSettings();
+			loaded.Load(path);
+			Marker.Deserialized = 0;
+			Assert.Null(loaded.GetValue<string[]>("Marker"));
+			Assert.Equal(0, Marker.Deserialized);
+
+			loaded.Load(path);
+			Assert.Equal(new[] { "a", "b" }, loaded.GetValue<Marker>("Marker").Names);
+			Assert.Equal(1, Marker.Deserialized);
+			Assert.Equal(new[] { "x", "y" }, loaded.GetValue<string[]>("Names"));
 		}
 		finally
 		{
@@ -65,6 +105,8 @@ public class SettingsAndLanguageTests
 		{
 			File.WriteAllText(path, "<Language name=\"xx\" />");
 			Assert.Throws<LanguageException>(() => Language.FromFile(path, true));
+			LanguageItem.CheckLanguageName("el-grec");
+			LanguageItem.CheckLanguageName("ell-grec");
 		}
 		finally
 		{

@@ -68,7 +68,7 @@ namespace ComponentOwl.Core.Jobs
 				CheckNotDisposed();
 				if (!CanUndo)
 					return null;
-				return commandList_[commandIndex_ - 1];
+				return commandList_[commandIndex_];
 			}
 		}
 
@@ -223,7 +223,7 @@ namespace ComponentOwl.Core.Jobs
 			for (int num = 1; num < commandList_.Count; num++)
 			{
 				IStateCommand stateCommand = commandList_[num] as IStateCommand;
-				if (stateCommand != null)
+				if (object.ReferenceEquals(stateCommand, command))
 				{
 					throw new InvalidOperationException(string.Format("The command passed matches an earlier state command in the list, thus the list would be invalid. The command type is '{0}' and the index is '{1}'.", command.GetType().FullName, num));
 				}

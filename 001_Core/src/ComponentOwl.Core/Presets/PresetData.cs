@@ -40,7 +40,7 @@ namespace ComponentOwl.Core.Presets
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			return CurrentPreset.GetHashCode();
 		}
 
 		public void SetPreset(Preset preset)
@@ -55,10 +55,14 @@ namespace ComponentOwl.Core.Presets
 			}
 			catch (FormatException)
 			{
+				if (preset.Equals(DefaultPreset))
+					throw;
 				SetPreset(DefaultPreset);
 			}
 			catch (ArgumentException)
 			{
+				if (preset.Equals(DefaultPreset))
+					throw;
 				SetPreset(DefaultPreset);
 			}
 		}

@@ -126,7 +126,7 @@ namespace ComponentOwl.Core.Services {
             if (Enum.IsDefined(typeof(ScriptResult), scriptResultCode)) {
                 var result = (ScriptResult)scriptResultCode;
                 if (result != ScriptResult.Ok) {
-                    throw new ScriptException(String.Format("{0}: {1}", result, scriptResultMessage));
+                    throw new ScriptException(result, String.Format("{0}: {1}", result, scriptResultMessage));
                 }
             }
         }

@@ -76,7 +76,7 @@ namespace ComponentOwl.Core.CommandLine
 							"Duplicate value named '{0}'.",
 							value));
 					
-					values.Add(xmlNodeValue.InnerText);
+					values.Add(value);
 				}
 			}
 			

@@ -33,12 +33,12 @@ namespace ComponentOwl.Core.Languages {
   switch(name.Length) {
     case 2: Checks.CheckTrue(name[0]>='a' && name[0]<='z',"First-Char is wrong (xx)");Checks.CheckTrue(name[1]>='a' && name[1]<='z',"Sec-Char is wrong (xx)");break;
     case 3: Checks.CheckTrue(name[0]>='a' && name[0]<='z',"First-Char is wrong (xx)");Checks.CheckTrue(name[1]>='a' && name[1]<='z',"Sec-Char is wrong (xx)");Checks.CheckTrue(name[2]>='a' && name[2]<='z',"Thrid-Char is wrong (xxx)");break;
-    case 7: Checks.CheckTrue(name[0]>='a' && name[0]<='z',"First-Char is wrong (xx)");Checks.CheckTrue(name[1]>='a' && name[1]<='z',"Sec-Char is wrong (xx)");Checks.CheckTrue(name.Substring(2,5).Equals("-gre",StringComparison.Ordinal) || name.Substring(2,5).Equals("-grb",StringComparison.Ordinal),"Language is unsupported (xx-yy)");break;
+    case 7: Checks.CheckTrue(name[0]>='a' && name[0]<='z',"First-Char is wrong (xx)");Checks.CheckTrue(name[1]>='a' && name[1]<='z',"Sec-Char is wrong (xx)");Checks.CheckTrue(name.Substring(2,4).Equals("-gre",StringComparison.Ordinal) || name.Substring(2,4).Equals("-grb",StringComparison.Ordinal),"Language is unsupported (xx-yy)");break;
     case 8: 
             Checks.CheckTrue(name[0]>='a' && name[0]<='z',"First-Char is wrong (xx)");
             Checks.CheckTrue(name[1]>='a' && name[1]<='z',"Sec-Char is wrong (xx)");
             Checks.CheckTrue(name[2]>='a' && name[2]<='z',"Thrid-Char is wrong (xxx)");
-            Checks.CheckTrue(name.Substring(3,5).Equals("-gre",StringComparison.Ordinal) || name.Substring(3,5).Equals("-grb",StringComparison.Ordinal),"Language is unsupported (xxx-yy)");
+            Checks.CheckTrue(name.Substring(3,4).Equals("-gre",StringComparison.Ordinal) || name.Substring(3,4).Equals("-grb",StringComparison.Ordinal),"Language is unsupported (xxx-yy)");
             break;
     default: throw new ArgumentException("Language-Name is wrong !",name);
   }

@@ -98,7 +98,7 @@ internal sealed class ParameterDefinition : CommandLineItem
           throw new CommandLineUtilsException(string.Format(CultureInfo.InvariantCulture,
             Res.DupParameterValue, value));
         }
-        values.Add(valueNode.InnerText);
+        values.Add(value);
       }
     }
 

@@ -1,6 +1,8 @@
 using System;
 using System.ComponentModel;
 using System.IO;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 
 /// <summary>
@@ -127,7 +129,7 @@ internal sealed class CachedSetting
             if (this.isBinary)
             {
                 MemoryStream stream = new MemoryStream(Convert.FromBase64String(this.strValue));
-                this.value = new BinaryFormatter().Deserialize(stream);
+                this.value = new BinaryFormatter { Binder = new TypeBinder(type) }.Deserialize(stream);
                 stream.Close();
                 stream.Dispose();
             }
@@ -172,6 +174,62 @@ internal sealed class CachedSetting
 
             this.strValue = Convert.ToBase64String(buffer);
             this.isBinary = true;
+        }
+    }
+
+    /// <summary>
+    /// Binds only the unboxed type and the types it is made of, so that a binary value cannot
+    /// create objects of any other type.
+    /// </summary>
+    private sealed class TypeBinder : SerializationBinder
+    {
+        /// <summary>
+        /// The type to unbox the value to.
+        /// </summary>
+        private readonly Type type;
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="TypeBinder"/> class.
+        /// </summary>
+        /// <param name="type">The type to unbox the value to.</param>
+        public TypeBinder(Type type)
+        {
+            this.type = type;
+        }
+
+        /// <summary>
+        /// Returns the named type, if it is <see cref="type"/> or one of the types it is made of.
+        /// </summary>
+        /// <exception cref="SerializationException">Any other type is named.</exception>
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            Type bound = Type.GetType(Assembly.CreateQualifiedName(assemblyName, typeName));
+            if (bound == null || !IsPartOf(bound, this.type, 0))
+                throw new SerializationException(typeName);
+
+            return bound;
+        }
+
+        /// <summary>
+        /// Determines whether a type is the specified type, its element type, one of its generic
+        /// arguments or the type of one of its fields, down to a few levels.
+        /// </summary>
+        private static bool IsPartOf(Type bound, Type type, int depth)
+        {
+            if (bound == type)
+                return true;
+            if (type == null || depth > 8 || type.IsPrimitive)
+                return false;
+            if (type.HasElementType && IsPartOf(bound, type.GetElementType(), depth + 1))
+                return true;
+            foreach (Type argument in type.GetGenericArguments())
+                if (IsPartOf(bound, argument, depth + 1))
+                    return true;
+            foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                if (!field.IsNotSerialized && IsPartOf(bound, field.FieldType, depth + 1))
+                    return true;
+
+            return false;
         }
     }
 }

@@ -253,28 +253,34 @@ namespace ComponentOwl.Core.Settings
             Checks.CheckPath(path, "path");
 
             XmlTextWriter writer = new XmlTextWriter(path, Encoding.UTF8);
-            writer.Formatting = Formatting.Indented;
-            writer.WriteStartDocument();
-            writer.WriteStartElement(SettingsElement);
-            foreach (KeyValuePair<string, CachedSetting> setting in this.values)
+            try
             {
-                string name = setting.Key;
-                CachedSetting value = setting.Value;
+                writer.Formatting = Formatting.Indented;
+                writer.WriteStartDocument();
+                writer.WriteStartElement(SettingsElement);
+                foreach (KeyValuePair<string, CachedSetting> setting in this.values)
+                {
+                    string name = setting.Key;
+                    CachedSetting value = setting.Value;
 
-                if (string.IsNullOrEmpty(value.Text))
-                    continue;
+                    if (string.IsNullOrEmpty(value.Text))
+                        continue;
 
-                // Write the value
-                writer.WriteStartElement(PropertyElement);
-                writer.WriteAttributeString(PropertyNameAttribute, name);
-                writer.WriteAttributeString(PropertyValueAttribute, value.Text);
-                writer.WriteAttributeString(PropertyIsBinaryAttribute, value.IsBinary.ToString());
+                    // Write the value
+                    writer.WriteStartElement(PropertyElement);
+                    writer.WriteAttributeString(PropertyNameAttribute, name);
+                    writer.WriteAttributeString(PropertyValueAttribute, value.Text);
+                    writer.WriteAttributeString(PropertyIsBinaryAttribute, value.IsBinary.ToString());
+                    writer.WriteEndElement();
+                }
+
                 writer.WriteEndElement();
+                writer.WriteEndDocument();
             }
-
-            writer.WriteEndElement();
-            writer.WriteEndDocument();
-            writer.Close();
+            finally
+            {
+                writer.Close();
+            }
         }
     }
 }

@@ -64,6 +64,8 @@ namespace ComponentOwl.Core.Settings
                 {
                     _fileName = value;
                     _xmlDocument = null;
+                    _userSettings = null;
+                    _applicationSettings = null;
                 }
             }
         }
@@ -158,7 +160,7 @@ namespace ComponentOwl.Core.Settings
             var result = new SettingsPropertyValue(property);
             if (setting.IsDefault)
             {
-                result.PropertyValue = property.DefaultValue;
+                result.SerializedValue = property.DefaultValue;
             }
             else
             {
@@ -502,7 +504,7 @@ namespace ComponentOwl.Core.Settings
                             int hResult = Marshal.GetHRForException(x);
                             if ((hResult & 0xffff) == (int)NativeMethods.HResults.ERROR_USER_MAPPED_FILE)
                             {
-                                if (i > 9)
+                                if (i >= 9)
                                     throw;
                                 Thread.Sleep(100);
                             }
