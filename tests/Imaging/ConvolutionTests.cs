@@ -75,6 +75,32 @@ public class ConvolutionTests
 		Assert.Equal(3, DecompositionJob.GetMaximumLevels(20, 40, 2));
 	}
 
+	[Fact]
+	public void AKernelWithNegativeWeightsSaturatesInsteadOfWrapping()
+	{
+		foreach (BitDepth depth in new[] { BitDepth.Bpp8, BitDepth.Bpp16 })
+			foreach (bool mirror in new[] { false, true })
+			{
+				// the left half bright: a Laplacian answers below zero on the bright side of the edge
+				Picture half = new Picture(ColorSpace.Gray, depth, 24, 24);
+				for (int y = 0; y < 24; y++)
+					for (int x = 0; x < 12; x++)
+						if (depth == BitDepth.Bpp8)
+							half.Data8[0, y, x] = 200;
+						else
+							half.Data16[0, y, x] = 50000;
+				ConvolutionJob job = ConvolutionJob.FromConvolutionMethod(ConvolutionMethod.Spatial2D);
+				job.InputItems = new ReadOnlyPictureItemCollection(new[] { half });
+				job.Start(new ConvolutionJobData(ConvolutionKernel.Create(ConvolutionKernelType.LaplacianOfGaussian2D, 3)) { Mirror = mirror });
+				Picture output = job.OutputItems[0].Picture;
+
+				for (int y = 0; y < 24; y++)
+					for (int x = 0; x < 12; x++)
+						Assert.Equal(0, depth == BitDepth.Bpp8 ? output.Data8[0, y, x] : output.Data16[0, y, x]);
+				Assert.True((depth == BitDepth.Bpp8 ? output.Data8[0, 12, 12] : output.Data16[0, 12, 12]) > 0);
+			}
+	}
+
 	/// <summary>
 	/// y = a exp(b x), with the residual f(x) - y and its Jacobian.
 	/// </summary>

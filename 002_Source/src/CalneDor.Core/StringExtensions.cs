@@ -29,7 +29,7 @@ namespace CalneDor.Core
 					sb.Append(separator);
 				}
 
-				sb.Append(values.Last());
+				sb.Append(values.LastOrDefault());
 
 				return sb.ToString();
 			}
@@ -53,7 +53,7 @@ namespace CalneDor.Core
 			{
 				HashAlgorithm algor = CreateHashAlgorithm(hashType);
 
-				byte[] bytes = algor.ComputeHash(Encoding.ASCII.GetBytes(value));
+				byte[] bytes = algor.ComputeHash(Encoding.UTF8.GetBytes(value));
 
 				algor.Clear();
 

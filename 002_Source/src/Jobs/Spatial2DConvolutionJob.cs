@@ -91,7 +91,7 @@ namespace CalneDor.Core.Imaging.Jobs
                                                     if (s >= 0 && s <= lastHorizontal)
                                                         value += dataInput[n, t, s]*kernelInteger[kx, ky];
 
-                                    dataOutput[n, y, x] = (byte) (value >> kernelIntegerShift);
+                                    dataOutput[n, y, x] = (byte) System.Math.Min(System.Math.Max(value >> kernelIntegerShift, 0), byte.MaxValue);
 
                                     if (EventArgs.Covered%total50 == 0)
                                     {
@@ -136,7 +136,7 @@ namespace CalneDor.Core.Imaging.Jobs
                                                     if (s >= 0 && s <= lastHorizontal)
                                                         value += dataInput[n, t, s]*kernelInteger[kx, ky];
 
-                                    dataOutput[n, y, x] = (ushort) (value >> kernelIntegerShift);
+                                    dataOutput[n, y, x] = (ushort) System.Math.Min(System.Math.Max(value >> kernelIntegerShift, 0), ushort.MaxValue);
 
                                     if (EventArgs.Covered%total50 == 0)
                                     {
@@ -181,7 +181,7 @@ namespace CalneDor.Core.Imaging.Jobs
                                                     if (s >= 0 && s <= lastHorizontal)
                                                         value += dataInput[n, t, s]*kernelInteger[kx, ky];
 
-                                    dataOutput[n, y, x] = (uint) (value >> kernelIntegerShift);
+                                    dataOutput[n, y, x] = (uint) System.Math.Min(System.Math.Max(value >> kernelIntegerShift, 0), uint.MaxValue);
 
                                     if (EventArgs.Covered%total50 == 0)
                                     {
@@ -309,7 +309,7 @@ namespace CalneDor.Core.Imaging.Jobs
                                                 value += dataInput[n, Interpolator.Clamp(t, height), Interpolator.Clamp(s, width)]*
                                                          kernelInteger[kx, ky];
 
-                                    dataOutput[n, y, x] = (byte) (value >> kernelIntegerShift);
+                                    dataOutput[n, y, x] = (byte) System.Math.Min(System.Math.Max(value >> kernelIntegerShift, 0), byte.MaxValue);
 
                                     if (EventArgs.Covered%total50 == 0)
                                     {
@@ -350,7 +350,7 @@ namespace CalneDor.Core.Imaging.Jobs
                                                 value += dataInput[n, Interpolator.Clamp(t, height), Interpolator.Clamp(s, width)]*
                                                          kernelInteger[kx, ky];
 
-                                    dataOutput[n, y, x] = (ushort) (value >> kernelIntegerShift);
+                                    dataOutput[n, y, x] = (ushort) System.Math.Min(System.Math.Max(value >> kernelIntegerShift, 0), ushort.MaxValue);
 
                                     if (EventArgs.Covered%total50 == 0)
                                     {
@@ -391,7 +391,7 @@ namespace CalneDor.Core.Imaging.Jobs
                                                 value += dataInput[n, Interpolator.Clamp(t, height), Interpolator.Clamp(s, width)]*
                                                          kernelInteger[kx, ky];
 
-                                    dataOutput[n, y, x] = (uint) (value >> kernelIntegerShift);
+                                    dataOutput[n, y, x] = (uint) System.Math.Min(System.Math.Max(value >> kernelIntegerShift, 0), uint.MaxValue);
 
                                     if (EventArgs.Covered%total50 == 0)
                                     {

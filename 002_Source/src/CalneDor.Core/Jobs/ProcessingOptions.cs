@@ -109,8 +109,8 @@ namespace CalneDor.Core.Jobs
         // 'Equals()' method
         public bool Equals(ProcessingOptions other)
         {
-            return
-                   this.ProcessingModes == other.ProcessingModes
+            return other != null
+                && this.ProcessingModes == other.ProcessingModes
                 && this.ShouldLockDevice == other.ShouldLockDevice
                 && this.DeviceId == other.DeviceId
                 && this.DoublePrecision == other.DoublePrecision;

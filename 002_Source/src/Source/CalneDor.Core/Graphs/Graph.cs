@@ -198,7 +198,7 @@ namespace CalneDor.Core.Math.Graphs
 			int node1X, node1Y, node2X, node2Y;
 
 			var font = new Font("Segoe UI", ScaleFactor / 8f, FontStyle.Regular, GraphicsUnit.Pixel);
-			for (int indexEdge = 0; indexEdge < edges.Length; indexEdge++)
+			for (int indexEdge = 0; indexEdge < edgeCount; indexEdge++)
 			{
 				GraphEdge edge1 = edges[indexEdge];
 				GraphEdge edge2 = edges[edge1.EdgeReverse];

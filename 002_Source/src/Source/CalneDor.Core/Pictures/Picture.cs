@@ -221,7 +221,7 @@ namespace CalneDor.Core.Pictures
 			{
 				case BitDepth.Bpp8: data8[plane, y, x] = GetValue8(value); break;
 				case BitDepth.Bpp16: data16[plane, y, x] = GetValue16(value); break;
-				case BitDepth.Bpp32: data32[plane, y, x] = GetValue32((float)value); break;
+				case BitDepth.Bpp32: data32[plane, y, x] = GetValue32(value); break;
 				default: data64Floating[plane, y, x] = System.Math.Min(System.Math.Max(value, 0d), 1d); break;
 			}
 		}
@@ -612,9 +612,9 @@ namespace CalneDor.Core.Pictures
 			return value * 65537u;
 		}
 
-		public static uint GetValue32(float value)
+		public static uint GetValue32(double value)
 		{
-			return (uint)System.Math.Round(System.Math.Min(System.Math.Max((double)value, 0d), 1d) * uint.MaxValue);
+			return (uint)System.Math.Round(System.Math.Min(System.Math.Max(value, 0d), 1d) * uint.MaxValue);
 		}
 
 		public static double GetValue64Floating(byte value)

@@ -221,8 +221,15 @@ namespace CalneDor.Core.Pictures
         return null;
 
       SupportedImageFormat supportedFormat = FreeImageCodec.GetSupportedImageFormat(format);
-      Picture picture = Decode(ref dib, preferredBitDepth, thumbnailSize, supportedFormat);
-      FreeImageAPI.FreeImage.Unload(dib);
+      Picture picture;
+      try
+      {
+        picture = Decode(ref dib, preferredBitDepth, thumbnailSize, supportedFormat);
+      }
+      finally
+      {
+        FreeImageAPI.FreeImage.Unload(dib);
+      }
 
       return picture;
     }
@@ -237,7 +244,8 @@ namespace CalneDor.Core.Pictures
 
       FreeImageAPI.FREE_IMAGE_FORMAT format = FreeImageAPI.FREE_IMAGE_FORMAT.FIF_UNKNOWN;
       FreeImageAPI.FREE_IMAGE_LOAD_FLAGS flags =
-        FreeImageCodec.GetFlags(options, GetFreeImageFormat(suggestedFormat), thumbnailSize);
+        FreeImageCodec.GetFlags(options,
+          suggestedFormat != SupportedImageFormat.Unknown ? GetFreeImageFormat(suggestedFormat) : format, thumbnailSize);
       FreeImageAPI.FIBITMAP dib = FreeImageAPI.FreeImage.LoadFromStream(stream, flags, ref format);
       if (dib.IsNull)
         return null;
@@ -245,9 +253,19 @@ namespace CalneDor.Core.Pictures
       SupportedImageFormat supportedFormat = format != FreeImageAPI.FREE_IMAGE_FORMAT.FIF_UNKNOWN ?
         FreeImageCodec.GetSupportedImageFormat(format) : suggestedFormat;      
       if (supportedFormat == SupportedImageFormat.Unknown)
+      {
+        FreeImageAPI.FreeImage.Unload(dib);
         return null;
-      Picture picture = Decode(ref dib, preferredBitDepth, thumbnailSize, supportedFormat);
-      FreeImageAPI.FreeImage.Unload(dib);
+      }
+      Picture picture;
+      try
+      {
+        picture = Decode(ref dib, preferredBitDepth, thumbnailSize, supportedFormat);
+      }
+      finally
+      {
+        FreeImageAPI.FreeImage.Unload(dib);
+      }
 
       return picture;
     }
@@ -1067,7 +1085,8 @@ namespace CalneDor.Core.Pictures
           maximumQualityFi = imageCompression;
         else
           minimumQualityFi = imageCompression;
-      } while (System.Math.Abs(maximumQualityFi - minimumQualityFi) > 1);
+      } while (System.Math.Abs(maximumQualityFi - minimumQualityFi) > 1 ||
+        (result.Length > projectedFileSize && maximumQualityFi > minimumQualityFi));
 
       result.Seek(0, SeekOrigin.Begin);
       return result;

@@ -114,7 +114,8 @@ namespace CalneDor.Core.Gpu
 			{
 				device = GetDevice(deviceId);
 
-				result |= GetProcessingModes(device.Type);
+				if (device != null)
+					result |= GetProcessingModes(device.Type);
 			}
 			else
 			{

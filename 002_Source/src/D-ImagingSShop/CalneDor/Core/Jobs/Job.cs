@@ -343,9 +343,6 @@ namespace CalneDor.Core.Jobs
 			if (result)
 			{
 				task.Dispose();
-			}
-			else
-			{
 				task = null;
 			}
 
@@ -470,7 +467,7 @@ namespace CalneDor.Core.Jobs
 		{
 			if (parentJob != null)
 			{
-				return parentJob.CreateCancellationTokenSource();
+				return parentJob.cancellationTokenSource ?? parentJob.CreateCancellationTokenSource();
 			}
 
 			return new CancellationTokenSource();
