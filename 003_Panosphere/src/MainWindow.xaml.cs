@@ -82,6 +82,8 @@ namespace CalneDor.Panosphere
 		{
 			Mosaic mosaic = (actual_mosaic != null) ? actual_mosaic :
 				new Mosaic(new MosaicOptions(TransformType.Rotation));
+			// queued before the job starts, so that the preloader exists before its first progress
+			this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new PreloaderDelegate(ShowPreloader));
 			thread = new Thread(HelpThread);
 			thread.IsBackground = true;
 			thread.SetApartmentState(ApartmentState.STA);
@@ -208,7 +210,6 @@ namespace CalneDor.Panosphere
 
 		private void HelpThread()
 		{
-			this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new PreloaderDelegate(ShowPreloader));
 			System.Windows.Threading.Dispatcher.Run();
 		}
 

@@ -142,6 +142,12 @@ internal sealed class Deflate
             encoder.WriteBlockEnd(false, true);
         }
 
+        // Close() and the public Dispose() end here too, so that they finish the stream
+        public override void Close()
+        {
+            ((IDisposable)this).Dispose();
+        }
+
         void IDisposable.Dispose()
         {
             if (isOpen)
@@ -282,7 +288,7 @@ internal sealed class Deflate
             {
                 writer.WriteBits(StaticBlockType, HeaderBits);
                 writer.FlushBits();
-                writer.WriteBits(0, 16);
+                writer.WriteBits(0 ^ HeaderCheck, 16);
             }
             else
             {
@@ -326,7 +332,7 @@ internal sealed class Deflate
                 storedCost += writer.FreeBits - 3;
             }
             int dynamicCost = global::c.a(literalLengths, literalFrequencies) + global::c.a(distanceLengths, distanceFrequencies) + extraBitCount;
-            int staticCost = global::c.b(literalLengths, distanceLengths) + extraBitCount;
+            int staticCost = global::c.b(literalFrequencies, distanceFrequencies) + extraBitCount;
             bool skipDynamic = staticCost <= dynamicCost || !(storedCost > dynamicCost);
             if (!skipDynamic)
             {

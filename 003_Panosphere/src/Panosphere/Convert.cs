@@ -8,15 +8,26 @@ namespace CalneDor.Panosphere
 {
 	public static class Convert
 	{
+		[DllImport("gdi32.dll")]
+		private static extern bool DeleteObject(IntPtr hObject);
+
 		public static BitmapSource ToBitmapSource(System.Drawing.Bitmap source)
 		{
 			IntPtr hBitmap = source.GetHbitmap();
 
-			BitmapSource result = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
-				hBitmap,
-				IntPtr.Zero,
-				Int32Rect.Empty,
-				BitmapSizeOptions.FromEmptyOptions());
+			BitmapSource result;
+			try
+			{
+				result = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
+					hBitmap,
+					IntPtr.Zero,
+					Int32Rect.Empty,
+					BitmapSizeOptions.FromEmptyOptions());
+			}
+			finally
+			{
+				DeleteObject(hBitmap);
+			}
 
 			return result;
 		}
@@ -30,9 +41,18 @@ namespace CalneDor.Panosphere
 			int stride = width * ((srs.Format.BitsPerPixel + 7) / 8);
 
 			IntPtr pixels = Marshal.AllocHGlobal(height * stride);
-			srs.CopyPixels(new Int32Rect(0, 0, width, height), pixels, height * stride, stride);
+			try
+			{
+				srs.CopyPixels(new Int32Rect(0, 0, width, height), pixels, height * stride, stride);
 
-			bitmap = new System.Drawing.Bitmap(width, height, stride, System.Drawing.Imaging.PixelFormat.Format1bppIndexed, pixels);
+				// the bitmap only points at the pixels: copied before they are freed
+				using (System.Drawing.Bitmap view = new System.Drawing.Bitmap(width, height, stride, System.Drawing.Imaging.PixelFormat.Format32bppArgb, pixels))
+					bitmap = new System.Drawing.Bitmap(view);
+			}
+			finally
+			{
+				Marshal.FreeHGlobal(pixels);
+			}
 			return bitmap;
 		}
 
@@ -40,6 +60,7 @@ namespace CalneDor.Panosphere
 		{
 			MemoryStream stream = new MemoryStream();
 			image.Save(stream, image.RawFormat);
+			stream.Position = 0;
 
 			BitmapImage bitmapImage = new BitmapImage();
 			bitmapImage.BeginInit();

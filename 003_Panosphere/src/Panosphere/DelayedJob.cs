@@ -84,6 +84,9 @@ namespace CalneDor.Panosphere
 
 			lock (_lock)
 			{
+				if (_state != DelayedJobState.Watiting)
+					return;
+
 				_timer.Dispose();
 
 				if (StartJob != null)

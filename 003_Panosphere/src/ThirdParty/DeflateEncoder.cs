@@ -134,6 +134,12 @@ internal sealed class DeflateEncoder
             }
         }
 
+        // Close() and the public Dispose() end here too, so that they finish the stream
+        public override void Close()
+        {
+            ((IDisposable)this).Dispose();
+        }
+
         void IDisposable.Dispose()
         {
             if (_streamOpen)
@@ -268,7 +274,7 @@ internal sealed class DeflateEncoder
             {
                 _bitWriter.WriteBits(StoredBlockCode, BlockTypeBits);
                 _bitWriter.FlushPartialByte();
-                _bitWriter.WriteBits(0, 16);
+                _bitWriter.WriteBits(0 ^ StoredLengthMask, 16);
             }
             else
             {
@@ -312,7 +318,7 @@ internal sealed class DeflateEncoder
                 storedCost += _bitWriter.AlignmentBits - 3;
             }
             int dynamicCost = DeflateTables.gutn(literalLengths, literalCounts) + DeflateTables.gutn(distanceLengths, distanceCounts) + extraBits;
-            int fixedCost = DeflateTables.guto(literalLengths, distanceLengths) + extraBits;
+            int fixedCost = DeflateTables.guto(literalCounts, distanceCounts) + extraBits;
             bool skipDynamic = fixedCost <= dynamicCost || !(storedCost > dynamicCost);
             if (!skipDynamic)
             {

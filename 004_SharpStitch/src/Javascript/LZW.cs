@@ -162,6 +162,12 @@ internal sealed class Bzip2Encoding
                 outBuf.WriteTrailer(false, true);
         }
 
+        // Close() and the public Dispose() end here too, so that they finish the stream
+        public override void Close()
+        {
+            ((IDisposable)this).Dispose();
+        }
+
         void IDisposable.Dispose()
         {
             if (open)
@@ -299,7 +305,7 @@ internal sealed class Bzip2Encoding
             {
                 writer.WriteBits(FinalTableIndex, TableCount);
                 writer.FlushBits();
-                writer.WriteBits(0, 16);
+                writer.WriteBits(0 ^ BlockHeaderXor, 16);
             }
             else
             {
@@ -343,7 +349,7 @@ internal sealed class Bzip2Encoding
                 storedSize += writer.PendingBits - 3;
 
             int dynamicSize = HuffmanTables.a(literalLengths, literalCounts) + HuffmanTables.a(distanceLengths, distanceCounts) + extraBitCount;
-            int staticSize = HuffmanTables.b(literalLengths, distanceLengths) + extraBitCount;
+            int staticSize = HuffmanTables.b(literalCounts, distanceCounts) + extraBitCount;
 
             bool skipDynamic = staticSize <= dynamicSize || !(storedSize > dynamicSize);
             if (!skipDynamic)
