@@ -61,6 +61,16 @@ public class StitchingJobTests : IDisposable
 		Run(mosaic, new string[0], SharpStitchJobMode.Optimization);
 		Assert.Equal(3, mosaic.Path.Count);
 		Assert.Equal(new[] { 0, 1, 2 }, new SortedSet<int>(mosaic.Transforms.Keys));
+		// every picture moved 400 pixels right of the origin is measured where it lies
+		Transform shifted = Transform.FromType(TransformType.Translation);
+		shifted.FromMatrix(new Matrix(1, 0, 400, 0, 1, 0, 0, 0, 1));
+		Dictionary<int, Transform> shifts = new Dictionary<int, Transform>();
+		foreach (int index in mosaic.Transforms.Keys)
+			shifts.Add(index, shifted);
+		System.Drawing.Rectangle canvasBounds;
+		ReadOnlyDictionary<int, System.Drawing.RectangleF> imageBounds;
+		Canvas.Measure(mosaic.Nodes, mosaic.Path, new ReadOnlyDictionary<int, Transform>(shifts), mosaic.FocalLength, new ProjectionSettings(), out canvasBounds, out imageBounds);
+		Assert.All(imageBounds.Values, bounds => Assert.Equal(new System.Drawing.RectangleF(240, -120, 320, 240), bounds));
 
 		Mosaic loaded = RoundTrip(mosaic);
 		Assert.Equal(mosaic.Nodes.Count, loaded.Nodes.Count);

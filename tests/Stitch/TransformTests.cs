@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml;
 using CalneDor.SharpStitch;
 using Xunit;
@@ -59,6 +60,35 @@ public class TransformTests
 		Assert.True(FieldOfView.Estimate(homographies, out estimate));
 		Assert.Equal(focal, estimate, 3);
 		Assert.False(FieldOfView.Estimate(new List<Matrix> { Matrix.Identity }, out estimate));
+	}
+
+	[Fact]
+	public void TheSpanningTreePathHangsEachPictureOnItsStrongestLink()
+	{
+		string file = typeof(TransformTests).Assembly.Location;
+		List<GraphNode> nodes = new List<GraphNode>();
+		for (int i = 0; i < 4; i++)
+			nodes.Add(new GraphNode(i, file, 320, 240));
+		// 0-1 and 0-2 hold most matches; 3 matches 2 far better than 1
+		int[,] links = { { 0, 1, 10 }, { 0, 2, 9 }, { 1, 3, 2 }, { 2, 3, 8 } };
+		Dictionary<int, Dictionary<int, GraphEdge>> edges = new Dictionary<int, Dictionary<int, GraphEdge>>();
+		for (int l = 0; l < links.GetLength(0); l++)
+		{
+			List<Correspondence> matches = new List<Correspondence>();
+			for (int m = 0; m < links[l, 2]; m++)
+				matches.Add(new Correspondence(m, m));
+			if (!edges.ContainsKey(links[l, 0]))
+				edges.Add(links[l, 0], new Dictionary<int, GraphEdge>());
+			edges[links[l, 0]].Add(links[l, 1], new GraphEdge(links[l, 0], links[l, 1], matches.AsReadOnly(), Transform.FromType(TransformType.Translation)));
+		}
+		Dictionary<int, ReadOnlyDictionary<int, GraphEdge>> readOnlyEdges = new Dictionary<int, ReadOnlyDictionary<int, GraphEdge>>();
+		foreach (KeyValuePair<int, Dictionary<int, GraphEdge>> pair in edges)
+			readOnlyEdges.Add(pair.Key, new ReadOnlyDictionary<int, GraphEdge>(pair.Value));
+
+		IList<PathNode> path = PathFinder.FromType(PathFinderType.SpanningTree).GetPath(nodes.AsReadOnly(), new ReadOnlyDictionary<int, ReadOnlyDictionary<int, GraphEdge>>(readOnlyEdges));
+
+		Assert.Equal(new[] { 0, 1, 2, 3 }, path.Select(node => node.IndexCurrent));
+		Assert.Equal(2, path[3].IndexPrevious);
 	}
 
 	[Theory]

@@ -129,7 +129,7 @@ namespace CalneDor.SharpStitch
         public void Dispose()
         {
             if (this.render is null)
-                throw new ObjectDisposedException(GetType().Name);
+                return;
             this.render.Dispose();
             this.weight.Dispose();
             this.label.Dispose();
@@ -308,8 +308,8 @@ namespace CalneDor.SharpStitch
 
             Int32 maxX = (node.PictureWidthCurrent - 1);
             Int32 maxY = (node.PictureHeightCurrent - 1);
-            Point imageMin = Point.Empty;
-            Point imageMax = Point.Empty;
+            Point imageMin = new Point(Double.MaxValue, Double.MaxValue, 0);
+            Point imageMax = new Point(Double.MinValue, Double.MinValue, 0);
             for (Int32 y = 0; y <= maxY; y++)
             {
                 for (Int32 x = 0; x <= maxX; x++)

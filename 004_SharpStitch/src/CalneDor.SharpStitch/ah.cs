@@ -28,7 +28,7 @@ internal sealed class GreedyPathFinder : PathFinder {
 		} // end foreach
 
 		if ((int)DebugUtils.DebugLevel > 1) {
-			DumpEdgeWeightList(nodes, orderedEdges, "bestEdges"); 
+			DumpEdgeWeightList(nodes, orderedEdges, "allEdges"); 
 		}
 
 		// index for central node
@@ -82,6 +82,12 @@ internal sealed class GreedyPathFinder : PathFinder {
 			DumpEdgeWeightList(nodes, bestEdges, "bestEdges"); 
 		}
 
+		// only the links of the spanning tree, so that each node hangs on its strongest link
+		int[,] treeWeights = new int[nodes.Count, nodes.Count];
+		foreach (WeightedEdge edge in bestEdges) {
+			treeWeights[edge.Source, edge.Target] = treeWeights[edge.Target, edge.Source] = edge.Weight;
+		} // end foreach
+
 		// build the path level by level starting from the central node, strongest links first
 		List<PathNode> path = new List<PathNode>();
 		HashSet<int> indexTemp = new HashSet<int>();
@@ -97,7 +103,7 @@ internal sealed class GreedyPathFinder : PathFinder {
 			foreach (PathNode branchNode in subTree) {
 				int indexCurrent = branchNode.IndexCurrent;
 				for (int j = 0; j < nodes.Count; ++j) {
-					int weight = weights[indexCurrent, j];
+					int weight = treeWeights[indexCurrent, j];
 					if (weight != 0 && !indexTemp.Contains(j)) {
 						localEdgeWeights.Add(new WeightedEdge(indexCurrent, j, weight));
 						indexTemp.Add(j);
