@@ -127,6 +127,7 @@ public class ProgramTests : IDisposable
 
 		Assert.InRange(Stitch(views, "half.png", "-projection", "cylindrical", "-mosaicsize", "width=50%").Width,
 			cylindrical.Width / 2 - 1, cylindrical.Width / 2 + 1);
+		Assert.Contains("mosaic width '150%' is invalid", Run("-files", views[0], views[1], "-mosaicsize", "width=150%"));
 
 		Picture turned = Stitch(views, "turned.png", "-projection", "cylindrical", "-rotation", "yaw=10");
 		Assert.NotEqual(cylindrical.Data8, turned.Data8);

@@ -80,10 +80,13 @@ public class StitchingJobTests : IDisposable
 			Assert.Equal(mosaic.Transforms[index].ToMatrix(), loaded.Transforms[index].ToMatrix());
 		Assert.Equal(mosaic.Keypoints[1][5].Location, loaded.Keypoints[1][5].Location);
 
+		// a picture already loaded is rendered as well as one the renderer loads
+		loaded.Nodes[0].LoadPicture(1, BitDepth.Bpp16);
 		SharpStitchJob job = Run(loaded, new string[0], SharpStitchJobMode.Rendering);
 		Picture panorama = job.OutputItems[0].Picture;
 		Assert.InRange(panorama.Width, 550, 570);
 		Assert.InRange(panorama.Height, 235, 245);
+		Assert.NotEqual(0, panorama.Data16[0, 120, 10] + panorama.Data16[1, 120, 10] + panorama.Data16[2, 120, 10]);
 	}
 
 	[Fact]
@@ -98,6 +101,21 @@ public class StitchingJobTests : IDisposable
 		Picture panorama = job.OutputItems[0].Picture;
 		// 71 degrees of view at 300 pixels a radian
 		Assert.InRange(panorama.Width, 362, 382);
+	}
+
+	[Fact]
+	public void TheJobDataReadsItsPresetsUnderACommaDecimalCulture()
+	{
+		System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+		System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+		try
+		{
+			Assert.Equal(0.25, new SharpStitchJobData().CalibratorData.GainCompensationPreScalingFactor);
+		}
+		finally
+		{
+			System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+		}
 	}
 
 	[Fact]

@@ -63,6 +63,23 @@ public class TransformTests
 	}
 
 	[Fact]
+	public void ARotationTransformReadsMatricesNearIdentityAndHalfATurn()
+	{
+		// a rotation times its inverse: the identity, with a trace a little over three
+		Matrix identity = Rotation.GetRotation3EulerMatrix(0.5, 0.15, -0.1).Multiply(Rotation.GetRotation3EulerMatrixInverse(0.5, 0.15, -0.1));
+		Matrix halfTurn = Rotation.GetRotation3ExponentialMatrix(Math.PI / Math.Sqrt(2), Math.PI / Math.Sqrt(2), 0);
+		foreach (Matrix matrix in new[] { identity, halfTurn })
+		{
+			Transform transform = Transform.FromType(TransformType.Rotation);
+			transform.FromMatrix(matrix);
+			Matrix back = transform.ToMatrix();
+			Assert.Equal(matrix.M11, back.M11, 9);
+			Assert.Equal(matrix.M12, back.M12, 9);
+			Assert.Equal(matrix.M33, back.M33, 9);
+		}
+	}
+
+	[Fact]
 	public void TheSpanningTreePathHangsEachPictureOnItsStrongestLink()
 	{
 		string file = typeof(TransformTests).Assembly.Location;
@@ -89,6 +106,9 @@ public class TransformTests
 
 		Assert.Equal(new[] { 0, 1, 2, 3 }, path.Select(node => node.IndexCurrent));
 		Assert.Equal(2, path[3].IndexPrevious);
+
+		Correspondence none = null;
+		Assert.True(none == null && new Correspondence(1, 2) != none && new Correspondence(1, 2) == new Correspondence(1, 2));
 	}
 
 	[Theory]

@@ -57,12 +57,13 @@ namespace CalneDor.SharpStitch
 
         public static bool operator ==(Correspondence correspondenceA, Correspondence correspondenceB)
         {
-            return ((IEquatable<Correspondence>)correspondenceA).Equals(correspondenceB);
+            return object.ReferenceEquals(correspondenceA, null) ? object.ReferenceEquals(correspondenceB, null) :
+                ((IEquatable<Correspondence>)correspondenceA).Equals(correspondenceB);
         }
 
         public static bool operator !=(Correspondence correspondenceA, Correspondence correspondenceB)
         {
-            return !((IEquatable<Correspondence>)correspondenceA).Equals(correspondenceB);
+            return !(correspondenceA == correspondenceB);
         }
 
         #endregion
@@ -89,7 +90,7 @@ namespace CalneDor.SharpStitch
 
         bool IEquatable<Correspondence>.Equals(Correspondence other)
         {
-            return ((indexKeypointSource == other.indexKeypointSource) &&
+            return !object.ReferenceEquals(other, null) && ((indexKeypointSource == other.indexKeypointSource) &&
                 (indexKeypointTarget == other.indexKeypointTarget));
         }
 

@@ -71,9 +71,9 @@ namespace CalneDor.SharpStitch {
         /// <exception cref="ArgumentOutOfRangeException">When any of the arguments
         /// is outside of its allowed range.</exception>
         public ExponentialRotation(double a, double p, double x) {
-            Checks.CheckTrue(a >= 0.0, "a");
-            Checks.CheckTrue(p >= 0.0, "p");
-            Checks.CheckTrue(x >= 0.0, "x");
+            Checks.CheckDouble(a, "a");
+            Checks.CheckDouble(p, "p");
+            Checks.CheckDouble(x, "x");
 
             this.r1 = a;
             this.r2 = p;
@@ -91,7 +91,7 @@ namespace CalneDor.SharpStitch {
         /// <param name="r2">(out) returns R2 rotation parameter.</param>
         /// <param name="r3">(out) returns R3 rotation parameter.</param>
         public static void GetRotationVector(Matrix R, out double r1, out double r2, out double r3) {
-            double theta = Math.Acos((R.Trace() - 1) / 2);
+            double theta = Math.Acos(Math.Min(Math.Max((R.Trace() - 1) / 2, -1.0), 1.0));
             double x, y, z;
             double sintheta = Math.Abs(theta);
 
@@ -102,7 +102,7 @@ namespace CalneDor.SharpStitch {
             } else if (Math.Abs(theta - Math.PI) < MathNet.Numerics.Precision.DoublePrecision) {
                 //R = exp(PI*Uhat) = I + 2 * Uhat.^2
                 //u * u' = 0.5*(R + I)
-                Matrix u = R.Add(1).Multiply(0.5f);
+                Matrix u = R.Add(Matrix.Identity).Multiply(0.5f);
 
                 if (u.M12 >= 0.0f) {
                     if (u.M13 >= 0.0f) {
@@ -126,9 +126,9 @@ namespace CalneDor.SharpStitch {
                     }
                 }
 
-                x *= Math.Sqrt(u.M11);
-                y *= Math.Sqrt(u.M22);
-                z *= Math.Sqrt(u.M33);
+                x *= Math.Sqrt(Math.Max(u.M11, 0.0));
+                y *= Math.Sqrt(Math.Max(u.M22, 0.0));
+                z *= Math.Sqrt(Math.Max(u.M33, 0.0));
             } else {
                 double f = 1.0f / (2.0f * Math.Sin(theta));
 

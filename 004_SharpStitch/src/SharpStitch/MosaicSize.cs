@@ -206,6 +206,14 @@ namespace CalneDor.SharpStitch
                 size = size / 100;
             }
 
+            // A relative size lies within 0 and 100 %, an absolute one is at least one pixel.
+            if (float.IsInfinity(size) || (isRelative ? !(size >= 0 && size <= 1) : !(size >= 1)))
+            {
+                size       = 1;
+                isRelative = true;
+                return false;
+            }
+
             return true;
         }
 

@@ -97,6 +97,7 @@ namespace CalneDor.SharpStitch
 			if (presetProperty.Name.Equals(kPropertyNormalize, StringComparison.Ordinal))
 			{
 				_normalize = Boolean.Parse(presetProperty.Value);
+				return true;
 			}
 
 			return base.SetPresetProperty(presetProperty);

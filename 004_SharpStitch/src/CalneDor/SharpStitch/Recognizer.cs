@@ -120,11 +120,12 @@ namespace CalneDor.SharpStitch {
             graphics.DrawImage(bitmapSource, new System.Drawing.Rectangle(0, 0, bitmapSource.Width, bitmapSource.Height), 0, 0, bitmapSource.Width, bitmapSource.Height, System.Drawing.GraphicsUnit.Pixel);
             graphics.DrawImage(bitmapTarget, new System.Drawing.Rectangle(bitmapSource.Width, 0, bitmapTarget.Width, bitmapTarget.Height), 0, 0, bitmapTarget.Width, bitmapTarget.Height, System.Drawing.GraphicsUnit.Pixel);
             Transform inverseTransformImageCanvas = graphNodeSource.TransformImageCanvas.GetInverse();
+            Transform inverseTransformImageCanvasTarget = graphNodeTarget.TransformImageCanvas.GetInverse();
             foreach (Correspondence correspondence in correspondences) {
                 location1 = keypointsSource[correspondence.IndexKeypointSource].Location;
                 location2 = keypointsTarget[correspondence.IndexKeypointTarget].Location;
                 transformedSource = inverseTransformImageCanvas.TransformPoint(location1);
-                transformedTarget = inverseTransformImageCanvas.TransformPoint(location2);
+                transformedTarget = inverseTransformImageCanvasTarget.TransformPoint(location2);
                 graphics.DrawLine(System.Drawing.Pens.Red, (float) (transformedSource.X * imageScaling), (float) (transformedSource.Y * imageScaling), (float) (transformedTarget.X * imageScaling) + bitmapSource.Width, (float) (transformedTarget.Y * imageScaling));
             }
             if (transform != null) {
@@ -145,7 +146,7 @@ namespace CalneDor.SharpStitch {
                     Point transformedPoint = transform.TransformPoint(point).NormalizeHomogenous();
                     point = inverseTransformImageCanvas.TransformPoint(point);
                     point = new Point(point.X * imageScaling, point.Y * imageScaling, 1.0);
-                    transformedPoint = inverseTransformImageCanvas.TransformPoint(transformedPoint);
+                    transformedPoint = inverseTransformImageCanvasTarget.TransformPoint(transformedPoint);
                     transformedPoint = new Point(transformedPoint.X * imageScaling, transformedPoint.Y * imageScaling, 1.0);
                     pointsSource[ii] = new System.Drawing.PointF((float) point.X, (float) point.Y);
                     pointsTarget[ii] = new System.Drawing.PointF((float) transformedPoint.X, (float) transformedPoint.Y);

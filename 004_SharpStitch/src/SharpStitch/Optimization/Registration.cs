@@ -295,10 +295,12 @@ sealed class PointTransformResidualFunction : NonlinearModelBase<PointPair> {
         int k = 0;
         foreach (var item in data) {
             var reference = item.Source;
+            // the derivative of x / w at the transformed point
+            var projected = transform.TransformPoint(reference, parameters);
             for (var i = 0; i < transform.Parameters.Count; ++i) {
                 var transformed = matrices[i].Multiply(reference);
-                jacobian[k, i] = transformed.X - reference.X * transformed.W;
-                jacobian[k + 1, i] = transformed.Y - reference.Y * transformed.W;
+                jacobian[k, i] = (transformed.X - projected.X / projected.W * transformed.W) / projected.W;
+                jacobian[k + 1, i] = (transformed.Y - projected.Y / projected.W * transformed.W) / projected.W;
             }
             k += 2;
         }

@@ -65,10 +65,8 @@ internal sealed class AdaptiveKeypointFilter : KeypointFilter
 					radiusSquared = System.Math.Min(radiusSquared, dx * dx + dy * dy);
 				}
 				
-				if (radiusSquared < double.MaxValue)
-				{
-					queue.Enqueue(-radiusSquared, keypoint);
-				}
+				// a keypoint without a much stronger one keeps the infinite radius and goes first
+				queue.Enqueue(-radiusSquared, keypoint);
 			}
 			foreach (Keypoint keypoint in queue)
 			{

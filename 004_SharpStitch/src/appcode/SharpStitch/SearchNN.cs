@@ -102,7 +102,7 @@ namespace CalneDor.SharpStitch
       }
 
       xcorr /= (Math.Sqrt (energyA) * Math.Sqrt (energyB));
-      return (float) (vectorA.Length - xcorr);
+      return (float) (vectorA.Length * (1 - xcorr));
     }
 
     // returns maximum possible distance between descriptors for specified

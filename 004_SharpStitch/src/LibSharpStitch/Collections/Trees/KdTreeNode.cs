@@ -47,7 +47,7 @@ internal sealed class KdTree2
     /// <returns>The built tree.</returns>
     public static KdTree2 Build(IList<float[]> points)
     {
-        Checks.CheckNotNull(points, StringTable.Get(10730));
+        Checks.CheckCollection(points, StringTable.Get(10730));
 
         int dimensionCount = points[0].Length;
 

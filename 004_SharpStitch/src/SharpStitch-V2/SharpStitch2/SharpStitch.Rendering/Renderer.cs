@@ -118,9 +118,9 @@ namespace CalneDor.SharpStitch
                         if (!node.IsPictureLoaded)
                         {
                             node.LoadPicture(1 / canvas.TransformImageCanvas.A11, BitDepth.Bpp16);
-                            scale = node.Scale;
                             shouldDisposePicture = true;
                         }
+                        scale = node.Scale;
 
                         int imgW = node.Picture.Width;
                         int imgH = node.Picture.Height;

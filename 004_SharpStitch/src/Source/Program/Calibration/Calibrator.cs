@@ -499,7 +499,7 @@ sealed class NodePair
 		Checks.CheckDouble(sigmaGain, "sigmaGain");
 
 		gradientFrom = weight * (gainFrom * offsetX - gainTo * offsetY) * offsetX /
-			MathUtils.Sqr(sigmaLuminance) - MathUtils.Sqr(gainFrom / sigmaGain);
+			MathUtils.Sqr(sigmaLuminance) - weight * (1.0 - gainFrom) / MathUtils.Sqr(sigmaGain);
 		gradientTo = weight * (gainFrom * offsetX - gainTo * offsetY) * -offsetY /
 			MathUtils.Sqr(sigmaLuminance);
 	}

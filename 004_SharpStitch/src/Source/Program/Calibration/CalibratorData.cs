@@ -174,7 +174,7 @@ namespace CalneDor.SharpStitch
 				CalibrationOptions = (CalibrationOptions)Int32.Parse(presetProperty.Value);
 			else if (presetProperty.Name
 				.Equals(GainCompensationPreScalingFactorPresetName, StringComparison.Ordinal))
-				GainCompensationPreScalingFactor = Double.Parse(presetProperty.Value);
+				GainCompensationPreScalingFactor = Double.Parse(presetProperty.Value, System.Globalization.CultureInfo.InvariantCulture);
 			else
 				return false;
 
