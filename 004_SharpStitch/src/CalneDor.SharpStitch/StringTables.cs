@@ -134,6 +134,7 @@ namespace CalneDor.SharpStitch
 	{
 		public const string BlenderUnknown = "Unsupported blender type '{0}'.";
 		public const string DebugPathBlender = "{0}blender-{1}.ppm";
+		public const string DebugPathBlended = "{0}blended-{1}.ppm";
 	}
 
 	internal static class Texts

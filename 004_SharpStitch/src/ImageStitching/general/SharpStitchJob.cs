@@ -485,6 +485,7 @@ namespace CalneDor.SharpStitch
                 if (canvas.HasImageData && (canvas.Width == 1 || canvas.Height == 1 || canvas.ImageBounds.Count == 0))
                 {
                     this.EventArgs.Result = new JobResult("The picture size prohibits calculating the mosaic.");
+                    canvas.Dispose();
                     return;
                 }
             }
@@ -515,6 +516,7 @@ namespace CalneDor.SharpStitch
                 if (jobResult.Type != JobResultType.Succeeded)
                 {
                     this.EventArgs.Result = jobResult;
+                    canvas.Dispose();
                     return;
                 }
 
@@ -568,6 +570,7 @@ namespace CalneDor.SharpStitch
             if (jobResult.Type != JobResultType.Succeeded)
             {
                 this.EventArgs.Result = jobResult;
+                canvas.Dispose();
                 return;
             }
 

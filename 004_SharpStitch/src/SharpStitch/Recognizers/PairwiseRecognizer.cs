@@ -62,7 +62,12 @@ internal sealed class PairwiseRecognizer : Recognizer
         foreach (var pair in pairs)
         {
             // Check container
-            if (searches.ContainsKey(pair.IndexNodeTarget)) continue;
+            if (searches.ContainsKey(pair.IndexNodeTarget))
+            {
+                // a pair whose target has its search already counts as done
+                EventArgs.Covered++;
+                continue;
+            }
             var search = CreateNnSearch(runnerData.NnSearchType, runnerData.NnSearchData,
                                         Keypoints[pair.IndexNodeTarget]);
             // Add to container

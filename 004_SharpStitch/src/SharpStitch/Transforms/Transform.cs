@@ -135,7 +135,7 @@ namespace CalneDor.SharpStitch
             {
                 sb.AppendFormat(" {0},", value);
             }
-            sb.Remove(sb.Length - 2, 2);
+            sb.Remove(sb.Length - 1, 1);
             sb.Append(" )");
 
             return sb.ToString();

@@ -1081,7 +1081,7 @@ namespace CalneDor.SharpStitchApp
 
                     MetadataService.LoadMetadata(inputFile, ref metadata);
 
-                    if (!metadata.ContainsTag(TagKey.ImageWidth) && !metadata.ContainsTag(TagKey.ImageHeight))
+                    if (!metadata.ContainsTag(TagKey.ImageWidth) || !metadata.ContainsTag(TagKey.ImageHeight))
                     {
                         try
                         {

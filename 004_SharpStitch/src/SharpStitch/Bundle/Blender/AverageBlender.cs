@@ -42,6 +42,16 @@ internal sealed class AverageBlender : Blender
         indexXCanvas < boundsOverlapCanvas.Right;
         indexXCanvas++, indexXImage++)
       {
+        // every pixel counts, the skipped ones too
+        if (this.EventArgs.Covered % interval == 0)
+        {
+          if (CheckStop())
+            // stop
+            return;
+        }
+
+        this.EventArgs.Covered++;
+
         // Skip the pixel if the image point or the canvas point is invalid.
         if (dataImageLabel[0, indexYImage, indexXImage] == UInt16.MaxValue
           || dataCanvasLabel[0, indexYCanvas, indexXCanvas] == UInt16.MaxValue)
@@ -72,15 +82,6 @@ internal sealed class AverageBlender : Blender
         dataImageRender[2, indexYImage, indexXImage] =
           (ushort)((dataImageRender[2, indexYImage, indexXImage] * weightImage
             + dataCanvasRender[2, indexYCanvas, indexXCanvas] * weightCanvas) / weightTotal);
-
-        if (this.EventArgs.Covered % interval == 0)
-        {
-          if (CheckStop())
-            // stop
-            return;
-        }
-
-        this.EventArgs.Covered++;
       }
     }
   }

@@ -291,7 +291,7 @@ namespace CalneDor.SharpStitch
       if (DebugUtils.DebugLevel > DebugLevel.Timing)
       {
         pictureImageRender.SaveImage(
-          String.Format(SharpStitchMessages.DebugPathBlender,
+          String.Format(SharpStitchMessages.DebugPathBlended,
             ((SharpStitchDebugInfo)DebugUtils.DebugInfo).Path, nodeIndexNew),
           SupportedImageFormat.Ppm,
           BitDepth.Bpp16);

@@ -120,6 +120,7 @@ namespace CalneDor.SharpStitch
             if (this.Picture != null)
             {
                 Picture.Dispose();
+                this.Picture = null;
             }
             this.Picture = (CreatePicture(scale, bitDepth));
         }
@@ -128,7 +129,7 @@ namespace CalneDor.SharpStitch
         {
             if (this.Picture == null)
             {
-                throw new SharpStitchException("Cannot unload because is not loaded: \"{path}\"");
+                throw new SharpStitchException($"Cannot unload because is not loaded: \"{this._path}\"");
             }
             Picture.Dispose();
             this.Picture = null;
