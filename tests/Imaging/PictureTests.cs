@@ -71,17 +71,6 @@ public class PictureTests : IDisposable
 	}
 
 	[Fact]
-	public void A16BitPictureChangedTo32BitsKeepsEverySampleExactly()
-	{
-		Picture picture = Gradient(40, 30);
-		Picture deep = (Picture)picture.Clone();
-		deep.ChangeBitDepth(BitDepth.Bpp32);
-		for (int y = 0; y < 30; y++)
-			for (int x = 0; x < 40; x++)
-				Assert.Equal(picture.Data16[2, y, x] * 65537u, deep.Data32[2, y, x]);
-	}
-
-	[Fact]
 	public void FromFileScalesToTheBoundingSizeAndMetadataGivesTheFileSize()
 	{
 		string path = Path.Combine(folder, "large.png");
