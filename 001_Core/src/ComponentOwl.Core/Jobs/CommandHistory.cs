@@ -126,7 +126,7 @@ namespace ComponentOwl.Core.Jobs
 			{
 				for (int i = commandIndex_ + 1; i < commandList_.Count; i++)
 				{
-					CommandHistory.ActionCommandRemovalWork(commandList_[i]);
+					CommandHistory.DisposeCommand(commandList_[i]);
 				}
 				commandList_.RemoveRange(commandIndex_ + 1, commandList_.Count - (commandIndex_ + 1));
 			}
@@ -139,10 +139,10 @@ namespace ComponentOwl.Core.Jobs
 		{
 			IStateCommand currentState = CurrentState;
 			int index = commandList_.IndexOf(currentState);
-			for (int num = 0; num < commandList_.Count; num++)
+			for (int i = 0; i < commandList_.Count; i++)
 			{
-				if (num != index)
-					CommandHistory.ActionCommandRemovalWork(commandList_[num]);
+				if (i != index)
+					CommandHistory.DisposeCommand(commandList_[i]);
 			}
 			commandList_.Clear();
 			commandList_.Add(currentState);
@@ -154,7 +154,7 @@ namespace ComponentOwl.Core.Jobs
 			CheckNotDisposed();
 			foreach (ICommand current in commandList_)
 			{
-				CommandHistory.ActionCommandRemovalWork(current);
+				CommandHistory.DisposeCommand(current);
 			}
 			commandList_.Clear();
 			isDisposed_ = true;
@@ -170,18 +170,18 @@ namespace ComponentOwl.Core.Jobs
 				typeof(IStateCommand)
 			}), "command");
 			Checks.CheckNotNull(command.CommandPerformer, "command.CommandPerformer");
-			bool flag = true;
+			bool succeeded = true;
 			if (command is IActionCommand)
 			{
 				IActionCommand actionCommand = command as IActionCommand;
-				flag = actionCommand.CommandPerformer.DoCommand(actionCommand);
+				succeeded = actionCommand.CommandPerformer.DoCommand(actionCommand);
 			}
 			IStateCommand stateCommand = command as IStateCommand;
-			if (flag && stateCommand != null)
+			if (succeeded && stateCommand != null)
 			{
-				flag = stateCommand.CommandPerformer.SetStateCommand(stateCommand);
+				succeeded = stateCommand.CommandPerformer.SetStateCommand(stateCommand);
 			}
-			if (flag)
+			if (succeeded)
 			{
 				AddCommand(command);
 			}
@@ -191,46 +191,46 @@ namespace ComponentOwl.Core.Jobs
 		{
 			CheckNotDisposed();
 			Checks.CheckTrue(CanRedo, ResourceStringLoader.GetString(2191));
-			bool value = true;
-			bool flag = false;
+			bool succeeded = true;
+			bool hasStateCommandsChanged = false;
 			ICommand command = commandList_[commandIndex_ + 1];
 			if (command is IActionCommand)
 			{
 				IActionCommand actionCommand = command as IActionCommand;
-				value = actionCommand.CommandPerformer.DoCommand(actionCommand);
+				succeeded = actionCommand.CommandPerformer.DoCommand(actionCommand);
 			}
 			IStateCommand stateCommand = command as IStateCommand;
-			if (value && stateCommand != null)
+			if (succeeded && stateCommand != null)
 			{
-				value = stateCommand.CommandPerformer.SetStateCommand(stateCommand);
-				flag = true;
+				succeeded = stateCommand.CommandPerformer.SetStateCommand(stateCommand);
+				hasStateCommandsChanged = true;
 			}
-			if (value)
+			if (succeeded)
 			{
 				commandIndex_++;
 			}
 			else
 			{
 				Clear();
-				flag = true;
+				hasStateCommandsChanged = true;
 			}
-			OnHistoryChanged(flag);
+			OnHistoryChanged(hasStateCommandsChanged);
 		}
 
 		public void SetInitialState(IStateCommand command)
 		{
 			Checks.CheckNotNull(command, "command");
-			for (int num = 1; num < commandList_.Count; num++)
+			for (int i = 1; i < commandList_.Count; i++)
 			{
-				IStateCommand stateCommand = commandList_[num] as IStateCommand;
+				IStateCommand stateCommand = commandList_[i] as IStateCommand;
 				if (object.ReferenceEquals(stateCommand, command))
 				{
-					throw new InvalidOperationException(string.Format("The command passed matches an earlier state command in the list, thus the list would be invalid. The command type is '{0}' and the index is '{1}'.", command.GetType().FullName, num));
+					throw new InvalidOperationException(string.Format("The command passed matches an earlier state command in the list, thus the list would be invalid. The command type is '{0}' and the index is '{1}'.", command.GetType().FullName, i));
 				}
 			}
 			if (!object.ReferenceEquals(command, InitialState))
 			{
-				CommandHistory.ActionCommandRemovalWork(InitialState);
+				CommandHistory.DisposeCommand(InitialState);
 				InitialState = command;
 			}
 			OnHistoryChanged(true);
@@ -240,33 +240,33 @@ namespace ComponentOwl.Core.Jobs
 		{
 			CheckNotDisposed();
 			Checks.CheckTrue(CanUndo, ResourceStringLoader.GetString(2285));
-			bool value = true;
-			bool flag = false;
+			bool succeeded = true;
+			bool hasStateCommandsChanged = false;
 			ICommand command = commandList_[commandIndex_];
 			if (command is IActionCommand)
 			{
 				IActionCommand actionCommand = command as IActionCommand;
-				value = actionCommand.CommandPerformer.UndoCommand(actionCommand);
+				succeeded = actionCommand.CommandPerformer.UndoCommand(actionCommand);
 			}
 			IStateCommand stateCommand = command as IStateCommand;
-			if (value && stateCommand != null)
+			if (succeeded && stateCommand != null)
 			{
-				value = stateCommand.CommandPerformer.SetStateCommand(GetStateCommand(commandIndex_ - 1));
-				flag = true;
+				succeeded = stateCommand.CommandPerformer.SetStateCommand(GetStateCommand(commandIndex_ - 1));
+				hasStateCommandsChanged = true;
 			}
-			if (value)
+			if (succeeded)
 			{
 				commandIndex_--;
 			}
 			else
 			{
 				Clear();
-				flag = true;
+				hasStateCommandsChanged = true;
 			}
-			OnHistoryChanged(flag);
+			OnHistoryChanged(hasStateCommandsChanged);
 		}
 
-		private static void ActionCommandRemovalWork(ICommand command)
+		private static void DisposeCommand(ICommand command)
 		{
 			IDisposable disposable = command as IDisposable;
 			if (disposable != null)
@@ -277,9 +277,9 @@ namespace ComponentOwl.Core.Jobs
 
 		private IStateCommand GetStateCommand(int index)
 		{
-			for (int num = index; num >= 0; num--)
+			for (int i = index; i >= 0; i--)
 			{
-				IStateCommand stateCommand = commandList_[num] as IStateCommand;
+				IStateCommand stateCommand = commandList_[i] as IStateCommand;
 				if (stateCommand != null)
 				{
 					return stateCommand;
