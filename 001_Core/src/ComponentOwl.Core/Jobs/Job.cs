@@ -8,98 +8,10 @@ namespace ComponentOwl.Core.Jobs {
  private const int maxWaitingThreadCheck=5000;
  #endregion
  #region  Events 
- private CheckStopDelegate checkStopEvent;
- public event CheckStopDelegate CheckStopEvent {
-  add {
-   CheckStopDelegate oldEvent;
-   CheckStopDelegate newEvent;
-   do 
-   {
-    oldEvent=checkStopEvent;
-    newEvent=(CheckStopDelegate)Delegate.Combine(oldEvent,value);
-   }
-   while (Interlocked.CompareExchange(ref checkStopEvent,newEvent,oldEvent)!=oldEvent);
-  }
-  remove {
-   CheckStopDelegate oldEvent;
-   CheckStopDelegate newEvent;
-   do 
-   {
-    oldEvent=checkStopEvent;
-    newEvent=(CheckStopDelegate)Delegate.Remove(oldEvent,value);
-   }
-   while (Interlocked.CompareExchange(ref checkStopEvent,newEvent,oldEvent)!=oldEvent);
-  }
- }
- private ShowProgressEventHandler showProgressEvent;
- public event ShowProgressEventHandler ShowProgress {
-  add {
-   ShowProgressEventHandler oldEvent;
-   ShowProgressEventHandler newEvent;
-   do 
-   {
-    oldEvent=showProgressEvent;
-    newEvent=(ShowProgressEventHandler)Delegate.Combine(oldEvent,value);
-   }
-   while (Interlocked.CompareExchange(ref showProgressEvent,newEvent,oldEvent)!=oldEvent);
-  }
-  remove {
-   ShowProgressEventHandler oldEvent;
-   ShowProgressEventHandler newEvent;
-   do 
-   {
-    oldEvent=showProgressEvent;
-    newEvent=(ShowProgressEventHandler)Delegate.Remove(oldEvent,value);
-   }
-   while (Interlocked.CompareExchange(ref showProgressEvent,newEvent,oldEvent)!=oldEvent);
-  }
- }
- private EventHandler startedEvent;
- public event EventHandler Started {
-  add {
-   EventHandler oldEvent;
-   EventHandler newEvent;
-   do 
-   {
-    oldEvent=startedEvent;
-    newEvent=(EventHandler)Delegate.Combine(oldEvent,value);
-   }
-   while (Interlocked.CompareExchange(ref startedEvent,newEvent,oldEvent)!=oldEvent);
-  }
-  remove {
-   EventHandler oldEvent;
-   EventHandler newEvent;
-   do 
-   {
-    oldEvent=startedEvent;
-    newEvent=(EventHandler)Delegate.Remove(oldEvent,value);
-   }
-   while (Interlocked.CompareExchange(ref startedEvent,newEvent,oldEvent)!=oldEvent);
-  }
- }
- private ShowProgressEventHandler finishedEvent;
- public event ShowProgressEventHandler Finished {
-  add {
-   ShowProgressEventHandler oldEvent;
-   ShowProgressEventHandler newEvent;
-   do 
-   {
-    oldEvent=finishedEvent;
-    newEvent=(ShowProgressEventHandler)Delegate.Combine(oldEvent,value);
-   }
-   while (Interlocked.CompareExchange(ref finishedEvent,newEvent,oldEvent)!=oldEvent);
-  }
-  remove {
-   ShowProgressEventHandler oldEvent;
-   ShowProgressEventHandler newEvent;
-   do 
-   {
-    oldEvent=finishedEvent;
-    newEvent=(ShowProgressEventHandler)Delegate.Remove(oldEvent,value);
-   }
-   while (Interlocked.CompareExchange(ref finishedEvent,newEvent,oldEvent)!=oldEvent);
-  }
- }
+ public event CheckStopDelegate CheckStopEvent;
+ public event ShowProgressEventHandler ShowProgress;
+ public event EventHandler Started;
+ public event ShowProgressEventHandler Finished;
  #endregion
  #region  Properties 
  private bool canInterrupt=true;
@@ -150,10 +62,10 @@ namespace ComponentOwl.Core.Jobs {
  }
  private bool stopping=false;
  private Thread thread;
- private readonly ShowProgressEventArgs evenArgs=new ShowProgressEventArgs();
+ private readonly ShowProgressEventArgs eventArgs=new ShowProgressEventArgs();
  protected ShowProgressEventArgs EventArgs {
   get {
-   return evenArgs;
+   return eventArgs;
   }
  }
  #endregion
@@ -162,7 +74,7 @@ namespace ComponentOwl.Core.Jobs {
  #endregion
  #region  Constructor 
  protected Job() : this(new ShowProgressEventArgs()) {}
- protected Job(ShowProgressEventArgs e) {Checks.CheckNotNull(e,"evenArgs");evenArgs=e;}
+ protected Job(ShowProgressEventArgs e) {Checks.CheckNotNull(e,"eventArgs");eventArgs=e;}
  #endregion
  #region  Starting-Methods 
  public JobResult Start(IJobData inputData) {
@@ -171,7 +83,7 @@ namespace ComponentOwl.Core.Jobs {
   this.exitEvent.Reset();this.threadAbortEvent.Reset();
   EventArgs.Data=inputData;
   EventArgs.Result=new JobResult(JobResultType.Undefined);
-  if (this.startedEvent!=null) this.startedEvent(this,System.EventArgs.Empty);
+  if (this.Started!=null) this.Started(this,System.EventArgs.Empty);
   Run_Internal();
   return EventArgs.Result;
  }
@@ -181,7 +93,7 @@ namespace ComponentOwl.Core.Jobs {
   this.exitEvent.Reset();this.threadAbortEvent.Reset();
   EventArgs.Result=new JobResult(JobResultType.Undefined);
   EventArgs.Data=inputData;
-  if (startedEvent!=null) startedEvent(this,System.EventArgs.Empty);
+  if (Started!=null) Started(this,System.EventArgs.Empty);
   thread=new Thread(new ThreadStart(Run_Internal));
   thread.IsBackground=isBackground;           
   thread.Priority=priority;thread.Start();
@@ -195,7 +107,7 @@ namespace ComponentOwl.Core.Jobs {
   finally{stopping=false;EventArgs.Message=string.Empty;Raise_Finished(new JobResult(JobResultType.Cancelled,string.Empty));}
  }
  public bool WaitToEnd() {
-  DateTime tempTime=DateTime.Now;
+  DateTime startTime=DateTime.Now;
   if (this.thread==null || !this.thread.IsAlive) return true;
   exitEvent.Set();
   TimeSpan delta=TimeSpan.MinValue;
@@ -203,7 +115,7 @@ namespace ComponentOwl.Core.Jobs {
   {
    // Keep user interface in shape !
    Application.DoEvents();
-   delta=DateTime.Now.Subtract(tempTime);
+   delta=DateTime.Now.Subtract(startTime);
    if (WaitHandle.WaitAll(new ManualResetEvent[]{threadAbortEvent},sleepTime,true)) break;
    if (delta.TotalMilliseconds>maxWaitingThreadCheck) break;
   }
@@ -216,7 +128,7 @@ namespace ComponentOwl.Core.Jobs {
  #region  Other Methods 
  protected bool CheckStop() {
   if (isSync) {
-   if (checkStopEvent!=null && checkStopEvent()) {
+   if (CheckStopEvent!=null && CheckStopEvent()) {
     EventArgs.Result=new JobResult(JobResultType.Cancelled,string.Empty);
     return true;
    }
@@ -233,7 +145,7 @@ namespace ComponentOwl.Core.Jobs {
  }
  private void Raise_Finished(JobResult jobResult) {
   EventArgs.Result=jobResult;
-  if (!stopping && finishedEvent!=null) finishedEvent(this,EventArgs);
+  if (!stopping && Finished!=null) Finished(this,EventArgs);
  }
  private void Run_Internal() {
   this.anyProcessing=false;
@@ -252,10 +164,10 @@ namespace ComponentOwl.Core.Jobs {
   Raise_Finished(result);
  }
  protected virtual void Finish() {}
- protected void PerformShowProgress() {if (showProgressEvent!=null) showProgressEvent(this,EventArgs);}
- protected void PerformShowProgress(long covered,long total) {EventArgs.Covered=covered;EventArgs.Total=total;if (showProgressEvent!=null) showProgressEvent(this,EventArgs);}
- protected void PerformShowProgress(string message) {EventArgs.Message=message;if (showProgressEvent!=null) showProgressEvent(this,EventArgs);}
- protected void PerformShowProgress(long covered,long total,string message) {EventArgs.Covered=covered;EventArgs.Total=total;EventArgs.Message=message;if (showProgressEvent!=null) showProgressEvent(this,EventArgs);}
+ protected void PerformShowProgress() {if (ShowProgress!=null) ShowProgress(this,EventArgs);}
+ protected void PerformShowProgress(long covered,long total) {EventArgs.Covered=covered;EventArgs.Total=total;if (ShowProgress!=null) ShowProgress(this,EventArgs);}
+ protected void PerformShowProgress(string message) {EventArgs.Message=message;if (ShowProgress!=null) ShowProgress(this,EventArgs);}
+ protected void PerformShowProgress(long covered,long total,string message) {EventArgs.Covered=covered;EventArgs.Total=total;EventArgs.Message=message;if (ShowProgress!=null) ShowProgress(this,EventArgs);}
  protected void SetAnyProcessing() {this.anyProcessing=true;}
  #endregion
  }
