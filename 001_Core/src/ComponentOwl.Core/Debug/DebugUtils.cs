@@ -20,7 +20,7 @@ namespace ComponentOwl.Core
 
 		private static readonly Dictionary<string, DateTime> _timerCache;
 
-		private static long _debug;
+		private static long _suspendCount;
 
 		private static DebugLevel _defaultLevel;
 
@@ -81,7 +81,7 @@ namespace ComponentOwl.Core
 		{
 			get
 			{
-				return Interlocked.Read(ref _debug) > 0;
+				return Interlocked.Read(ref _suspendCount) > 0;
 			}
 		}
 
@@ -107,22 +107,18 @@ namespace ComponentOwl.Core
 
 		public static DebugLevel GetLevel(Type type = null)
 		{
-			while (IsDebugSuspended)
+			if (IsDebugSuspended)
 			{
 				return DebugLevel.Off;
 			}
 
-			while (type != null)
+			if (type != null)
 			{
 				DebugLevel level;
 
 				if (_levels.TryGetValue(type, out level))
 				{
 					return level;
-				}
-				else
-				{
-					break;
 				}
 			}
 
@@ -131,14 +127,14 @@ namespace ComponentOwl.Core
 
 		public static void ResumeDebug()
 		{
-			Checks.CheckTrue(Interlocked.Read(ref _debug) > 0);
+			Checks.CheckTrue(Interlocked.Read(ref _suspendCount) > 0);
 
-			Interlocked.Decrement(ref _debug);
+			Interlocked.Decrement(ref _suspendCount);
 		}
 
 		public static void SuspendDebug()
 		{
-			Interlocked.Increment(ref _debug);
+			Interlocked.Increment(ref _suspendCount);
 		}
 
 		public static void TimerClearAll()
@@ -148,16 +144,11 @@ namespace ComponentOwl.Core
 
 		public static Int64 TimerGetTime(string timerId)
 		{
-			while (true)
-			{
-				CheckTimer(timerId);
+			CheckTimer(timerId);
 
-				DateTime now = DateTime.Now;
+			TimeSpan timeSpan = DateTime.Now.Subtract(_timerCache[timerId]);
 
-				TimeSpan timeSpan = now.Subtract(_timerCache[timerId]);
-
-				return (long)Math.Round(timeSpan.TotalMilliseconds);
-			}
+			return (long)Math.Round(timeSpan.TotalMilliseconds);
 		}
 
 		/// <summary>
@@ -198,26 +189,21 @@ namespace ComponentOwl.Core
 
 		public static void TimerStartNew(string timerId)
 		{
-			while (true)
+			Checks.CheckString(timerId);
+
+			if (_timerCache.ContainsKey(timerId))
 			{
-				Checks.CheckString(timerId);
-
-				if (_timerCache.ContainsKey(timerId))
-				{
-					TimerReset(timerId);
-				}
-				else
-				{
-					_timerCache.Add(timerId, DateTime.Now);
-				}
-
-				break;
+				TimerReset(timerId);
+			}
+			else
+			{
+				_timerCache.Add(timerId, DateTime.Now);
 			}
 		}
 
 		public static void SetLevel(Type type, DebugLevel level)
 		{
-			while (type != null)
+			if (type != null)
 			{
 				if (_levels.ContainsKey(type))
 				{
@@ -236,19 +222,12 @@ namespace ComponentOwl.Core
 
 		private static void CheckTimer(string timerId)
 		{
-			while (true)
-			{
-				Checks.CheckString(timerId);
+			Checks.CheckString(timerId);
 
-				if (_timerCache.ContainsKey(timerId))
-				{
-					break;
-				}
-				else
-				{
-					throw new InvalidOperationException(
-						string.Format("The timer '{0}' does not exist.", timerId));
-				}
+			if (!_timerCache.ContainsKey(timerId))
+			{
+				throw new InvalidOperationException(
+					string.Format("The timer '{0}' does not exist.", timerId));
 			}
 		}
 
@@ -258,7 +237,7 @@ namespace ComponentOwl.Core
 
 			_timerCache = new Dictionary<string, DateTime>();
 
-			_debug = 0;
+			_suspendCount = 0;
 
 			_defaultLevel = DebugLevel.Off;
 
