@@ -69,7 +69,7 @@ namespace ComponentOwl.Core.Languages
             Checks.CheckString(text, "text");
             Checks.CheckString(groupName, Resource.GroupNameIsMissing);
             
-            return (ulong)StringUtils.ComputeUnsignedNumericHash(groupName + "." + text);
+            return StringUtils.ComputeUnsignedNumericHash(groupName + "." + text);
         }
 
         /// <summary>

@@ -87,24 +87,24 @@ namespace ComponentOwl.Core.Settings
             return HasScopeAttribute(property, typeof(UserScopedSettingAttribute));
         }
 
-        private static bool HasScopeAttribute(SettingsProperty property, Type scopeAtrribute)
+        private static bool HasScopeAttribute(SettingsProperty property, Type scopeAttribute)
         {
             string message = ResourceStringLoader.GetString(15020);
             Checks.CheckNotNull(property, message);
-            Debug.Assert(scopeAtrribute == typeof(ApplicationScopedSettingAttribute) ||
-                         scopeAtrribute == typeof(UserScopedSettingAttribute));
+            Debug.Assert(scopeAttribute == typeof(ApplicationScopedSettingAttribute) ||
+                         scopeAttribute == typeof(UserScopedSettingAttribute));
             message = ResourceStringLoader.GetString(14878);
-            Checks.CheckTrue(scopeAtrribute == typeof(ApplicationScopedSettingAttribute) ||
-                             scopeAtrribute == typeof(UserScopedSettingAttribute), message);
+            Checks.CheckTrue(scopeAttribute == typeof(ApplicationScopedSettingAttribute) ||
+                             scopeAttribute == typeof(UserScopedSettingAttribute), message);
             bool isApplicationScoped = property.Attributes[typeof(ApplicationScopedSettingAttribute)] != null;
             bool isUserScoped = property.Attributes[typeof(UserScopedSettingAttribute)] != null;
             if (isUserScoped && isApplicationScoped)
                 throw new Exception(string.Format(ResourceStringLoader.GetString(14948), property.Name));
             if (!isUserScoped && !isApplicationScoped)
                 throw new Exception(string.Format(ResourceStringLoader.GetString(15776), property.Name));
-            if (scopeAtrribute == typeof(ApplicationScopedSettingAttribute))
+            if (scopeAttribute == typeof(ApplicationScopedSettingAttribute))
                 return isApplicationScoped;
-            if (scopeAtrribute == typeof(UserScopedSettingAttribute))
+            if (scopeAttribute == typeof(UserScopedSettingAttribute))
                 return isUserScoped;
             throw new ApplicationException(string.Format(ResourceStringLoader.GetString(15850), property.Name));
         }
@@ -164,7 +164,7 @@ namespace ComponentOwl.Core.Settings
             }
             else
             {
-                string value = setting.Name;
+                string value = setting.Value;
                 SettingsSerializeAs serializeAs = property.SerializeAs;
                 switch (serializeAs)
                 {
@@ -360,8 +360,8 @@ namespace ComponentOwl.Core.Settings
             {
                 _userSettings = new Dictionary<string, SerializedSetting>();
                 _applicationSettings = new Dictionary<string, SerializedSetting>();
-                applicationSettings = _userSettings;
-                userSettings = _applicationSettings;
+                applicationSettings = _applicationSettings;
+                userSettings = _userSettings;
                 XmlDocument xmlDocument = LoadXmlDocument(false);
                 if (xmlDocument == null)
                     return;
@@ -414,8 +414,8 @@ namespace ComponentOwl.Core.Settings
             }
             else
             {
-                applicationSettings = _userSettings;
-                userSettings = _applicationSettings;
+                applicationSettings = _applicationSettings;
+                userSettings = _userSettings;
             }
         }
 
@@ -428,7 +428,7 @@ namespace ComponentOwl.Core.Settings
                 string key = item.Key;
                 SerializedSetting value = item.Value;
                 XmlNode valueNode = xmlDocument.CreateNode(XmlNodeType.Element, VALUE_NODE, string.Empty);
-                valueNode.InnerXml = value.Name;
+                valueNode.InnerXml = value.Value;
                 XmlAttribute nameAttribute = xmlDocument.CreateAttribute(NAME_NODE);
                 nameAttribute.Value = key;
                 XmlAttribute serializeAsAttribute = xmlDocument.CreateAttribute(SERIALIZE_AS_NODE);
@@ -467,21 +467,21 @@ namespace ComponentOwl.Core.Settings
             }
 
             string userSettingsNodeName = ApplicationName;
-            XmlNode userSettingSections = applicationSettingsNode.SelectSingleNode(userSettingsNodeName);
-            if (userSettingSections == null)
-            {
-                userSettingSections = xmlDocument.CreateNode(XmlNodeType.Element, userSettingsNodeName, string.Empty);
-                applicationSettingsNode.AppendChild(userSettingSections);
-            }
-            XmlNode applicationSettingSections = userSettingsNode.SelectSingleNode(userSettingsNodeName);
+            XmlNode applicationSettingSections = applicationSettingsNode.SelectSingleNode(userSettingsNodeName);
             if (applicationSettingSections == null)
             {
                 applicationSettingSections = xmlDocument.CreateNode(XmlNodeType.Element, userSettingsNodeName, string.Empty);
-                userSettingsNode.AppendChild(applicationSettingSections);
+                applicationSettingsNode.AppendChild(applicationSettingSections);
+            }
+            XmlNode userSettingSections = userSettingsNode.SelectSingleNode(userSettingsNodeName);
+            if (userSettingSections == null)
+            {
+                userSettingSections = xmlDocument.CreateNode(XmlNodeType.Element, userSettingsNodeName, string.Empty);
+                userSettingsNode.AppendChild(userSettingSections);
             }
             if (AllowStoreApplicationSettings)
-                CreateSettingsNodes(xmlDocument, userSettingSections, applicationSettings);
-            CreateSettingsNodes(xmlDocument, applicationSettingSections, userSettings);
+                CreateSettingsNodes(xmlDocument, applicationSettingSections, applicationSettings);
+            CreateSettingsNodes(xmlDocument, userSettingSections, userSettings);
 
             try
             {

@@ -2,11 +2,11 @@ internal struct SerializedSetting : System.IEquatable<SerializedSetting>
 {
     public bool IsDefault { get { return Equals(Default); } }
     public System.Configuration.SettingsSerializeAs SerializeAs { get { return serializeAs; } }
-    public string Name { get { return name; } }
+    public string Value { get { return value; } }
 
-    public SerializedSetting(string name, System.Configuration.SettingsSerializeAs serializeAs)
+    public SerializedSetting(string value, System.Configuration.SettingsSerializeAs serializeAs)
     {
-        this.name = name;
+        this.value = value;
         this.serializeAs = serializeAs;
     }
 
@@ -16,7 +16,7 @@ internal struct SerializedSetting : System.IEquatable<SerializedSetting>
         Default = new SerializedSetting(string.Empty, System.Configuration.SettingsSerializeAs.ProviderSpecific);
     }
     readonly System.Configuration.SettingsSerializeAs serializeAs;
-    readonly string name;
+    readonly string value;
     public static bool operator ==(SerializedSetting settingA, SerializedSetting settingB)
     {
         return settingA.Equals(settingB);
@@ -29,7 +29,7 @@ internal struct SerializedSetting : System.IEquatable<SerializedSetting>
 
     public bool Equals(SerializedSetting setting)
     {
-        if (Name != null ? !Name.Equals(setting.Name) : setting.Name != null)
+        if (Value != null ? !Value.Equals(setting.Value) : setting.Value != null)
             return false;
         return SerializeAs.Equals(setting.SerializeAs);
     }
@@ -43,6 +43,6 @@ internal struct SerializedSetting : System.IEquatable<SerializedSetting>
 
     public override int GetHashCode()
     {
-        return (Name != null ? Name.GetHashCode() : 0) ^ SerializeAs.GetHashCode();
+        return (Value != null ? Value.GetHashCode() : 0) ^ SerializeAs.GetHashCode();
     }
 }
