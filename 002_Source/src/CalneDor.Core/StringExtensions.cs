@@ -13,26 +13,23 @@ namespace CalneDor.Core
 	{
 		public static string ConcatWithSeparator(string separator, IEnumerable<string> values)
 		{
-			while (true)
+			Checks.CheckString(separator);
+
+			Checks.CheckNotNull(values);
+
+			Checks.CheckTrue(values.All(v => v != null));
+
+			StringBuilder sb = new StringBuilder();
+
+			foreach (string value in values.Take(values.Count() - 1))
 			{
-				Checks.CheckString(separator);
-
-				Checks.CheckNotNull(values);
-
-				Checks.CheckTrue(values.All(v => v != null));
-
-				StringBuilder sb = new StringBuilder();
-
-				foreach (string value in values.Take(values.Count() - 1))
-				{
-					sb.Append(value);
-					sb.Append(separator);
-				}
-
-				sb.Append(values.LastOrDefault());
-
-				return sb.ToString();
+				sb.Append(value);
+				sb.Append(separator);
 			}
+
+			sb.Append(values.LastOrDefault());
+
+			return sb.ToString();
 		}
 
 		/// <summary>
@@ -49,16 +46,13 @@ namespace CalneDor.Core
 		/// </returns>
 		public static byte[] GetByteHash(this string value, HashType hashType)
 		{
-			while (true)
-			{
-				HashAlgorithm algor = CreateHashAlgorithm(hashType);
+			HashAlgorithm algor = CreateHashAlgorithm(hashType);
 
-				byte[] bytes = algor.ComputeHash(Encoding.UTF8.GetBytes(value));
+			byte[] bytes = algor.ComputeHash(Encoding.UTF8.GetBytes(value));
 
-				algor.Clear();
+			algor.Clear();
 
-				return bytes;
-			}
+			return bytes;
 		}
 
 		/// <summary>
@@ -72,27 +66,24 @@ namespace CalneDor.Core
 		/// </returns>
 		public static byte[] GetBytes(this string hex)
 		{
-			while (true)
+			Checks.CheckNotNull(hex);
+
+			int length = hex.Length >> 1;
+
+			Checks.CheckHexString(hex, length);
+
+			hex = hex.ToUpperInvariant();
+
+			byte[] result = new byte[length];
+
+			for (int i = 0; i < length; i++)
 			{
-				Checks.CheckNotNull(hex);
-
-				int length = hex.Length >> 1;
-
-				Checks.CheckHexString(hex, length);
-
-				hex = hex.ToUpperInvariant();
-
-				byte[] result = new byte[length];
-
-				for (int i = 0; i < length; i++)
-				{
-					result[i] = byte.Parse(hex.Substring(i << 1, 2),
-						NumberStyles.HexNumber,
-						CultureInfo.InvariantCulture);
-				}
-
-				return result;
+				result[i] = byte.Parse(hex.Substring(i << 1, 2),
+					NumberStyles.HexNumber,
+					CultureInfo.InvariantCulture);
 			}
+
+			return result;
 		}
 
 		/// <summary>
@@ -116,17 +107,14 @@ namespace CalneDor.Core
 
 		public static string GetPlural(this string value, string pluralForm, int count)
 		{
-			while (true)
+			Checks.CheckTrue(count >= 0);
+
+			if (count != 1)
 			{
-				Checks.CheckTrue(count >= 0);
-
-				if (count != 1)
-				{
-					return pluralForm;
-				}
-
-				return value;
+				return pluralForm;
 			}
+
+			return value;
 		}
 
 		/// <summary>
@@ -300,24 +288,21 @@ namespace CalneDor.Core
 		/// </returns>
 		public static string Limit(this string value, int limit)
 		{
-			while (true)
+			Checks.CheckNotNull(value);
+
+			Checks.CheckTrue(limit >= 0);
+
+			if (limit == 0)
 			{
-				Checks.CheckNotNull(value);
-
-				Checks.CheckTrue(limit >= 0);
-
-				if (limit == 0)
-				{
-					return string.Empty;
-				}
-				else if (value.Length <= limit)
-				{
-					return value;
-				}
-				else
-				{
-					return value.Substring(0, limit);
-				}
+				return string.Empty;
+			}
+			else if (value.Length <= limit)
+			{
+				return value;
+			}
+			else
+			{
+				return value.Substring(0, limit);
 			}
 		}
 
@@ -330,91 +315,79 @@ namespace CalneDor.Core
 
 		public static string RemoveAccents(this string value)
 		{
-			while (true)
+			Checks.CheckNotNull(value);
+
+			string input = value.Normalize(NormalizationForm.FormD);
+
+			StringBuilder sb = new StringBuilder();
+
+			/* See https://stackoverflow.com/questions/249087/how-do-i-remove-diacritics-accents-from-a-string-in-net */
+
+			for (int i = 0; i < input.Length; i++)
 			{
-				Checks.CheckNotNull(value);
+				char c = input[i];
 
-				string input = value.Normalize(NormalizationForm.FormD);
-
-				StringBuilder sb = new StringBuilder();
-
-				/* See https://stackoverflow.com/questions/249087/how-do-i-remove-diacritics-accents-from-a-string-in-net */
-
-				for (int i = 0; i < input.Length; i++)
+				if (CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark)
 				{
-					char c = input[i];
-
-					if (CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark)
-					{
-						sb.Append(c);
-					}
+					sb.Append(c);
 				}
-
-				return sb.ToString();
 			}
+
+			return sb.ToString();
 		}
 
 		public static string RemoveWhitespace(this string value)
 		{
-			while (true)
+			Checks.CheckNotNull(value);
+
+			for (int i = 0; i < value.Length; i++)
 			{
-				Checks.CheckNotNull(value);
-
-				for (int i = 0; i < value.Length; i++)
+				if (char.IsWhiteSpace(value, i))
 				{
-					if (char.IsWhiteSpace(value, i))
-					{
-						value = value.Remove(i, 1);
+					value = value.Remove(i, 1);
 
-						i--;
-					}
+					i--;
 				}
-
-				return value;
 			}
+
+			return value;
 		}
 
 		internal static HashAlgorithm CreateHashAlgorithm(HashType hashType)
 		{
-			while (true)
+			HashAlgorithm algor;
+
+			switch (hashType)
 			{
-				HashAlgorithm algor;
+				case HashType.Md5:
+					algor = MD5.Create();
+					break;
 
-				switch (hashType)
-				{
-					case HashType.Md5:
-						algor = MD5.Create();
-						break;
+				case HashType.Sha1:
+					algor = SHA1.Create();
+					break;
 
-					case HashType.Sha1:
-						algor = SHA1.Create();
-						break;
-
-					default:
-						throw new ApplicationException(Constants.ErrorUnknownHashType);
-				}
-
-				algor.Initialize();
-
-				return algor;
+				default:
+					throw new ApplicationException(Constants.ErrorUnknownHashType);
 			}
+
+			algor.Initialize();
+
+			return algor;
 		}
 
 		internal static int GetHashLength(HashType hashType)
 		{
-			while (true)
+			switch (hashType)
 			{
-				switch (hashType)
-				{
-					case HashType.Md5:
-						return 16;
+				case HashType.Md5:
+					return 16;
 
-					case HashType.Sha1:
-						return 20;
+				case HashType.Sha1:
+					return 20;
 
-					default:
-						throw new ApplicationException(Constants.ErrorUnknownHashType);
-				}
+				default:
+					throw new ApplicationException(Constants.ErrorUnknownHashType);
 			}
 		}
 	}

@@ -26,32 +26,27 @@ namespace CalneDor.Core.Gpu
 
 		public GpuLaunchInfo(dim3 blocksPerGrid, dim3 threadsPerBlock)
 		{
-			while (true)
-			{
-				Checks.CheckNotNull(blocksPerGrid);
+			Checks.CheckNotNull(blocksPerGrid);
 
-				Checks.CheckTrue(
-					blocksPerGrid.x > 0
-					&&
-					blocksPerGrid.y > 0
-					&&
-					blocksPerGrid.z == 1);
+			Checks.CheckTrue(
+				blocksPerGrid.x > 0
+				&&
+				blocksPerGrid.y > 0
+				&&
+				blocksPerGrid.z == 1);
 
-				Checks.CheckNotNull(threadsPerBlock);
+			Checks.CheckNotNull(threadsPerBlock);
 
-				Checks.CheckTrue(
-					threadsPerBlock.x > 0
-					&&
-					threadsPerBlock.y > 0
-					&&
-					threadsPerBlock.z == 1);
+			Checks.CheckTrue(
+				threadsPerBlock.x > 0
+				&&
+				threadsPerBlock.y > 0
+				&&
+				threadsPerBlock.z == 1);
 
-				this._blocksPerGrid = blocksPerGrid;
+			this._blocksPerGrid = blocksPerGrid;
 
-				this._threadsPerBlock = threadsPerBlock;
-
-				break;
-			}
+			this._threadsPerBlock = threadsPerBlock;
 		}
 	}
 }

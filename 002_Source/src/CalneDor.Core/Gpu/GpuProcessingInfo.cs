@@ -96,7 +96,7 @@ namespace CalneDor.Core.Gpu
 
 		public override bool Equals(object obj)
 		{
-			while (obj is GpuProcessingInfo)
+			if (obj is GpuProcessingInfo)
 			{
 				return Equals((GpuProcessingInfo)obj);
 			}
@@ -123,35 +123,32 @@ namespace CalneDor.Core.Gpu
 		/// </remarks>
 		public GpuLaunchInfo GetLaunchInfo(int size)
 		{
-			while (true)
+			Checks.CheckTrue(size > 0);
+
+			int blocks;
+
+			int threadsPerBlock;
+
+			if (size < 256)
 			{
-				Checks.CheckTrue(size > 0);
+				blocks = GetBlocks(size, WarpSize);
 
-				int blocks;
+				threadsPerBlock = WarpSize * blocks;
 
-				int threadsPerBlock;
-
-				if (size < 256)
-				{
-					blocks = GetBlocks(size, WarpSize);
-
-					threadsPerBlock = WarpSize * blocks;
-
-					blocks = 1;
-				}
-				else
-				{
-					threadsPerBlock = 256;
-
-					blocks = GetBlocks(size, 256);
-				}
-
-				Cudafy.dim3 threads = new Cudafy.dim3(blocks, 1);
-
-				Cudafy.dim3 grids = new Cudafy.dim3(threadsPerBlock);
-
-				return new GpuLaunchInfo(threads, grids);
+				blocks = 1;
 			}
+			else
+			{
+				threadsPerBlock = 256;
+
+				blocks = GetBlocks(size, 256);
+			}
+
+			Cudafy.dim3 grid = new Cudafy.dim3(blocks, 1);
+
+			Cudafy.dim3 block = new Cudafy.dim3(threadsPerBlock);
+
+			return new GpuLaunchInfo(grid, block);
 		}
 
 		/// <summary>
@@ -203,22 +200,19 @@ namespace CalneDor.Core.Gpu
 		/// </remarks>
 		public GpuLaunchInfo GetLaunchInfo(int width, int height)
 		{
-			while (true)
-			{
-				Checks.CheckTrue(width > 0);
+			Checks.CheckTrue(width > 0);
 
-				Checks.CheckTrue(height > 0);
+			Checks.CheckTrue(height > 0);
 
-				int blocksPerGridX = GetBlocks(width, DefaultThreadsPerBlock);
+			int blocksPerGridX = GetBlocks(width, DefaultThreadsPerBlock);
 
-				int blocksPerGridY = GetBlocks(height, DefaultThreadsPerBlock);
+			int blocksPerGridY = GetBlocks(height, DefaultThreadsPerBlock);
 
-				dim3 threads = new dim3(blocksPerGridX, blocksPerGridY);
+			dim3 grid = new dim3(blocksPerGridX, blocksPerGridY);
 
-				dim3 grids = new dim3(DefaultThreadsPerBlock, DefaultThreadsPerBlock);
+			dim3 block = new dim3(DefaultThreadsPerBlock, DefaultThreadsPerBlock);
 
-				return new GpuLaunchInfo(threads, grids);
-			}
+			return new GpuLaunchInfo(grid, block);
 		}
 
 		/// <summary>
@@ -238,22 +232,19 @@ namespace CalneDor.Core.Gpu
 		/// </returns>
 		public GpuLaunchInfo GetLaunchInfo(int width, int height, byte threadsPerBlockUser = DefaultThreadsPerBlock)
 		{
-			while (true)
-			{
-				Checks.CheckTrue(width > 0);
+			Checks.CheckTrue(width > 0);
 
-				Checks.CheckTrue(height > 0);
+			Checks.CheckTrue(height > 0);
 
-				int blocksPerGridX = GetBlocks(width, threadsPerBlockUser);
+			int blocksPerGridX = GetBlocks(width, threadsPerBlockUser);
 
-				int blocksPerGridY = GetBlocks(height, threadsPerBlockUser);
+			int blocksPerGridY = GetBlocks(height, threadsPerBlockUser);
 
-				dim3 threads = new dim3(blocksPerGridX, blocksPerGridY);
+			dim3 grid = new dim3(blocksPerGridX, blocksPerGridY);
 
-				dim3 grids = new dim3(threadsPerBlockUser, threadsPerBlockUser);
+			dim3 block = new dim3(threadsPerBlockUser, threadsPerBlockUser);
 
-				return new GpuLaunchInfo(threads, grids);
-			}
+			return new GpuLaunchInfo(grid, block);
 		}
 
 		static int GetBlocks(int size, int threadsPerBlock)
@@ -270,7 +261,7 @@ namespace CalneDor.Core.Gpu
 
 		public bool Equals(GpuProcessingInfo other)
 		{
-			while (other == null)
+			if (other == null)
 			{
 				return false;
 			}
