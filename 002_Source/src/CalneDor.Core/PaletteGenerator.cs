@@ -24,9 +24,9 @@ namespace CalneDor.Core
 			for (Int32 i = 0; i < colorCount; i++)
 			{
 				ColorVector64Floating vector = vectors[i];
-				colors[i] = Color.FromArgb((Int32)(Byte)System.Math.Round(vector.V1 * 255),
-					(Int32)(Byte)System.Math.Round(vector.V2 * 255),
-					(Int32)(Byte)System.Math.Round(vector.V3 * 255));
+				colors[i] = Color.FromArgb((Byte)System.Math.Round(vector.V1 * 255),
+					(Byte)System.Math.Round(vector.V2 * 255),
+					(Byte)System.Math.Round(vector.V3 * 255));
 			}
 
 			return colors;

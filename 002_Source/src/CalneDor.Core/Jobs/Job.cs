@@ -9,10 +9,10 @@ namespace CalneDor.Core.Jobs
 		private const int DefaultStopTimeout = 5000;
 		private const int DefaultMinimumStatusUpdateInterval = 250;
 
-		private JobStatusEventHandler startedHandlers;
-		private JobStatusEventHandler finishedHandlers;
-		private JobStatusEventHandler statusChangedHandlers;
-		private JobCheckStopEventHandler checkStopHandlers;
+		public event JobStatusEventHandler Started;
+		public event JobStatusEventHandler Finished;
+		public event JobStatusEventHandler StatusChanged;
+		public event JobCheckStopEventHandler CheckStopEvent;
 		private Job parentJob;
 		private CancellationTokenSource cancellationTokenSource;
 		private Task task;
@@ -23,122 +23,6 @@ namespace CalneDor.Core.Jobs
 
 		private int minimumStatusUpdateInterval = DefaultMinimumStatusUpdateInterval;
 		private DateTime lastStatusUpdate = DateTime.MinValue;
-
-		public event JobStatusEventHandler Started
-		{
-			add
-			{
-				JobStatusEventHandler oldHandler, comparand, newHandler;
-
-				do
-				{
-					oldHandler = startedHandlers;
-					comparand = oldHandler;
-					newHandler = (JobStatusEventHandler)Delegate.Combine(comparand, value);
-					oldHandler = Interlocked.CompareExchange(ref startedHandlers, newHandler, comparand);
-				} while (oldHandler != comparand);
-			}
-
-			remove
-			{
-				JobStatusEventHandler oldHandler, comparand, newHandler;
-
-				do
-				{
-					oldHandler = startedHandlers;
-					comparand = oldHandler;
-					newHandler = (JobStatusEventHandler)Delegate.Remove(comparand, value);
-					oldHandler = Interlocked.CompareExchange(ref startedHandlers, newHandler, comparand);
-				} while (oldHandler != comparand);
-			}
-		}
-
-		public event JobStatusEventHandler Finished
-		{
-			add
-			{
-				JobStatusEventHandler oldHandler, comparand, newHandler;
-
-				do
-				{
-					oldHandler = finishedHandlers;
-					comparand = oldHandler;
-					newHandler = (JobStatusEventHandler)Delegate.Combine(comparand, value);
-					oldHandler = Interlocked.CompareExchange(ref finishedHandlers, newHandler, comparand);
-				} while (oldHandler != comparand);
-			}
-
-			remove
-			{
-				JobStatusEventHandler oldHandler, comparand, newHandler;
-
-				do
-				{
-					oldHandler = finishedHandlers;
-					comparand = oldHandler;
-					newHandler = (JobStatusEventHandler)Delegate.Remove(comparand, value);
-					oldHandler = Interlocked.CompareExchange(ref finishedHandlers, newHandler, comparand);
-				} while (oldHandler != comparand);
-			}
-		}
-
-		public event JobStatusEventHandler StatusChanged
-		{
-			add
-			{
-				JobStatusEventHandler oldHandler, comparand, newHandler;
-
-				do
-				{
-					oldHandler = statusChangedHandlers;
-					comparand = oldHandler;
-					newHandler = (JobStatusEventHandler)Delegate.Combine(comparand, value);
-					oldHandler = Interlocked.CompareExchange(ref statusChangedHandlers, newHandler, comparand);
-				} while (oldHandler != comparand);
-			}
-
-			remove
-			{
-				JobStatusEventHandler oldHandler, comparand, newHandler;
-
-				do
-				{
-					oldHandler = statusChangedHandlers;
-					comparand = oldHandler;
-					newHandler = (JobStatusEventHandler)Delegate.Remove(comparand, value);
-					oldHandler = Interlocked.CompareExchange(ref statusChangedHandlers, newHandler, comparand);
-				} while (oldHandler != comparand);
-			}
-		}
-
-		public event JobCheckStopEventHandler CheckStopEvent
-		{
-			add
-			{
-				JobCheckStopEventHandler oldHandler, comparand, newHandler;
-
-				do
-				{
-					oldHandler = checkStopHandlers;
-					comparand = oldHandler;
-					newHandler = (JobCheckStopEventHandler)Delegate.Combine(comparand, value);
-					oldHandler = Interlocked.CompareExchange(ref checkStopHandlers, newHandler, comparand);
-				} while (oldHandler != comparand);
-			}
-
-			remove
-			{
-				JobCheckStopEventHandler oldHandler, comparand, newHandler;
-
-				do
-				{
-					oldHandler = checkStopHandlers;
-					comparand = oldHandler;
-					newHandler = (JobCheckStopEventHandler)Delegate.Remove(comparand, value);
-					oldHandler = Interlocked.CompareExchange(ref checkStopHandlers, newHandler, comparand);
-				} while (oldHandler != comparand);
-			}
-		}
 
 		public Job ParentJob
 		{
@@ -236,15 +120,15 @@ namespace CalneDor.Core.Jobs
 
 		public JobStatusInfo Start(object data = null)
 		{
-			while (task != null)
+			if (task != null)
 			{
 				task.Dispose();
 				task = null;
 			}
 
-			if (startedHandlers != null)
+			if (Started != null)
 			{
-				startedHandlers(this, StatusInfo);
+				Started(this, StatusInfo);
 			}
 
 			UpdateStatus(new JobStatusInfo(JobStatus.Running, 0, 1));
@@ -272,9 +156,9 @@ namespace CalneDor.Core.Jobs
 				cancellationTokenSource = null;
 			}
 
-			if (finishedHandlers != null)
+			if (Finished != null)
 			{
-				finishedHandlers(this, StatusInfo);
+				Finished(this, StatusInfo);
 			}
 
 			return StatusInfo;
@@ -282,15 +166,15 @@ namespace CalneDor.Core.Jobs
 
 		public void StartAsync(object data = null)
 		{
-			while (task != null)
+			if (task != null)
 			{
 				task.Dispose();
 				task = null;
 			}
 
-			if (startedHandlers != null)
+			if (Started != null)
 			{
-				startedHandlers(this, StatusInfo);
+				Started(this, StatusInfo);
 			}
 
 			UpdateStatus(new JobStatusInfo(JobStatus.Running, 0, 1));
@@ -357,7 +241,7 @@ namespace CalneDor.Core.Jobs
 			}
 
 			var result = false;
-			var handler = checkStopHandlers;
+			var handler = CheckStopEvent;
 
 			if (handler != null)
 			{
@@ -442,7 +326,7 @@ namespace CalneDor.Core.Jobs
 				return;
 			}
 
-			if (hasChange && statusChangedHandlers != null)
+			if (hasChange && StatusChanged != null)
 			{
 				if (canSkip && MinimumStatusUpdateInterval != 0)
 				{
@@ -459,7 +343,7 @@ namespace CalneDor.Core.Jobs
 					}
 				}
 
-				statusChangedHandlers(this, StatusInfo);
+				StatusChanged(this, StatusInfo);
 			}
 		}
 
@@ -488,9 +372,9 @@ namespace CalneDor.Core.Jobs
 				cancellationTokenSource = null;
 			}
 
-			if (finishedHandlers != null)
+			if (Finished != null)
 			{
-				finishedHandlers(this, StatusInfo);
+				Finished(this, StatusInfo);
 			}
 		}
 
