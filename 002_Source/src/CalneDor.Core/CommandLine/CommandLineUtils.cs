@@ -104,7 +104,7 @@ namespace CalneDor.Core.CommandLine
           inputString.AppendFormat(CultureInfo.InvariantCulture, "{0} ", arg);
         }
 
-        bool state = false;
+        bool inQuotes = false;
         var word = new StringBuilder();
         var words = new List<string>();
         for (int i = 0; i < inputString.Length; i++)
@@ -115,12 +115,12 @@ namespace CalneDor.Core.CommandLine
             word.Append(c);
             if (c.Equals(doubQuote))
             {
-              state = !state;
+              inQuotes = !inQuotes;
             }
           }
           else
           {
-            if (state)
+            if (inQuotes)
             {
               word.Append(c);
             }
@@ -137,33 +137,33 @@ namespace CalneDor.Core.CommandLine
           word = new StringBuilder();
         }
 
-        if (state)
+        if (inQuotes)
         {
           throw new CommandLineUtilsException(Res.UnmatchedDoubleQuotes);
         }
 
         string argName = null;
         CommandLineParameters argParams = new CommandLineParameters();
-        foreach (string word2 in words)
+        foreach (string token in words)
         {
-          if (word2[0].Equals(dash))
+          if (token[0].Equals(dash))
           {
             if (argName != null)
             {
               commandLineArgs.SetValue(argName, argParams);
               argParams = new CommandLineParameters();
             }
-            argName = NormalizeString(word2.Substring(1, word2.Length - 1));
+            argName = NormalizeString(token.Substring(1, token.Length - 1));
           }
           else
           {
-            int equalIndex = word2.IndexOf(equals);
+            int equalIndex = token.IndexOf(equals);
             string key;
             string value;
             if (equalIndex != -1)
             {
-              key = NormalizeString(word2.Substring(0, equalIndex));
-              value = word2.Substring(equalIndex + 1, word2.Length - (equalIndex + 1));
+              key = NormalizeString(token.Substring(0, equalIndex));
+              value = token.Substring(equalIndex + 1, token.Length - (equalIndex + 1));
               if (value.Length != 0 && value[0].Equals(doubQuote))
               {
                 value = value.Substring(1, value.Length - 2);
@@ -171,13 +171,13 @@ namespace CalneDor.Core.CommandLine
             }
             else
             {
-              if (word2[0].Equals(doubQuote))
+              if (token[0].Equals(doubQuote))
               {
-                key = word2.Substring(1, word2.Length - 2);
+                key = token.Substring(1, token.Length - 2);
               }
               else
               {
-                key = word2;
+                key = token;
               }
               value = string.Empty;
             }
@@ -247,41 +247,41 @@ namespace CalneDor.Core.CommandLine
           Console.Write(doc.ToString());
           if (validationArg.Parameters.Count != 0)
           {
-            string doc1 = string.Empty;
+            string parametersDoc = string.Empty;
             foreach (ParameterDefinition validationParam in validationArg.Parameters.Values)
             {
-              string doc2 = string.Empty;
+              string parameterDoc = string.Empty;
               switch (validationParam.Kind)
               {
                 case ParameterKind.Required:
                   foreach (string value in validationParam.Values)
                   {
-                    doc2 += value + '|';
+                    parameterDoc += value + '|';
                   }
-                  doc2 = doc2.Remove(doc2.Length - 1, 1);
+                  parameterDoc = parameterDoc.Remove(parameterDoc.Length - 1, 1);
                   break;
                 case ParameterKind.Optional:
-                  doc2 = '<' + ((validationParam.Name.Length != 0) ?
+                  parameterDoc = '<' + ((validationParam.Name.Length != 0) ?
                     validationParam.Name : Res.InfoDefParam) + '>';
                   break;
                 case ParameterKind.OptRequired:
-                  doc2 = validationParam.Name + equals;
+                  parameterDoc = validationParam.Name + equals;
                   foreach (string value in validationParam.Values)
                   {
-                    doc2 += value + '|';
+                    parameterDoc += value + '|';
                   }
-                  doc2 = doc2.Remove(doc2.Length - 1, 1);
+                  parameterDoc = parameterDoc.Remove(parameterDoc.Length - 1, 1);
                   break;
                 case ParameterKind.OptOptional:
-                  doc2 = validationParam.Name + equals + '<' + Res.InfoDefParam + '>';
+                  parameterDoc = validationParam.Name + equals + '<' + Res.InfoDefParam + '>';
                   break;
                 default:
                   break;
               }
-              doc1 += doc2 + ' ';
+              parametersDoc += parameterDoc + ' ';
             }
-            doc1 = doc1.Remove(doc1.Length - 1, 1);
-            Console.WriteLine(Res.InfoShowArgsDocArgs, doc1);
+            parametersDoc = parametersDoc.Remove(parametersDoc.Length - 1, 1);
+            Console.WriteLine(Res.InfoShowArgsDocArgs, parametersDoc);
           }
           else
           {
