@@ -2,12 +2,9 @@ using System;
 
 namespace CalneDor.Core.Jobs
 {
-    // 'ActionJob' sealed class
     public sealed class ActionJob : SimpleJob
     {
-        // 'action' field
         private readonly Action action;
-        // 'ActionJob()' constructor
         public ActionJob(Action action)
         {
             Checks.CheckNotNull(action);
@@ -15,7 +12,6 @@ namespace CalneDor.Core.Jobs
             this.action          = action;
         }
 
-        // 'Run()' method
         protected override void Run(object data)
         {
             Checks.CheckTrue(data == null);

@@ -6,10 +6,8 @@ using System.Threading.Tasks;
 
 namespace CalneDor.Core.Jobs
 {
-    // 'AggregateJob' sealed class
     public sealed class AggregateJob : Job
     {
-        // 'AggregateJob()' constructor
         public AggregateJob(IList<KeyValuePair<Job, object>> childJobs)
         {
             Checks.CheckCollection(childJobs);
@@ -21,7 +19,6 @@ namespace CalneDor.Core.Jobs
                 job.Key.ParentJob = this;
         }
 
-        // 'ChildJobs' property
         public ReadOnlyCollection<KeyValuePair<Job, object>> ChildJobs
         {
             get
@@ -33,7 +30,6 @@ namespace CalneDor.Core.Jobs
         }
         private readonly ReadOnlyCollection<KeyValuePair<Job, object>> childJobs;
 
-        // 'CustomProgressMessage' property
         public string CustomProgressMessage
         {
             get
@@ -50,7 +46,6 @@ namespace CalneDor.Core.Jobs
         }
         private string customProgressMessage = string.Empty;
 
-        // 'IsParallel' property
         public bool IsParallel
         {
             get
@@ -67,7 +62,6 @@ namespace CalneDor.Core.Jobs
         }
         private bool isParallel = true;
 
-        // 'ProgressGranularity' property
         public long ProgressGranularity
         {
             get
@@ -84,7 +78,6 @@ namespace CalneDor.Core.Jobs
         }
         private long progressGranularity = 1000;
 
-        // 'SingleTaskPerCore' property
         public bool SingleTaskPerCore
         {
             get
@@ -101,7 +94,6 @@ namespace CalneDor.Core.Jobs
         }
         private bool singleTaskPerCore = true;
 
-        // 'Run()' method
         protected override void Run(object data)
         {
             Checks.CheckFalse(this.childJobs.Any(a => !ReferenceEquals(a.Key.ParentJob, this)));
@@ -160,7 +152,6 @@ namespace CalneDor.Core.Jobs
             }
         }
 
-        // 'UpdateStatus()' method
         protected override void UpdateStatus(JobStatusInfo statusInfo, bool fromChild = false)
         {
             if(!fromChild)
@@ -208,7 +199,6 @@ namespace CalneDor.Core.Jobs
             }
         }
 
-        // 'Dispose()' method
         public override void Dispose()
         {
             base.Dispose();

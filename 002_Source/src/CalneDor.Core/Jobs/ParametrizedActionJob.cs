@@ -2,13 +2,10 @@ using System;
 
 namespace CalneDor.Core.Jobs
 {
-    // 'ParametrizedActionJob' sealed class
     public sealed class ParametrizedActionJob<T> : SimpleJob
     {
-        // 'action' field
         private readonly Action<T> action;
 
-        // 'ParametrizedActionJob()' constructor
         public ParametrizedActionJob(Action<T> action)
         {
             Checks.CheckNotNull(action);
@@ -16,7 +13,6 @@ namespace CalneDor.Core.Jobs
             this.action     = action;
         }
 
-        // 'Run()' method
         protected override void Run(object data)
         {
             if(data != null)

@@ -2,12 +2,10 @@ using System;
 
 namespace CalneDor.Core.Jobs
 {
-    // 'ProcessingOptions' sealed class
     public sealed class ProcessingOptions : ICloneable, IEquatable<ProcessingOptions>
     {
         internal const bool DefaultShouldLockDevice = true;
 
-        // 'ProcessingModes' property
         public ProcessingModes ProcessingModes
         {
             get
@@ -21,7 +19,6 @@ namespace CalneDor.Core.Jobs
         }
         private ProcessingModes processingModes;
 
-        // 'ShouldLockDevice' property
         public bool ShouldLockDevice
         {
             get
@@ -36,7 +33,6 @@ namespace CalneDor.Core.Jobs
         }
         private bool shouldLockDevice = DefaultShouldLockDevice;
 
-        // 'DeviceId' property
         public int DeviceId
         {
             get
@@ -51,7 +47,6 @@ namespace CalneDor.Core.Jobs
         }
         private int deviceId = -1;
 
-        // 'DoublePrecision' property
         public bool DoublePrecision
         {
             get
@@ -66,16 +61,13 @@ namespace CalneDor.Core.Jobs
         }
         private bool doublePrecision = false;
 
-        // 'IsParallel' property
         public bool IsParallel { get { return (this.ProcessingModes & ProcessingModes.CpuParallel) == ProcessingModes.CpuParallel; } }
 
-        // 'ProcessingOptions' constructor
         public ProcessingOptions(ProcessingModes processingModes = ProcessingModes.CpuSequential)
         {
             this.processingModes    = processingModes;
         }
 
-        // 'WithoutLock()' method
         public ProcessingOptions WithoutLock()
         {
             var processingOptions               = (ProcessingOptions) this.Clone();
@@ -84,7 +76,6 @@ namespace CalneDor.Core.Jobs
             return processingOptions;
         }
 
-        // 'WithoutCpuParallel()' method
         public ProcessingOptions WithoutCpuParallel()
         {
             var processingOptions               = (ProcessingOptions) this.Clone();
@@ -93,7 +84,6 @@ namespace CalneDor.Core.Jobs
             return processingOptions;
         }
 
-        // 'Clone()' method
         public object Clone()
         {
             var clone = new ProcessingOptions();
@@ -106,7 +96,6 @@ namespace CalneDor.Core.Jobs
             return clone;
         }
 
-        // 'Equals()' method
         public bool Equals(ProcessingOptions other)
         {
             return other != null

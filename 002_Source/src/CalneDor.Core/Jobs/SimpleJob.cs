@@ -3,7 +3,6 @@ using CalneDor.Core.Gpu;
 
 namespace CalneDor.Core.Jobs
 {
-    // 'SimpleJob' abstract class
     public abstract class SimpleJob : Job
     {
         protected SimpleJob()
@@ -12,7 +11,6 @@ namespace CalneDor.Core.Jobs
                 throw new ArgumentException(string.Format(Messages.IncorrectDefaultProcessingModesForJob, this.DefaultProcessingModes, this.GetType().FullName));
         }
 
-        // 'ProcessingOptions' property
         public ProcessingOptions ProcessingOptions
         {
             get
@@ -22,7 +20,6 @@ namespace CalneDor.Core.Jobs
         }
         private ProcessingOptions processingOptions;
 
-        // 'AllowedProcessingModes' property
         protected virtual ProcessingModes AllowedProcessingModes
         {
             get
@@ -30,7 +27,6 @@ namespace CalneDor.Core.Jobs
                 return ProcessingModes.CpuSequential;
             }
         }
-        // 'DefaultProcessingModes' property
         protected virtual ProcessingModes DefaultProcessingModes
         {
             get
@@ -39,14 +35,12 @@ namespace CalneDor.Core.Jobs
             }
         }
 
-        // 'CheckRequirements()' method
         public bool CheckRequirements(object data)
         {
             GpuProcessingInfo dummy;
 
             return this.CheckRequirements(data, out dummy);
         }
-        // 'CheckRequirements()' method
         public virtual bool CheckRequirements(object data, out GpuProcessingInfo processingInfo)
         {
             processingInfo = GpuProvider.GetProcessingInfo(
@@ -59,7 +53,6 @@ namespace CalneDor.Core.Jobs
             return processingInfo.ProcessingModes != ProcessingModes.None;
         }
 
-        // 'TrySetProcessingOptions()' method
         public bool TrySetProcessingOptions(bool parallelProcessing, bool gpuProcessing)
         {
             var processingModes =
@@ -71,37 +64,31 @@ namespace CalneDor.Core.Jobs
                     ? ProcessingModes.GpuAll
                     : 0);
 
-            var temp = this.TrySetProcessingOptions(processingModes);
-
-            return temp;
+            return this.TrySetProcessingOptions(processingModes);
         }
-        // 'TrySetProcessingOptions()' method
         public bool TrySetProcessingOptions(ProcessingModes desiredProcessingModes, bool shouldLockDevice = true)
         {
             var desiredProcessingOptions = new ProcessingOptions(desiredProcessingModes) { ShouldLockDevice = shouldLockDevice };
 
-            var temp2 = this.TrySetProcessingOptions(desiredProcessingOptions);
-
-            return temp2;
+            return this.TrySetProcessingOptions(desiredProcessingOptions);
         }
-        // 'TrySetProcessingOptions()' method
         public bool TrySetProcessingOptions(ProcessingOptions processingOptions)
         {
-            var pMod = this.AllowedProcessingModes & processingOptions.ProcessingModes;
+            var allowedModes = this.AllowedProcessingModes & processingOptions.ProcessingModes;
 
-            if(pMod == 0)
+            if(allowedModes == 0)
                 return false;
 
-            var processingOptions2 = new ProcessingOptions(ProcessingModes.CpuSequential);
+            var allowedOptions = new ProcessingOptions(ProcessingModes.CpuSequential);
 
-            processingOptions2.ProcessingModes      = pMod;
-            processingOptions2.ShouldLockDevice     = processingOptions.ShouldLockDevice;
-            processingOptions2.DeviceId             =
-                ((pMod & ProcessingModes.GpuAll) != 0
+            allowedOptions.ProcessingModes      = allowedModes;
+            allowedOptions.ShouldLockDevice     = processingOptions.ShouldLockDevice;
+            allowedOptions.DeviceId             =
+                ((allowedModes & ProcessingModes.GpuAll) != 0
                     ? processingOptions.DeviceId
                     : -1);
 
-            this.processingOptions = processingOptions2;
+            this.processingOptions = allowedOptions;
 
             return true;
         }
