@@ -32,18 +32,18 @@ namespace CalneDor.Panosphere
 			return result;
 		}
 
-		public static System.Drawing.Bitmap BitmapSourceToBitmap2(BitmapSource srs)
+		public static System.Drawing.Bitmap ToBitmap(BitmapSource source)
 		{
 			System.Drawing.Bitmap bitmap = null;
 
-			int width = srs.PixelWidth;
-			int height = srs.PixelHeight;
-			int stride = width * ((srs.Format.BitsPerPixel + 7) / 8);
+			int width = source.PixelWidth;
+			int height = source.PixelHeight;
+			int stride = width * ((source.Format.BitsPerPixel + 7) / 8);
 
 			IntPtr pixels = Marshal.AllocHGlobal(height * stride);
 			try
 			{
-				srs.CopyPixels(new Int32Rect(0, 0, width, height), pixels, height * stride, stride);
+				source.CopyPixels(new Int32Rect(0, 0, width, height), pixels, height * stride, stride);
 
 				// the bitmap only points at the pixels: copied before they are freed
 				using (System.Drawing.Bitmap view = new System.Drawing.Bitmap(width, height, stride, System.Drawing.Imaging.PixelFormat.Format32bppArgb, pixels))

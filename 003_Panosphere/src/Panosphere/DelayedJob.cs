@@ -14,7 +14,7 @@ namespace CalneDor.Panosphere
 		private Timer _timer;
 		private DateTime _lastStart;
 		private int _interval = 100;
-		private int _delay = 500;
+		private int _delay = DefaultDelay;
 		private object _lock = new object();
 
 		public DelayedJob()

@@ -93,20 +93,16 @@ namespace CalneDor.Panosphere
 	}
 }
 
-
-
-
-
 namespace CalneDor.Panosphere
 {
 	public class ValueMinMaxToIsLargeArcConverter : IMultiValueConverter
 	{
 		public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
 		{
-			double num1 = (double)values[0];
-			double num2 = (double)values[1];
-			double num3 = (double)values[2];
-			return (num1 * 2.0) >= (num3 - num2);
+			double value = (double)values[0];
+			double minimum = (double)values[1];
+			double maximum = (double)values[2];
+			return (value * 2.0) >= (maximum - minimum);
 		}
 
 		public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
@@ -115,9 +111,6 @@ namespace CalneDor.Panosphere
 		}
 	}
 }
-
-
-
 
 namespace CalneDor.Panosphere
 {
@@ -125,72 +118,21 @@ namespace CalneDor.Panosphere
 	{
 		public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
 		{
-			double num1 = (double)values[0];
-			double num2 = (double)values[1];
-			double num3 = (double)values[2];
-			double num4 = num1 / (num3 - num2) * 360.0;
-			if (num4 == 360.0)
-				num4 = 359.999;
-			double d = (num4 - 90.0) * (Math.PI / 180.0);
-			double num5 = 10.0 + 10.0 * Math.Cos(d);
-			double num6 = 10.0 + 10.0 * Math.Sin(d);
-			return new Point(num5, num6);
+			double value = (double)values[0];
+			double minimum = (double)values[1];
+			double maximum = (double)values[2];
+			double angle = value / (maximum - minimum) * 360.0;
+			if (angle == 360.0)
+				angle = 359.999;
+			double radians = (angle - 90.0) * (Math.PI / 180.0);
+			double x = 10.0 + 10.0 * Math.Cos(radians);
+			double y = 10.0 + 10.0 * Math.Sin(radians);
+			return new Point(x, y);
 		}
 
 		public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
 		{
 			throw new NotSupportedException();
-		}
-	}
-}
-
-
-
-
-
-namespace CalneDor.Panosphere
-{
-	public partial class WarningDialog : Window
-	{
-		private MainWindow mainWindow;
-
-		public WarningDialog(MainWindow mainWindow)
-		{
-			this.mainWindow = mainWindow;
-			this.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-			this.InitializeComponent();
-		}
-
-		private void OnDragAreaMouseDown(object sender, MouseButtonEventArgs e)
-		{
-			if (e.LeftButton != MouseButtonState.Pressed)
-				return;
-			this.DragMove();
-		}
-
-		private void OnEscClick(object sender, RoutedEventArgs e)
-		{
-			this.Close();
-		}
-
-		private void OnSaveClick(object sender, RoutedEventArgs e)
-		{
-			this.mainWindow.SaveImage();
-			this.DialogResult = true;
-			this.Close();
-		}
-
-		private void OnCancelClick(object sender, RoutedEventArgs e)
-		{
-			this.DialogResult = false;
-			this.Close();
-		}
-
-		private void OnDontSaveClick(object sender, RoutedEventArgs e)
-		{
-			this.DialogResult = true;
-			this.mainWindow.SetIsPanoramaSaved = true;
-			this.Close();
 		}
 	}
 }
