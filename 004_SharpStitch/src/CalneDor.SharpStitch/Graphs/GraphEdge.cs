@@ -45,9 +45,8 @@ namespace CalneDor.SharpStitch
 
         public GraphEdge(int indexNodeSource, int indexNodeTarget, ReadOnlyCollection<Correspondence> correspondences, Transform transform)
         {
-            int num1 = 0;
-            Checks.CheckTrue(indexNodeSource >= num1, "indexNodeSource >= 0");
-            Checks.CheckTrue(indexNodeTarget >= num1, "indexNodeTarget >= 0");
+            Checks.CheckTrue(indexNodeSource >= 0, "indexNodeSource >= 0");
+            Checks.CheckTrue(indexNodeTarget >= 0, "indexNodeTarget >= 0");
             Checks.CheckNotEqual(indexNodeSource, indexNodeTarget, "indexNodeSource", "indexNodeTarget");
             Checks.CheckCollection(correspondences, "correspondences");
             Checks.CheckNotNull(transform, "transform");
@@ -60,23 +59,22 @@ namespace CalneDor.SharpStitch
         public static GraphEdge FromXml(XmlNode nodeGraphEdge, int indexNodeSource)
         {
             Checks.CheckNotNull(nodeGraphEdge, "nodeGraphEdge");
-            Checks.CheckEqual(nodeGraphEdge.Name, "GraphEdge", "nodeGraphEdge.Name", "\"GraphEdge\"");
-            int num1 = 0;
-            Checks.CheckTrue(indexNodeSource >= num1, "indexNodeSource >= 0");
-            XmlAttribute attributeEdgeTarget = nodeGraphEdge.Attributes["indexNodeTarget"];
+            Checks.CheckEqual(nodeGraphEdge.Name, XmlNodeName, "nodeGraphEdge.Name", "\"GraphEdge\"");
+            Checks.CheckTrue(indexNodeSource >= 0, "indexNodeSource >= 0");
+            XmlAttribute attributeEdgeTarget = nodeGraphEdge.Attributes[XmlNodeAttributeIndexNodeTarget];
             if (attributeEdgeTarget == null)
             {
-                throw new SharpStitchException(string.Format("<{1}> node must have {0} attribute", "indexNodeTarget", "GraphEdge"));
+                throw new SharpStitchException(string.Format("<{1}> node must have {0} attribute", XmlNodeAttributeIndexNodeTarget, XmlNodeName));
             }
             int indexNodeTarget;
             if (!int.TryParse(attributeEdgeTarget.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out indexNodeTarget))
             {
                 throw new SharpStitchException(string.Format("\"{0}\" is not a valid indexNodeTarget", attributeEdgeTarget.Value));
             }
-            XmlNodeList listNodeCorrespondences = nodeGraphEdge.SelectNodes(string.Format("{0}/{1}", "Correspondences", "Correspondence"));
+            XmlNodeList listNodeCorrespondences = nodeGraphEdge.SelectNodes(string.Format("{0}/{1}", XmlNodeNameCorrespondences, Correspondence.XmlNodeName));
             if (listNodeCorrespondences == null || listNodeCorrespondences.Count == 0)
             {
-                throw new SharpStitchException(string.Format("<{1}> node must have one or more <{0}> child nodes", "Correspondence", "GraphEdge"));
+                throw new SharpStitchException(string.Format("<{1}> node must have one or more <{0}> child nodes", Correspondence.XmlNodeName, XmlNodeName));
             }
             var listCorrespondences = new System.Collections.Generic.List<Correspondence>();
             foreach (XmlNode nodeCorrespondence in listNodeCorrespondences)
@@ -87,7 +85,7 @@ namespace CalneDor.SharpStitch
             XmlNode nodeTransform = nodeGraphEdge.SelectSingleNode("Transform");
             if (nodeTransform == null)
             {
-                throw new SharpStitchException(string.Format("<{1}> node must have <{0}> child node", "Transform", "GraphEdge"));
+                throw new SharpStitchException(string.Format("<{1}> node must have <{0}> child node", "Transform", XmlNodeName));
             }
             Transform transform = CalneDor.SharpStitch.Transform.FromXml(nodeTransform);
             return new GraphEdge(indexNodeSource, indexNodeTarget, listCorrespondences.AsReadOnly(), transform);
@@ -96,10 +94,9 @@ namespace CalneDor.SharpStitch
         public void ToXml(XmlTextWriter writer)
         {
             Checks.CheckNotNull(writer, "writer");
-            writer.WriteStartElement("GraphEdge");
-            string text1 = this._indexNodeTarget.ToString();
-            writer.WriteAttributeString("indexNodeTarget", text1);
-            writer.WriteStartElement("Correspondences");
+            writer.WriteStartElement(XmlNodeName);
+            writer.WriteAttributeString(XmlNodeAttributeIndexNodeTarget, this._indexNodeTarget.ToString());
+            writer.WriteStartElement(XmlNodeNameCorrespondences);
             foreach (Correspondence correspondence in this._correspondences)
             {
                 correspondence.ToXml(writer);

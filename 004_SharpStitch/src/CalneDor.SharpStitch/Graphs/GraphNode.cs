@@ -28,8 +28,7 @@ namespace CalneDor.SharpStitch
             get { return _indexNode; }
             set
             {
-                int num1 = 0;
-                Checks.CheckTrue(value >= num1, "value >= 0");
+                Checks.CheckTrue(value >= 0, "value >= 0");
                 _indexNode = value;
             }
         }
@@ -204,45 +203,45 @@ namespace CalneDor.SharpStitch
         {
             Checks.CheckNotNull(nodePictureNode, "nodePictureNode");
             Checks.CheckEqual(nodePictureNode.Name, GraphNode.XmlNodeName, "nodePictureNode.Name", "\"GraphNode\"");
-            XmlAttribute attributePicture = nodePictureNode.Attributes["index"];
-            XmlAttribute attributePath = nodePictureNode.Attributes["path"];
-            XmlAttribute attributeWidth = nodePictureNode.Attributes["pictureWidth"];
-            XmlAttribute attributeHeight = nodePictureNode.Attributes["pictureHeight"];
+            XmlAttribute attributePicture = nodePictureNode.Attributes[XmlNodeAttributeIndex];
+            XmlAttribute attributePath = nodePictureNode.Attributes[XmlNodeAttributePath];
+            XmlAttribute attributeWidth = nodePictureNode.Attributes[XmlNodeAttributePictureWidth];
+            XmlAttribute attributeHeight = nodePictureNode.Attributes[XmlNodeAttributePictureHeight];
             if (attributePicture == null)
             {
-                throw new SharpStitchException(string.Format("<{1}> node must have {0} attribute", "index", GraphNode.XmlNodeName));
+                throw new SharpStitchException(string.Format("<{1}> node must have {0} attribute", XmlNodeAttributeIndex, GraphNode.XmlNodeName));
             }
             if (attributePath == null)
             {
-                throw new SharpStitchException(string.Format("<{1}> node must have {0} attribute", "path", GraphNode.XmlNodeName));
+                throw new SharpStitchException(string.Format("<{1}> node must have {0} attribute", XmlNodeAttributePath, GraphNode.XmlNodeName));
             }
             if (attributeWidth == null)
             {
-                throw new SharpStitchException(string.Format("<{1}> node must have {0} attribute", "pictureWidth", GraphNode.XmlNodeName));
+                throw new SharpStitchException(string.Format("<{1}> node must have {0} attribute", XmlNodeAttributePictureWidth, GraphNode.XmlNodeName));
             }
             if (attributeHeight == null)
             {
-                throw new SharpStitchException(string.Format("<{1}> node must have {0} attribute", "pictureHeight", GraphNode.XmlNodeName));
+                throw new SharpStitchException(string.Format("<{1}> node must have {0} attribute", XmlNodeAttributePictureHeight, GraphNode.XmlNodeName));
             }
             string path = attributePath.Value;
             int index;
             if (!int.TryParse(attributePicture.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out index))
             {
-                throw new SharpStitchException(string.Format("\"{1}\" is not a valid {0}", "index", attributePicture.Value));
+                throw new SharpStitchException(string.Format("\"{1}\" is not a valid {0}", XmlNodeAttributeIndex, attributePicture.Value));
             }
             if (!Checks.CheckPathExistsSafe(path, "path"))
             {
-                throw new SharpStitchException(string.Format("{0} ({1}) is not a valid path", "path", path));
+                throw new SharpStitchException(string.Format("{0} ({1}) is not a valid path", XmlNodeAttributePath, path));
             }
             int width;
             if (!int.TryParse(attributeWidth.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out width) || width <= 0)
             {
-                throw new SharpStitchException(string.Format("\"{1}\" is not a valid {0}", "pictureWidth", attributeWidth.Value));
+                throw new SharpStitchException(string.Format("\"{1}\" is not a valid {0}", XmlNodeAttributePictureWidth, attributeWidth.Value));
             }
             int height;
             if (!int.TryParse(attributeHeight.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out height) || height <= 0)
             {
-                throw new SharpStitchException(string.Format("\"{1}\" is not a valid {0}", "pictureHeight", attributeHeight.Value));
+                throw new SharpStitchException(string.Format("\"{1}\" is not a valid {0}", XmlNodeAttributePictureHeight, attributeHeight.Value));
             }
             return new GraphNode(index, path, width, height);
         }
@@ -250,12 +249,11 @@ namespace CalneDor.SharpStitch
         public void ToXml(XmlTextWriter writer)
         {
             Checks.CheckNotNull(writer, "writer");
-            writer.WriteStartElement("GraphNode");
-            string text1 = Index.ToString(CultureInfo.InvariantCulture);
-            writer.WriteAttributeString("index", text1);
-            writer.WriteAttributeString("path", Path);
-            writer.WriteAttributeString("pictureWidth", PictureWidthOriginal.ToString(CultureInfo.InvariantCulture));
-            writer.WriteAttributeString("pictureHeight", PictureHeightOriginal.ToString(CultureInfo.InvariantCulture));
+            writer.WriteStartElement(XmlNodeName);
+            writer.WriteAttributeString(XmlNodeAttributeIndex, Index.ToString(CultureInfo.InvariantCulture));
+            writer.WriteAttributeString(XmlNodeAttributePath, Path);
+            writer.WriteAttributeString(XmlNodeAttributePictureWidth, PictureWidthOriginal.ToString(CultureInfo.InvariantCulture));
+            writer.WriteAttributeString(XmlNodeAttributePictureHeight, PictureHeightOriginal.ToString(CultureInfo.InvariantCulture));
             writer.WriteEndElement();
         }
     }

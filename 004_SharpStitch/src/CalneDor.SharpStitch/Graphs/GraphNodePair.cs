@@ -26,9 +26,8 @@ namespace CalneDor.SharpStitch
 
         public GraphNodePair(int indexNodeSource, int indexNodeTarget)
         {
-            int num1 = 0;
-            Checks.CheckTrue(indexNodeSource >= num1, "indexNodeSource >= 0");
-            Checks.CheckTrue(indexNodeTarget >= num1, "indexNodeTarget >= 0");
+            Checks.CheckTrue(indexNodeSource >= 0, "indexNodeSource >= 0");
+            Checks.CheckTrue(indexNodeTarget >= 0, "indexNodeTarget >= 0");
             Checks.CheckNotEqual(indexNodeSource, indexNodeTarget, "indexNodeSource", "indexNodeTarget");
             _indexNodeSource = indexNodeSource;
             _indexNodeTarget = indexNodeTarget;
