@@ -249,7 +249,7 @@ namespace CalneDor.SharpStitch
 
             Canvas canvas = new((Int32)Math.Ceiling(canvasWidth), (Int32)Math.Ceiling(canvasHeight), 
                 new ReadOnlyDictionary<Int32, Rectangle>(imageBoundsDict), imageCanvasTransform, createImageData);
-            if ((Int32)DebugUtils.DebugLevel > 1 && createImageData)
+            if (DebugUtils.DebugLevel > DebugLevel.Timing && createImageData)
                 WriteDebugData(canvas.Width, canvas.Height, focalLength, canvas.ImageBounds, canvas.TransformImageCanvas,
                     nodes, path, transforms, projectionSettings);
             return canvas;

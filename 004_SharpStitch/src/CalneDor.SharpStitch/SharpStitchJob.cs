@@ -230,7 +230,7 @@ namespace CalneDor.SharpStitch
                 this.PerformShowProgress();
 
                 // for timer purposes
-                if ((int) DebugUtils.DebugLevel >= 1)
+                if (DebugUtils.DebugLevel >= DebugLevel.Timing)
                 {
                     DebugUtils.TimerReset();
                 }
@@ -295,7 +295,7 @@ namespace CalneDor.SharpStitch
 
                 this.mosaic.SetKeypoints(new ReadOnlyDictionary<int, ReadOnlyCollection<Keypoint>>(keypoints), true);
 
-                if ((int) DebugUtils.DebugLevel >= 1)
+                if (DebugUtils.DebugLevel >= DebugLevel.Timing)
                 {
                     this.EventArgs.Message = string.Format("Feature points detecting - {0}", DebugUtils.TimerGetTime());
                     this.PerformShowProgress();
@@ -314,7 +314,7 @@ namespace CalneDor.SharpStitch
                 this.PerformShowProgress();
 
                 // for timer purposes
-                if ((int) DebugUtils.DebugLevel >= 1)
+                if (DebugUtils.DebugLevel >= DebugLevel.Timing)
                 {
                     DebugUtils.TimerReset();
                 }
@@ -355,7 +355,7 @@ namespace CalneDor.SharpStitch
 
                 this.mosaic.SetEdges(recognizer.Edges);
 
-                if ((int) DebugUtils.DebugLevel >= 1)
+                if (DebugUtils.DebugLevel >= DebugLevel.Timing)
                 {
                     this.EventArgs.Message = string.Format("Feature points matching - {0}", DebugUtils.TimerGetTime());
                     this.PerformShowProgress();
@@ -388,7 +388,7 @@ namespace CalneDor.SharpStitch
                 this.PerformShowProgress();
 
                 // for timer purposes
-                if ((int) DebugUtils.DebugLevel >= 1)
+                if (DebugUtils.DebugLevel >= DebugLevel.Timing)
                 {
                     DebugUtils.TimerReset();
                 }
@@ -422,7 +422,7 @@ namespace CalneDor.SharpStitch
                 // Archiving the result
                 this.mosaic.SetTransforms(globalEstimator.Transforms, globalEstimator.FocalLength, true);
 
-                if ((int) DebugUtils.DebugLevel >= 1)
+                if (DebugUtils.DebugLevel >= DebugLevel.Timing)
                 {
                     this.EventArgs.Message = string.Format(
                         "Transform estimation - {0}", DebugUtils.TimerGetTime());
@@ -503,7 +503,7 @@ namespace CalneDor.SharpStitch
                 this.PerformShowProgress();
 
                 // for timer purposes
-                if ((int) DebugUtils.DebugLevel >= 1)
+                if (DebugUtils.DebugLevel >= DebugLevel.Timing)
                 {
                     DebugUtils.TimerReset();
                 }
@@ -523,7 +523,7 @@ namespace CalneDor.SharpStitch
                 // Archiving the result
                 this.mosaic.SetCalibrationParameters(calibrator.CalibrationParameters);
 
-                if ((int) DebugUtils.DebugLevel >= 1)
+                if (DebugUtils.DebugLevel >= DebugLevel.Timing)
                 {
                     this.EventArgs.Message = string.Format(
                         "Focal length computation - {0}", DebugUtils.TimerGetTime());
@@ -546,7 +546,7 @@ namespace CalneDor.SharpStitch
             this.PerformShowProgress();
 
             // for timer purposes
-            if ((int)DebugUtils.DebugLevel >= 1)
+            if (DebugUtils.DebugLevel >= DebugLevel.Timing)
             {
                 DebugUtils.TimerReset();
             }
@@ -574,7 +574,7 @@ namespace CalneDor.SharpStitch
                 return;
             }
 
-            if ((int)DebugUtils.DebugLevel >= 1)
+            if (DebugUtils.DebugLevel >= DebugLevel.Timing)
             {
                 this.EventArgs.Message = string.Format(
                     "Bleding and composition - {0}", DebugUtils.TimerGetTime());

@@ -90,8 +90,8 @@ namespace CalneDor.SharpStitch
 		public const string LabelsArgument = "labels";
 		public const string LocalEstimatorUnknown = "Unsupported local estimator type '{0}'.";
 		public const string MaskMakerType = "type";
-		public const string N_KeyPointPreset2 = "Default";
-		public const string N_KeyPointPreset3 = "Current";
+		public const string KeypointDescriptorDataDefaultPresetName = "Default";
+		public const string KeypointDescriptorDataCurrentPresetName = "Current";
 		public const string PathArgument = "path";
 		public const string PictureReferenceArgument = "pictureReference";
 		public const string PictureWeightArgument = "pictureWeight";

@@ -16,7 +16,7 @@ namespace CalneDor.SharpStitch
 		{
 			get
 			{
-				var preset = new Preset(SharpStitch.Resources.N_KeyPointPreset3);
+				var preset = new Preset(SharpStitch.Resources.KeypointDescriptorDataCurrentPresetName);
 
 				preset.SetProperty(kPropertyPatchSize, DefaultPatchSize.ToString(CultureInfo.InvariantCulture));
 
@@ -28,7 +28,7 @@ namespace CalneDor.SharpStitch
 		{
 			get
 			{
-				var preset = new Preset(SharpStitch.Resources.N_KeyPointPreset2);
+				var preset = new Preset(SharpStitch.Resources.KeypointDescriptorDataDefaultPresetName);
 
 				preset.SetProperty(kPropertyPatchSize, PatchSize.ToString(CultureInfo.InvariantCulture));
 

@@ -67,7 +67,7 @@ internal sealed class KeypointMatch
     }
 }
 
-internal abstract class NonlinearModelBase<T0> : INonlinearModel<T0>
+internal abstract class NonlinearModelBase<T> : INonlinearModel<T>
 {
     private ErrorMetric errorMetric;
 
@@ -85,7 +85,7 @@ internal abstract class NonlinearModelBase<T0> : INonlinearModel<T0>
         this.errorMetric = errorMetric;
     }
 
-    int INonlinearModel<T0>.GetVectorSize(IList<T0> data)
+    int INonlinearModel<T>.GetVectorSize(IList<T> data)
     {
         switch (errorMetric)
         {
@@ -98,11 +98,11 @@ internal abstract class NonlinearModelBase<T0> : INonlinearModel<T0>
         }
     }
 
-    public abstract void GetResidual (IList<T0> data, Vector<double> parameters, ref Vector<double> residual);
+    public abstract void GetResidual (IList<T> data, Vector<double> parameters, ref Vector<double> residual);
 
-    public abstract void GetJacobian (IList<T0> data, Vector<double> parameters, ref Matrix<double> jacobian);
+    public abstract void GetJacobian (IList<T> data, Vector<double> parameters, ref Matrix<double> jacobian);
 
-    public abstract void GetHessianGradient (IList<T0> data, Vector<double> parameters, Vector<double> residual, ref Matrix<double> hessian, ref Vector<double> gradient);
+    public abstract void GetHessianGradient (IList<T> data, Vector<double> parameters, Vector<double> residual, ref Matrix<double> hessian, ref Vector<double> gradient);
 
     public abstract void GetCovariance(Vector<double> parameters, ref Vector<double> diagonal);
 }

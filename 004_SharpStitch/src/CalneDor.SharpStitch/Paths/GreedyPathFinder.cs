@@ -27,7 +27,7 @@ internal sealed class GreedyPathFinder : PathFinder {
 			} // end foreach
 		} // end foreach
 
-		if ((int)DebugUtils.DebugLevel > 1) {
+		if (DebugUtils.DebugLevel > DebugLevel.Timing) {
 			DumpEdgeWeightList(nodes, orderedEdges, "allEdges"); 
 		}
 
@@ -60,9 +60,9 @@ internal sealed class GreedyPathFinder : PathFinder {
 		while (true) {
 			WeightedEdge bestEdge = null; 
 			foreach (WeightedEdge weightedEdge in orderedEdges) {
-				bool containsF = indexNodes.Contains(weightedEdge.Source);
-				bool containsT = indexNodes.Contains(weightedEdge.Target);
-				if (containsF != containsT) {
+				bool containsSource = indexNodes.Contains(weightedEdge.Source);
+				bool containsTarget = indexNodes.Contains(weightedEdge.Target);
+				if (containsSource != containsTarget) {
 					bestEdge = weightedEdge;
 					break;
 				} // end if
@@ -78,7 +78,7 @@ internal sealed class GreedyPathFinder : PathFinder {
 			orderedEdges.Remove(bestEdge);
 		} // end while
 
-		if ((int)DebugUtils.DebugLevel > 1) {
+		if (DebugUtils.DebugLevel > DebugLevel.Timing) {
 			DumpEdgeWeightList(nodes, bestEdges, "bestEdges"); 
 		}
 
@@ -90,13 +90,13 @@ internal sealed class GreedyPathFinder : PathFinder {
 
 		// build the path level by level starting from the central node, strongest links first
 		List<PathNode> path = new List<PathNode>();
-		HashSet<int> indexTemp = new HashSet<int>();
+		HashSet<int> indexVisited = new HashSet<int>();
 		List<PathNode> subTree = new List<PathNode>(new PathNode[] { new PathNode(indexCentralNode) });
 
 		while (true) {
 			foreach (PathNode node in subTree) {
 				path.Add(node);
-				indexTemp.Add(node.IndexCurrent);
+				indexVisited.Add(node.IndexCurrent);
 			} // end foreach
 
 			List<WeightedEdge> localEdgeWeights = new List<WeightedEdge>();
@@ -104,9 +104,9 @@ internal sealed class GreedyPathFinder : PathFinder {
 				int indexCurrent = branchNode.IndexCurrent;
 				for (int j = 0; j < nodes.Count; ++j) {
 					int weight = treeWeights[indexCurrent, j];
-					if (weight != 0 && !indexTemp.Contains(j)) {
+					if (weight != 0 && !indexVisited.Contains(j)) {
 						localEdgeWeights.Add(new WeightedEdge(indexCurrent, j, weight));
-						indexTemp.Add(j);
+						indexVisited.Add(j);
 					} // end if
 				} // end for j
 			} // end foreach
@@ -132,14 +132,14 @@ internal sealed class GreedyPathFinder : PathFinder {
 	
 		string path = info.Path;
 
-		GridLayout helper = new GridLayout(nodes, scale); 
+		GridLayout layout = new GridLayout(nodes, scale); 
 	
-		Bitmap image = new Bitmap(helper.TotalWidth, helper.TotalHeight, PixelFormat.Format32bppArgb);
+		Bitmap image = new Bitmap(layout.TotalWidth, layout.TotalHeight, PixelFormat.Format32bppArgb);
 		Graphics graphics = Graphics.FromImage(image);
 		graphics.SmoothingMode = SmoothingMode.HighQuality;
 		graphics.Clear(Color.Black);
 
-		helper.Render(graphics); 
+		layout.Render(graphics); 
 
 		int fX = 0;
 		int fY = 0;
@@ -148,13 +148,13 @@ internal sealed class GreedyPathFinder : PathFinder {
 		Pen pen = new Pen(Color.Yellow, 4);
 		pen.EndCap = LineCap.ArrowAnchor;
 		
-		foreach (WeightedEdge edge1 in bestEdges) { 
-			helper.GetCellOrigin(edge1.Source, out fX, out fY);
-			helper.GetCellOrigin(edge1.Target, out tX, out tY);
-			fX += helper.MaxWidth >> 1;
-			fY += helper.MaxHeight >> 1;
-			tX += helper.MaxWidth >> 1;
-			tY += helper.MaxHeight >> 1;
+		foreach (WeightedEdge edge in bestEdges) { 
+			layout.GetCellOrigin(edge.Source, out fX, out fY);
+			layout.GetCellOrigin(edge.Target, out tX, out tY);
+			fX += layout.MaxWidth >> 1;
+			fY += layout.MaxHeight >> 1;
+			tX += layout.MaxWidth >> 1;
+			tY += layout.MaxHeight >> 1;
 			graphics.DrawLine(pen, fX, fY, tX, tY); 
 		} // end foreach
 

@@ -4,12 +4,12 @@ using CalneDor.SharpStitch;
 
 internal sealed class KdTreeNnSearch : NnSearch
 {
-  private KdTree2 kdTree;
+  private KdTree kdTree;
 
   // ctor
   public KdTreeNnSearch (ReadOnlyCollection<float []> dataset)
   {
-    kdTree = KdTree2.Build (dataset);
+    kdTree = KdTree.Build (dataset);
   }
 
   // searches the dataset for specified number of nearest neighbors

@@ -11,7 +11,7 @@ using CalneDor.SharpStitch;
 /// <summary>
 ///     K-d tree over equally sized point vectors, used for nearest neighbour queries.
 /// </summary>
-internal sealed class KdTree2
+internal sealed class KdTree
 {
     /// <summary>
     ///     Root node of the tree.
@@ -26,11 +26,11 @@ internal sealed class KdTree2
     #region Constructor Methods
 
     /// <summary>
-    ///     Initializes a new <see cref="T:KdTree2" /> instance.
+    ///     Initializes a new <see cref="T:KdTree" /> instance.
     /// </summary>
     /// <param name="root">Root node of the tree.</param>
     /// <param name="dimensionCount">Number of dimensions of the points.</param>
-    private KdTree2(IFlagged root, int dimensionCount)
+    private KdTree(IFlagged root, int dimensionCount)
     {
         _root = root;
         _dimensionCount = dimensionCount;
@@ -45,7 +45,7 @@ internal sealed class KdTree2
     /// </summary>
     /// <param name="points">Points to index; all must have the same length.</param>
     /// <returns>The built tree.</returns>
-    public static KdTree2 Build(IList<float[]> points)
+    public static KdTree Build(IList<float[]> points)
     {
         Checks.CheckCollection(points, StringTable.Get(10730));
 
@@ -70,7 +70,7 @@ internal sealed class KdTree2
 
         IFlagged root = BuildNode(leaves, lowerBounds, upperBounds, dimensionCount);
 
-        return new KdTree2(root, dimensionCount);
+        return new KdTree(root, dimensionCount);
     }
 
     /// <summary>
