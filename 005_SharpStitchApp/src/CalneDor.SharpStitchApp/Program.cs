@@ -98,15 +98,15 @@ namespace CalneDor.SharpStitchApp
                 return;
             }
 
-            string tmpErrorMessage;
+            string errorMessage;
             bool argsValid = CommandLineUtils.ValidateCommandLineArguments(
                 argsParsed,
                 commandLineDocument,
-                out tmpErrorMessage);
+                out errorMessage);
 
             if (!argsValid)
             {
-                ShowError(tmpErrorMessage);
+                ShowError(errorMessage);
                 return;
             }
 
@@ -1211,9 +1211,7 @@ namespace CalneDor.SharpStitchApp
 
         private static void ShowProgress(object sender, ShowProgressEventArgs e)
         {
-            int tmp = e.Percentage;
-
-            if (tmp != 0)
+            if (e.Percentage != 0)
             {
                 ShowInfo(string.Format("{0} {1}% ({2}/{3})", e.Message, e.Percentage, e.Covered, e.Total));
             }
