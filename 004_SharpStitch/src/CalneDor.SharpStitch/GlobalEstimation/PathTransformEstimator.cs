@@ -21,14 +21,14 @@ sealed class PathTransformEstimator : GlobalEstimator {
     //----------------------------------------------------------------------------------
     Dictionary<int, Transform> transforms = new Dictionary<int, Transform>();
     Dictionary<uint, Transform> localTransforms = new Dictionary<uint, Transform>();
-    foreach (KeyValuePair<int, ReadOnlyDictionary<int, GraphEdge>> edge1 in Edges) {
-      int index1 = edge1.Key;
-      ReadOnlyDictionary<int, GraphEdge> edge  = edge1.Value;
+    foreach (KeyValuePair<int, ReadOnlyDictionary<int, GraphEdge>> nodeEdges in Edges) {
+      int indexSource = nodeEdges.Key;
+      ReadOnlyDictionary<int, GraphEdge> edges  = nodeEdges.Value;
 
-      foreach (KeyValuePair<int, GraphEdge> pair in edge) {
-        int index2 = pair.Key;
+      foreach (KeyValuePair<int, GraphEdge> pair in edges) {
+        int indexTarget = pair.Key;
         Transform transform = pair.Value.Transform;
-        localTransforms.Add(Mosaic.CombineIndices((ushort)index1, (ushort)index2), transform);
+        localTransforms.Add(Mosaic.CombineIndices((ushort)indexSource, (ushort)indexTarget), transform);
       }
     }
 
@@ -58,16 +58,16 @@ sealed class PathTransformEstimator : GlobalEstimator {
       //--------------------------------------------------------------------------------
       if (DebugUtils.DebugLevel == DebugLevel.Full) {
         List<PathNode> pathNodes = new List<PathNode>();
-        for (int i2 = 0; i2 <= i; i2++) {
-          pathNodes.Add(Path[i2]);
+        for (int j = 0; j <= i; j++) {
+          pathNodes.Add(Path[j]);
         }
 
-        Dictionary<int, Transform> transforms2 = new Dictionary<int, Transform>();
+        Dictionary<int, Transform> inverseTransforms = new Dictionary<int, Transform>();
         foreach (PathNode item in pathNodes) {
-          transforms2.Add(item.IndexCurrent, ((Transform)transforms[item.IndexCurrent].Clone()).GetInverse());
+          inverseTransforms.Add(item.IndexCurrent, ((Transform)transforms[item.IndexCurrent].Clone()).GetInverse());
         }
 
-        DebugDrawMosaic(MosaicOptions, Nodes, Keypoints, Edges, pathNodes.AsReadOnly(), new ReadOnlyDictionary<int, Transform>(transforms2), FocalLength, ProjectionSettings, i + 1, Path.Count, 1, 1);
+        DebugDrawMosaic(MosaicOptions, Nodes, Keypoints, Edges, pathNodes.AsReadOnly(), new ReadOnlyDictionary<int, Transform>(inverseTransforms), FocalLength, ProjectionSettings, i + 1, Path.Count, 1, 1);
       }
     }
 
